@@ -1,0 +1,6 @@
+namespace CitySim.Simulation.Cities {
+/// <summary>
+/// The state a building is in.
+/// </summary>
+public enum BuildingState : byte { Normal, Construction, Abandoned }
+}
