@@ -98,7 +98,7 @@ namespace CitySim
         }
 
         /// <summary>Lays a test power network at a tile; a negative x means the tile under the camera, or the plot's middle.</summary>
-        public string LayPowerTest(int x, int y)
+        public string LayPowerTest(int x = -1, int y = -1)
         {
             if (_game == null || _cityRenderer == null) return "no city";
             // WorldToTile is tried only when x is negative, and it then overwrites both x and y.
@@ -167,6 +167,17 @@ namespace CitySim
         {
             if (_field == null) return 0f;
             return _field.HeightAt(x, z, false);
+        }
+
+        /// <summary>Points the region camera at a target from a yaw, pitch and distance, at once.</summary>
+        public void SetView(float yaw, float pitch, float dist, Vector3 target)
+        {
+            _orbit.SnapTo(target, yaw, pitch, dist);
+        }
+
+        public Camera RegionCamera
+        {
+            get { return _cam; }
         }
 
         public CityGame Game
@@ -261,12 +272,12 @@ namespace CitySim
                 {
                     int i = y * n + x;
                     TileKind k = map.Kind[i];
-                    if (k == TileKind.PowerPlantCoal && map.IsAnchor(i)) plants++;
+                    if (k == TileKind.PowerPlant && map.IsAnchor(i)) plants++;
                     if (k == TileKind.FireStation && map.IsAnchor(i)) stations++;
                     ZoneCode z = map.Zone[i];
                     // This relies on the ZoneCode order: any code from None up to Port counts as
                     // zoned land.
-                    if (z != ZoneCode.None && (byte)z <= (byte)ZoneCode.Port)
+                    if (z != ZoneCode.None && (byte)z <= (byte)ZoneCode.Seaport)
                     {
                         zoned++;
                         // unzoned counts zoned tiles whose class is not residential.

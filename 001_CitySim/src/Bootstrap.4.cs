@@ -287,6 +287,12 @@ namespace CitySim
             if (dpTexk != null) UnityEngine.Object.Destroy(dpTexk);
         }
 
+        /// <summary>Ends a probe run: the player quits (Application.Quit has no effect inside the editor).</summary>
+        private void Stop()
+        {
+            Application.Quit();
+        }
+
         /// <summary>
         /// Samples every 7th pixel: 1920×1080 gives 296,229 samples. Means are truncated integers,
         /// and "-" appears only for an empty texture.

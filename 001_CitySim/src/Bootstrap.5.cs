@@ -5,10 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Threading;
 using CitySim.Hud;
-using CitySim.Map;
-using CitySim.Simulation.Economy;
 using CitySim.Simulation.Region;
-using CitySim.Terrain;
 using CitySim.UiMock;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -47,6 +44,36 @@ namespace CitySim
             {
                 if (args[i] == "-seed") ulong.TryParse(args[i + 1], out Seed);
             }
+        }
+
+        /// <summary>The value after a launch flag, "" when the flag has none, null when the flag is absent.</summary>
+        private static string Arg(string flag)
+        {
+            return ArgRaw(flag);
+        }
+
+        /// <summary>The same lookup on the raw launch command line.</summary>
+        private static string ArgRaw(string flag)
+        {
+            string[] args = Environment.GetCommandLineArgs();
+            int i = Array.IndexOf(args, flag);
+            if (i < 0) return null;
+            // A following flag is not a value, so "-nocache -seed 5" gives "" for -nocache.
+            return i + 1 < args.Length && !args[i + 1].StartsWith("-") ? args[i + 1] : "";
+        }
+
+        /// <summary>The trimmed text of a settings file one folder above Application.dataPath, null when there is none.</summary>
+        public static string FileSetting(string fileName)
+        {
+            try
+            {
+                string path = Path.GetFullPath(Path.Combine(Application.dataPath, "..", fileName));
+                if (File.Exists(path)) return File.ReadAllText(path).Trim();
+            }
+            catch (Exception)
+            {
+            }
+            return null;
         }
 
         // The cache serves the cached seed and the persisted one.
@@ -597,6 +624,28 @@ namespace CitySim
                 56f * scale * 0.85f, 56f * scale * 0.85f);
         }
 
+        /// <summary>Records a screen rect (IMGUI coordinates) that owns the pointer for this frame and the next.</summary>
+        private void AddUi(Rect screenRect)
+        {
+            // The list is refilled every frame, so a button that is no longer drawn stops claiming
+            // the pointer one frame later.
+            if (_uiRectsFrame != Time.frameCount) { _uiRects.Clear(); _uiRectsFrame = Time.frameCount; }
+            _uiRects.Add(screenRect);
+        }
+
+        /// <summary>True when the pointer is over a recorded button, the HUD, the city panels or the frame mock.</summary>
+        private bool PointerOverUi()
+        {
+            // IMGUI rects have their origin at the top left, while mouse positions start at the
+            // bottom left.
+            var pos = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
+            if (_uiRectsFrame >= Time.frameCount - 1)
+                foreach (var r in _uiRects) if (r.Contains(pos)) return true;
+            if (_hud != null && _hud.Contains(pos)) return true;
+            if (_panels != null && _panels.Contains(pos)) return true;
+            return _frameMock != null && _frameMock.Contains(pos);
+        }
+
         private void OnPlotClicked(int index)
         {
             // Clicks are ignored outside region mode, during a city entry, while the loading bar
@@ -795,6 +844,12 @@ namespace CitySim
             // At this distance the horizontal view spans PlotSize × sqrt(CityMaxVisibleShare).
             // Example: a 200 plot with a share of 4 gives a 400-wide view.
             return _options.PlotSize * Mathf.Sqrt(CityMaxVisibleShare) * 0.5f / tanHalfWide;
+        }
+
+        /// <summary>Turns the city plot's clipping of the island off.</summary>
+        private void ResetCityClip()
+        {
+            Shader.SetGlobalFloat(ClipOnId, 0f);
         }
 
         private void LeaveCityFaded()

@@ -324,7 +324,7 @@ namespace CitySim
             int plotIndex = 4;
             var c = _plots.PlotCentre(plotIndex);
             // The view target never goes below height 0.
-            c.y = Mathf.Max(0f, _field.HeightAt(c.x, c.z, plotFlatten: false));
+            c.y = Mathf.Max(0f, _field.HeightAt(c.x, c.z, natural: true));
             switch (view)
             {
                 case "region":

@@ -555,6 +555,7 @@ namespace CitySim
         private string _status = "";
         private int _selected = -1;
         private readonly List<Rect> _uiRects = new List<Rect>();
+        private int _uiRectsFrame = -1;
         private string _mayorInput = "";
         private string _nameInput = "";
 

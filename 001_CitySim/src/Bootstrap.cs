@@ -346,10 +346,10 @@ namespace CitySim
                 case "unit-military": return !c.InDisaster || c.Rewards.Military == MilitaryType.None || c.Rewards.Military == MilitaryType.Declined;
                 // Each reward is locked until it is granted and locked again once it has been
                 // placed, so it can be placed only once.
-                case "reward-mayor": return !c.Rewards.RewardGranted(TileKind.RewardMayorHouse) || c.Rewards.RewardPlaced(TileKind.RewardMayorHouse);
-                case "reward-hall": return !c.Rewards.RewardGranted(TileKind.RewardCityHall) || c.Rewards.RewardPlaced(TileKind.RewardCityHall);
-                case "reward-statue": return !c.Rewards.RewardGranted(TileKind.RewardStatueOfMayor) || c.Rewards.RewardPlaced(TileKind.RewardStatueOfMayor);
-                case "reward-dome": return !c.Rewards.RewardGranted(TileKind.RewardDomedStadium) || c.Rewards.RewardPlaced(TileKind.RewardDomedStadium);
+                case "reward-mayor": return !c.Rewards.RewardGranted(TileKind.MayorHouse) || c.Rewards.RewardPlaced(TileKind.MayorHouse);
+                case "reward-hall": return !c.Rewards.RewardGranted(TileKind.CityHall) || c.Rewards.RewardPlaced(TileKind.CityHall);
+                case "reward-statue": return !c.Rewards.RewardGranted(TileKind.Statue) || c.Rewards.RewardPlaced(TileKind.Statue);
+                case "reward-dome": return !c.Rewards.RewardGranted(TileKind.Dome) || c.Rewards.RewardPlaced(TileKind.Dome);
                 // Arcology availability depends on the city's current year.
                 case "arco-0": return !c.Rewards.ArcologyAvailable(0, c.Year);
                 case "arco-1": return !c.Rewards.ArcologyAvailable(1, c.Year);
@@ -623,7 +623,7 @@ namespace CitySim
         // The clean shipped road set may be drawn or hidden; lay and tweak do neither, only change
         // the network (the game logic stays shippable with the toggle off).
         /// <summary>Hook to lay the small cross road test at the tile x,y (the camera target when unset).</summary>
-        public string LayStreetTest(int x, int y)
+        public string LayStreetTest(int x = -1, int y = -1)
         {
             if (_game == null || _cityRenderer == null) return "no city";
             if (x < 0 && !_game.WorldToTile(_orbit.Target, out x, out y)) { x = _game.PlotSize / 2; y = _game.PlotSize / 2; }

@@ -27,7 +27,7 @@ namespace CitySim.Buildings
             // Only the anchor tile qualifies, so each 2x2 block counts as one tower. Abandoned
             // towers fall back to the existing route.
             int lv = m.Level[i];
-            return m.Kind[i] == TileKind.Building && m.IsAnchor(i)
+            return m.Kind[i] == TileKind.Developed && m.IsAnchor(i)
                 && (lv == 2 || lv == 3)
                 && m.Footprint[i] == Footprint
                 && m.State[i] != BuildingState.Abandoned

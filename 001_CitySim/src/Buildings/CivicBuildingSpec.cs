@@ -70,7 +70,7 @@ namespace CitySim.Buildings
         public static readonly CivicSpec C4 = new CivicSpec
         {
             Key = "c4", Folder = "CivicCoalPowerStationC4/output", Id = "coal_power_station_c4", Label = "C4 coal power station",
-            FilePrefix = "coal_power_station_c4", Kind = TileKind.CoalPowerStation, DataKey = "coal", Footprint = 4,
+            FilePrefix = "coal_power_station_c4", Kind = TileKind.PowerPlant, DataKey = "coal", Footprint = 4,
             KindLevel = 0,
             Door = new Vector3(1f, -15f, 1.5f), Second = new Vector3(9f, -32f, 1.5f), Props = new Vector3(0, 10, 4f),
             Yard = new Vector3(0f, -24, 0.5f), Wall = new Vector3(-12f, -15, 3.5f), WallClose = new Vector3(-12f, -15, 2.4f), Sign = new Vector3(1f, -15, 4f),

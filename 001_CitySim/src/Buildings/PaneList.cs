@@ -140,7 +140,7 @@ namespace CitySim.Buildings
             return v - Mathf.Floor(v);
         }
 
-        public void ApplyTo(Material m, string parametersJson)
+        public void ApplyTo(Material m, string parametersJson = null)
         {
             if (!string.IsNullOrEmpty(parametersJson))
             {

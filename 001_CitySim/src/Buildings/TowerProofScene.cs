@@ -324,7 +324,7 @@ namespace CitySim.Buildings
                 foreach (var t in new List<BuildingInstance>(_toggles.Keys))
                 {
                     AbandonToggle tg = _toggles[t];
-                    t.Abandoned = tg.Step(t.Abandoned, Time.deltaTime);
+                    t.Abandoned = tg.Step(t.Abandoned, Time.deltaTime, 2.5f);
                     t.Apply();
                     if (!tg.Active) _toggles.Remove(t);
                 }

@@ -207,8 +207,8 @@ namespace CitySim.CityPlay
             // 1. Roads, power lines and pipes as grids at 8-tile spacing.
             for (int i = 0; i < n; i += 8)
             {
-                Try(new LineCommand(0, i, n - 1, i, TileKind.Road2Way));
-                Try(new LineCommand(i, 0, i, n - 1, TileKind.Road2Way));
+                Try(new LineCommand(0, i, n - 1, i, TileKind.Road));
+                Try(new LineCommand(i, 0, i, n - 1, TileKind.Road));
             }
             for (int i = 0; i < n; i += 8)
             {
@@ -223,7 +223,7 @@ namespace CitySim.CityPlay
             // and commercial. The reserved pump blocks (every 4th in x and y) are left as they were.
             ok = 0; refused = 0;
             // Two residential entries give a 2:1:1 mix; zi advances only on zoned blocks.
-            var zones = new[] { ZoneCode.Residential, ZoneCode.Residential, ZoneCode.Industrial, ZoneCode.Commercial };
+            var zones = new[] { ZoneCode.ResLight, ZoneCode.ResLight, ZoneCode.IndLight, ZoneCode.ComLight };
             int zi = 0;
             for (int by = 0; by < BlocksPerSide; by++)
                 for (int bx = 0; bx < BlocksPerSide; bx++)

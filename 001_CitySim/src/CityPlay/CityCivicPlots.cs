@@ -20,7 +20,7 @@ namespace CitySim.CityPlay
             // Relies on Police through CityHall being contiguous in TileKind; any kind added
             // inside that range also gets a plot.
             return k == TileKind.Hospital
-                || (k >= TileKind.Police && k <= TileKind.CityHall);
+                || (k >= TileKind.PoliceStation && k <= TileKind.CityHall);
         }
         public sealed class Plot { public int Chunk; public int Ax, Ay, Fp, Yaw;
             public bool Matched; public float Datum, Pave, RiseM, GateU, SampleU;

@@ -68,7 +68,7 @@ namespace CitySim.CityPlay
         {
             if (!m.InBounds(ax, ay)) return false;
             TileKind k = m.Kind[m.Index(ax, ay)];
-            return k == TileKind.Police || k == TileKind.Fire;
+            return k == TileKind.PoliceStation || k == TileKind.FireStation;
         }
 
         public void Show(int ax, int ay)
@@ -81,7 +81,7 @@ namespace CitySim.CityPlay
             // Every station in the same coverage block shares one rim; showing the same block and
             // kind again is a no-op.
             int bx = ax / block, by = ay / block;
-            bool fire = m.Kind[m.Index(ax, ay)] == TileKind.Fire;
+            bool fire = m.Kind[m.Index(ax, ay)] == TileKind.FireStation;
             if (_on && bx == _bx && by == _by && fire == _fire) return;
             _bx = bx; _by = by; _fire = fire;
             _on = true;

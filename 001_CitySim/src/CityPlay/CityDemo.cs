@@ -62,8 +62,8 @@ namespace CitySim.CityPlay
             {
                 for (int a = 0; a <= Win; a++)
                 {
-                    c.Apply(new LineCommand(wx + a, wy + o, wx + a, wy + o, TileKind.RoadAvenue));
-                    c.Apply(new LineCommand(wx + o, wy + a, wx + o, wy + a, TileKind.RoadAvenue));
+                    c.Apply(new LineCommand(wx + a, wy + o, wx + a, wy + o, TileKind.MainRoad));
+                    c.Apply(new LineCommand(wx + o, wy + a, wx + o, wy + a, TileKind.MainRoad));
                 }
                 for (int a = 0; a <= Win; a++)
                 {
@@ -75,12 +75,12 @@ namespace CitySim.CityPlay
             for (int k = 0; k < 6; k++) c.Apply(new PlantCommand(wx + 1, wy + 5 + 8 * k, 0));
 
             // Zone every block of the network, cycling the zone kinds.
-            ZoneCode[] kinds = { ZoneCode.ResidentialLow, ZoneCode.CommercialLow,
-                ZoneCode.ResidentialLow, ZoneCode.IndustrialLight,
-                ZoneCode.CommercialLow, ZoneCode.OpenSpace,
-                ZoneCode.ResidentialLow, ZoneCode.IndustrialHeavy,
-                ZoneCode.CommercialLow, ZoneCode.IndustrialLight,
-                ZoneCode.Agriculture, ZoneCode.ResidentialLow };
+            ZoneCode[] kinds = { ZoneCode.ResLight, ZoneCode.ComLight,
+                ZoneCode.ResLight, ZoneCode.IndLight,
+                ZoneCode.ComLight, ZoneCode.None,
+                ZoneCode.ResLight, ZoneCode.IndDense,
+                ZoneCode.ComLight, ZoneCode.IndLight,
+                ZoneCode.Agriculture, ZoneCode.ResLight };
             // There are 13 blocks a side, and each zone covers the 7 by 7 tiles between roads.
             // With 12 kinds and 13 blocks a row, the pattern shifts one place each row.
             int blocks = Win / Step;
@@ -93,9 +93,9 @@ namespace CitySim.CityPlay
                 }
 
             // Hand-build a few utility and service buildings inside the blocks.
-            TileKind[] picks = { TileKind.UtilityGasPowerPlant,
-                TileKind.CivicSchoolhouseII, TileKind.CivicEmergencyI, TileKind.MasterEducation,
-                TileKind.MasterHealth, TileKind.CivicHospital };
+            TileKind[] picks = { TileKind.PowerPlant,
+                TileKind.School, TileKind.FireStation, TileKind.School,
+                TileKind.Hospital, TileKind.Hospital };
             for (int i = 0; i < picks.Length; i++)
             {
                 // Buildings go in block columns 2, 4, ..., 12 and rows 3, 6, 9 repeating, at
@@ -111,7 +111,7 @@ namespace CitySim.CityPlay
             int normal = 0, abandoned = 0, construction = 0, unpowered = 0, watered = 0, total = 0;
             // Only anchor tiles are counted, so each building counts once.
             for (int t = 0; t < n * n; t++)
-                if (m.Kind[t] == TileKind.MasterAgricultural && m.IsAnchor(t))
+                if (m.Kind[t] == TileKind.Developed && m.IsAnchor(t))
                 {
                     total++;
                     if (m.State[t] == BuildingState.Abandoned) abandoned++;

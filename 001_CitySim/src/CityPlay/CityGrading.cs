@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using CitySim.Simulation.Cities;
 using CitySim.Simulation.Core;
-using CitySim.Simulation.Roads;
 using UnityEngine;
 
 namespace CitySim.CityPlay
@@ -734,7 +733,7 @@ namespace CitySim.CityPlay
                 if (hi < dmax - 1e-6f) seg.Add(new Vector2(c, hi));
                 for (int k = 1; k + 1 < seg.Count; k++)
                 {
-                    var p0 = an + au * seg[0].x + ai * seg[0].y, p1 = an + au * seg[k].x + ai * seg[k].y, p2 = an + au * seg[k + 1].x + ai * seg[k + 1].y;
+                    Vector2 p0 = an + au * seg[0].x + ai * seg[0].y, p1 = an + au * seg[k].x + ai * seg[k].y, p2 = an + au * seg[k + 1].x + ai * seg[k + 1].y;
                     var q0 = new Vector3(p0.x, z, p0.y); var q1 = new Vector3(p1.x, z, p1.y); var q2 = new Vector3(p2.x, z, p2.y);
                     // Swapped so the cross product points up, the same winding the plain top uses.
                     if (Vector3.Cross(q1 - q0, q2 - q0).y < 0) { var t = q1; q1 = q2; q2 = t; }
@@ -757,7 +756,7 @@ namespace CitySim.CityPlay
                 foreach (var cut in list)
             {
             int n = cut.U.Length;
-            var air = new Vector3(cut.In.x, 0, cut.In.y), along = new Vector3(cut.Along.x, 0, cut.Along.y);
+            Vector3 air = new Vector3(cut.In.x, 0, cut.In.y), along = new Vector3(cut.Along.x, 0, cut.Along.y);
             for (int i = 0; i + 1 < n; i++)
             {
                 // Stretches where the cut has no depth have no wall.
@@ -830,7 +829,7 @@ namespace CitySim.CityPlay
             }
             else
             {
-                var i0 = b.Vert(lo1, nrm, col), i1 = b.Vert(lo0, nrm, col), i2 = b.Vert(hi0, nrm, col), i3 = b.Vert(hi1, nrm, col);
+                int i0 = b.Vert(lo1, nrm, col), i1 = b.Vert(lo0, nrm, col), i2 = b.Vert(hi0, nrm, col), i3 = b.Vert(hi1, nrm, col);
                 b.T.Add(i0); b.T.Add(i1); b.T.Add(i2);
                 b.T.Add(i0); b.T.Add(i2); b.T.Add(i3);
             }

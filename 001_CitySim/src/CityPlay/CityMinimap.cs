@@ -75,7 +75,7 @@ namespace CitySim.CityPlay
         private static Color32 Colour(CityMap m, int i, int x, int y, out int score)
         {
             TileKind k = m.Kind[i];
-            if (k == TileKind.Building)
+            if (k == TileKind.Developed)
             {
                 // Rubble keeps the building score, so it still outranks everything else in its
                 // block.
@@ -91,7 +91,7 @@ namespace CitySim.CityPlay
                 }
             }
             // Relies on enum order: every kind after Building counts as a service building.
-            if (k >= TileKind.Building)                            // service buildings
+            if (k >= TileKind.Developed)                            // service buildings
             {
                 score = 8;
                 if (k == TileKind.Hospital) return new Color32(120, 140, 170, 255);
@@ -99,11 +99,11 @@ namespace CitySim.CityPlay
             }
             switch (k)
             {
-                case TileKind.Tree: case TileKind.Bush:
+                case TileKind.Trees: case TileKind.Bush:
                     score = 7; return new Color32(40, 150, 60, 255);
                 case TileKind.Dirt:
                     score = 7; return new Color32(60, 70, 110, 255);   // bare water-basin dirt
-                case TileKind.RoadA: case TileKind.RoadB:
+                case TileKind.Road: case TileKind.MainRoad:
                     score = 6; return new Color32(30, 31, 36, 255);    // asphalt
                 case TileKind.Pipe: case TileKind.Pipe2: case TileKind.Pipe3:
                     score = 6; return new Color32(58, 60, 68, 255);    // pipe rim
@@ -129,7 +129,7 @@ namespace CitySim.CityPlay
                 return m.IsSalt(i) ? new Color32(30, 70, 130, 255) : new Color32(46, 100, 150, 255);
             }
             // Forest and shore are checked only for unzoned land tiles.
-            if (k == TileKind.PermForest) { score = 2; return new Color32(48, 100, 52, 255); }
+            if (k == TileKind.Trees) { score = 2; return new Color32(48, 100, 52, 255); }
             if (k == TileKind.Shore) { score = 5; return new Color32(240, 200, 50, 255); }
             score = 1; return new Color32(98, 132, 78, 255);       // grass
         }

@@ -102,10 +102,10 @@ namespace CitySim.CityPlay
             int hwy = 0, ram = 0, bridge = 0;
             for (int i = 0; i < map.Size * map.Size; i++)
             {
-                if (map.Kind[i] == TileKind.Motorway) hwy++;
-                else if (map.Kind[i] == TileKind.MotorwayRamp) ram++;
+                if (map.Kind[i] == TileKind.Highway) hwy++;
+                else if (map.Kind[i] == TileKind.OnRamp) ram++;
                 // Bridge tiles are motorway tiles with Variant 1, so hwy also counts them.
-                if (map.Kind[i] == TileKind.Motorway && map.Variant[i] == 1) bridge++;
+                if (map.Kind[i] == TileKind.Highway && map.Variant[i] == 1) bridge++;
             }
             float wax = g.X0 + ax, waz = g.Z1 - ay;
             string msg = "MOTORWAYTEST: anchor tile " + ax + "," + ay + " (world x " + wax.ToString("0") + ", z " + waz.ToString("0") +
@@ -179,7 +179,7 @@ namespace CitySim.CityPlay
             {
                 int tx = x + u, ty = y + v;
                 // All four tiles must be in bounds, not land and exactly Water.
-                if (!m.InBounds(tx, ty) || m.IsLand(tx, ty) || m.Kind[m.Index(tx, ty)] != TileKind.Water) return false;
+                if (!m.InBounds(tx, ty) || m.IsLand(tx, ty) || m.Kind[m.Index(tx, ty)] != TileKind.Empty) return false;
             }
             return true;
         }
@@ -233,10 +233,10 @@ namespace CitySim.CityPlay
             int x0 = s_ax + tx0, y0 = s_ay + ty0, x1 = s_ax + tx1, y1 = s_ay + ty1;
             // On refusal the whole bounding box is retried one tile at a time. Each refused tile
             // adds to s_fail; the refused whole line does not.
-            if (s_g.Sim.Apply(new LineCommand(x0, y0, x1, y1, TileKind.Street))) return;
+            if (s_g.Sim.Apply(new LineCommand(x0, y0, x1, y1, TileKind.Road))) return;
             for (int y = Mathf.Min(y0, y1); y <= Mathf.Max(y0, y1); y++)
             for (int x = Mathf.Min(x0, x1); x <= Mathf.Max(x0, x1); x++)
-                if (!s_g.Sim.Apply(new LineCommand(x, y, x, y, TileKind.Street))) { s_fail++; s_log.Append(" [street refused " + x + "," + y + "]"); }
+                if (!s_g.Sim.Apply(new LineCommand(x, y, x, y, TileKind.Road))) { s_fail++; s_log.Append(" [street refused " + x + "," + y + "]"); }
         }
 
         private static void Ramp(int tx, int ty)

@@ -608,7 +608,7 @@ namespace CitySim.CityPlay
         {
             var k = _m.Kind[i];
             // When off, no motorway tile is claimed.
-            return On && (k == CS.TileKind.Highway || k == CS.TileKind.MotorwayRamp);
+            return On && (k == CS.TileKind.Highway || k == CS.TileKind.OnRamp);
         }
         public bool IsDeck(int i) { return _m.Kind[i] == CS.TileKind.Highway && _m.Variant[i] == 1; }
 
@@ -616,7 +616,7 @@ namespace CitySim.CityPlay
 
         // Ramp tiles never feed a block mask.
         private bool Hwy(int x, int y) { return InB(x, y) && _m.Kind[y * _size + x] == CS.TileKind.Highway; }
-        private bool Ramp(int x, int y) { return InB(x, y) && _m.Kind[y * _size + x] == CS.TileKind.MotorwayRamp; }
+        private bool Ramp(int x, int y) { return InB(x, y) && _m.Kind[y * _size + x] == CS.TileKind.OnRamp; }
         private bool Conn(int x, int y) { return InB(x, y) && _m.Kind[y * _size + x] == CS.TileKind.Highway && _m.IsConnection(y * _size + x); }
 
         private int BlockMask(int bx, int by) // bx = x>>1, by = y>>1; mask bits N=1,E=2,S=4,W=8
@@ -671,7 +671,7 @@ namespace CitySim.CityPlay
                 {
                     int i = y * _size + x;
                     var k = _m.Kind[i];
-                    if (k != CS.TileKind.Highway && k != CS.TileKind.MotorwayRamp) continue;
+                    if (k != CS.TileKind.Highway && k != CS.TileKind.OnRamp) continue;
                     any = true;
                     bool deck = k == CS.TileKind.Highway && _m.Variant[i] == 1;
                     if (deck) deckNear = true;
@@ -694,7 +694,7 @@ namespace CitySim.CityPlay
                     if (!InB(x, y) || (x >= x0 && x < x0 + b && y >= y0 && y < y0 + b)) continue;
                     int i = y * _size + x;
                     var k = _m.Kind[i];
-                    if (k != CS.TileKind.Highway && k != CS.TileKind.MotorwayRamp) continue;
+                    if (k != CS.TileKind.Highway && k != CS.TileKind.OnRamp) continue;
                     // Without a deck the ring is 2 and this check changes nothing. The widened
                     // ring is only scanned when the block holds deck tiles.
                     if (!deckNear && (x < x0 - 2 || x >= x0 + b + 2 || y < y0 - 2 || y >= y0 + b + 2)) continue;
@@ -713,7 +713,7 @@ namespace CitySim.CityPlay
                 for (int x = Mathf.Max(0, x0); x < Mathf.Min(_size, x0 + w); x++)
                 {
                     var k = _m.Kind[y * _size + x];
-                    if (k == CS.TileKind.Highway || k == CS.TileKind.MotorwayRamp) return true;
+                    if (k == CS.TileKind.Highway || k == CS.TileKind.OnRamp) return true;
                 }
             return false;
         }
@@ -904,7 +904,7 @@ namespace CitySim.CityPlay
             if (!InB(x, y)) return false;
             int k = y * _size + x;
             var kind = _m.Kind[k];
-            return (kind == CS.TileKind.Highway && _m.Variant[k] != 1) || kind == CS.TileKind.MotorwayRamp;
+            return (kind == CS.TileKind.Highway && _m.Variant[k] != 1) || kind == CS.TileKind.OnRamp;
         }
 
         private bool BridgeHwy(int x, int y) { return InB(x, y) && IsDeck(y * _size + x); }
@@ -1121,7 +1121,7 @@ namespace CitySim.CityPlay
                 c.HighwayTiles++;
                 HighwayTile(x, y, i);
             }
-            else if (kind == CS.TileKind.MotorwayRamp)
+            else if (kind == CS.TileKind.OnRamp)
             {
                 c.RampTiles++;
                 RampTile(x, y);
@@ -1285,8 +1285,8 @@ namespace CitySim.CityPlay
                 // Arm bits are set only for in-map neighbours, so k is in range here.
                 int k = (y + dy[e]) * _size + x + dx[e];
                 var kind = _m.Kind[k];
-                armCol[e] = kind == CS.TileKind.PedWide || kind == CS.TileKind.PedNarrow ? MainTarmac
-                    : kind == CS.TileKind.MotorwayRamp ? TarmacC : StreetTarmac;
+                armCol[e] = kind == CS.TileKind.MainRoadRailCrossing || kind == CS.TileKind.MainRoad ? MainTarmac
+                    : kind == CS.TileKind.OnRamp ? TarmacC : StreetTarmac;
             }
             EmitBlend(L.Road, x, y, co, mask, armCol, tLift, _bs);
             // The flare is lifted 0.0002 above the road, so it shows where the two overlap.
@@ -1299,7 +1299,7 @@ namespace CitySim.CityPlay
                 int nx = x + dx[e], ny = y + dy[e];
                 int k = ny * _size + nx;
                 var kind = _m.Kind[k];
-                if (kind != CS.TileKind.Street && kind != CS.TileKind.PedNarrow) continue;
+                if (kind != CS.TileKind.Road && kind != CS.TileKind.MainRoad) continue;
                 // Skirts are added only where the street renderer draws a ground-level street on
                 // the neighbour.
                 if (_m.Variant[k] == 1 || _r.Streets == null || !_r.Streets.Handles(k)) continue;

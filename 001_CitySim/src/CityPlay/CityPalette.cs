@@ -36,15 +36,15 @@ namespace CitySim.CityPlay
             switch (z)
             {
                 // Each Low/High pair shares a hue, with High darker. Unlisted codes get mid grey.
-                case ZoneCode.ResLow: return C(0.55f, 0.82f, 0.50f);
-                case ZoneCode.ResHigh: return C(0.30f, 0.68f, 0.32f);
-                case ZoneCode.ComLow: return C(0.52f, 0.70f, 0.95f);
-                case ZoneCode.ComHigh: return C(0.26f, 0.48f, 0.88f);
-                case ZoneCode.IndHigh: return C(0.95f, 0.86f, 0.45f);
-                case ZoneCode.IndMovies: return C(0.88f, 0.70f, 0.20f);
-                case ZoneCode.IndFarm: return C(0.45f, 0.50f, 0.36f);
-                case ZoneCode.IndOffice: return C(0.70f, 0.74f, 0.80f);
-                case ZoneCode.IndRange: return C(0.40f, 0.62f, 0.72f);
+                case ZoneCode.ResLight: return C(0.55f, 0.82f, 0.50f);
+                case ZoneCode.ResDense: return C(0.30f, 0.68f, 0.32f);
+                case ZoneCode.ComLight: return C(0.52f, 0.70f, 0.95f);
+                case ZoneCode.ComDense: return C(0.26f, 0.48f, 0.88f);
+                case ZoneCode.IndLight: return C(0.95f, 0.86f, 0.45f);
+                case ZoneCode.IndDense: return C(0.88f, 0.70f, 0.20f);
+                case ZoneCode.Military: return C(0.45f, 0.50f, 0.36f);
+                case ZoneCode.Airport: return C(0.70f, 0.74f, 0.80f);
+                case ZoneCode.Seaport: return C(0.40f, 0.62f, 0.72f);
                 default: return C(0.50f, 0.50f, 0.50f);
             }
         }
@@ -69,16 +69,14 @@ namespace CitySim.CityPlay
         {
             switch (k)
             {
-                case TileKind.City: colour = C(0.82f, 0.80f, 0.72f); code = "CH"; break;
+                case TileKind.CityHall: colour = C(0.82f, 0.80f, 0.72f); code = "CH"; break;
                 case TileKind.PowerPlant: colour = C(0.35f, 0.38f, 0.46f); code = "PP"; break;
                 case TileKind.WaterPipe: colour = C(0.30f, 0.60f, 0.85f); code = "WP"; break;
                 case TileKind.WaterTower: colour = C(0.35f, 0.66f, 0.90f); code = "WT"; break;
                 case TileKind.WaterTreatment: colour = C(0.25f, 0.52f, 0.72f); code = "WX"; break;
-                case TileKind.WaterDesal: colour = C(0.22f, 0.56f, 0.76f); code = "WD"; break;
+                case TileKind.Desalination: colour = C(0.22f, 0.56f, 0.76f); code = "WD"; break;
                 case TileKind.Pond: colour = C(0.30f, 0.64f, 0.62f); code = "BD"; break;
                 case TileKind.Road: colour = C(0.50f, 0.40f, 0.30f); code = "RD"; break;
-                case TileKind.SheriffStation: colour = C(0.85f, 0.56f, 0.24f); code = "SS"; break;
-                case TileKind.SheriffJail: colour = C(0.75f, 0.52f, 0.28f); code = "SJ"; break;
                 case TileKind.PoliceStation: colour = C(0.30f, 0.44f, 0.86f); code = "PO"; break;
                 case TileKind.FireStation: colour = C(0.86f, 0.30f, 0.26f); code = "FS"; break;
                 case TileKind.Hospital: colour = C(0.92f, 0.62f, 0.68f); code = "HO"; break;
@@ -90,14 +88,14 @@ namespace CitySim.CityPlay
                 case TileKind.Zoo: colour = C(0.42f, 0.70f, 0.40f); code = "ZO"; break;
                 case TileKind.Stadium: colour = C(0.74f, 0.74f, 0.50f); code = "ST"; break;
                 case TileKind.Marina: colour = C(0.32f, 0.62f, 0.78f); code = "MA"; break;
-                case TileKind.MayorsHouse: colour = C(0.84f, 0.74f, 0.50f); code = "MH"; break;
+                case TileKind.MayorHouse: colour = C(0.84f, 0.74f, 0.50f); code = "MH"; break;
                 case TileKind.CargoTerminal: colour = C(0.82f, 0.78f, 0.56f); code = "CT"; break;
                 case TileKind.Substation: colour = C(0.78f, 0.78f, 0.80f); code = "SU"; break;
                 case TileKind.Demolition: colour = C(0.70f, 0.86f, 0.92f); code = "DM"; break;
                 case TileKind.Arcology: colour = C(0.74f, 0.60f, 0.86f); code = "AR"; break;
-                case TileKind.AirportPad: colour = C(0.66f, 0.70f, 0.78f); code = "AP"; break;
-                case TileKind.Seaplane: colour = C(0.40f, 0.58f, 0.70f); code = "SP"; break;
-                case TileKind.MilitaryBase: colour = C(0.46f, 0.52f, 0.38f); code = "MI"; break;
+                case TileKind.AirportPart: colour = C(0.66f, 0.70f, 0.78f); code = "AP"; break;
+                case TileKind.SeaportPart: colour = C(0.40f, 0.58f, 0.70f); code = "SP"; break;
+                case TileKind.MilitaryPart: colour = C(0.46f, 0.52f, 0.38f); code = "MI"; break;
                 // Kinds not listed, zones and parks among them, get grey and the code "??".
                 default: colour = C(0.60f, 0.60f, 0.60f); code = "??"; break;
             }
@@ -111,10 +109,10 @@ namespace CitySim.CityPlay
         {
             // Zone height grows 0.16 per level: 0.36 at level 1, 1.00 at level 5. Other kinds
             // ignore level.
-            if (k == TileKind.Zone) return 0.20f + 0.16f * level;
+            if (k == TileKind.Developed) return 0.20f + 0.16f * level;
             if (k == TileKind.PowerPlant) return 0.45f;
             if (k == TileKind.Arcology) return 1.2f;
-            if (k == TileKind.Park || k == TileKind.BigPark) return 0.03f;
+            if (k == TileKind.SmallPark || k == TileKind.BigPark) return 0.03f;
             return 0.3f;
         }
 
@@ -165,6 +163,6 @@ namespace CitySim.CityPlay
         /// <summary>
         /// Relies on TileKind order: Zone and every kind declared after it count as blocks.
         /// </summary>
-        public static bool IsBlock(TileKind k) => k >= TileKind.Zone;
+        public static bool IsBlock(TileKind k) => k >= TileKind.Developed;
     }
 }

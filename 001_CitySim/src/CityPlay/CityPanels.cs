@@ -219,7 +219,7 @@ namespace CitySim.CityPlay
                 var m = _g.Sim.Map;
                 if (!m.InBounds(_qx, _qy)) return -1;
                 int i = m.Index(_qx, _qy);
-                if (m.Kind[i] != TileKind.Depot) return -1;
+                if (m.Kind[i] != TileKind.BusDepot) return -1;
                 // Returns the map index of the depot's anchor tile, or -1 when no depot tile is
                 // being queried.
                 return m.Index(_qx + m.AnchorDx[i], _qy + m.AnchorDy[i]);
@@ -557,9 +557,9 @@ namespace CitySim.CityPlay
                 // order 0 north, 1 east, 2 south, 3 west.
                 var n = s.Neighbours.GetSlot((Edge)i);
                 Text(new Rect(b.x, y, 80, 24), sides[i], _head, Ink);
-                string what = n.Kind == SlotKind.Connected ? "Connected: " + n.DisplayName + ",  population "
+                string what = n.Kind == SlotKind.Simulated ? "Connected: " + n.DisplayName + ",  population "
                         + n.Population.ToString("N0") + ",  value $" + n.Value.ToString("N0")
-                    : n.Kind == SlotKind.Sea ? "Open sea"
+                    : n.Kind == SlotKind.Ocean ? "Open sea"
                     : n.Kind == SlotKind.None ? "Nothing" : n.DisplayName + ", unreachable";
                 Text(new Rect(b.x + 90, y, b.width - 90, 24), what, _label, Ink);
                 y += 30;
@@ -600,9 +600,9 @@ namespace CitySim.CityPlay
             if (Button(new Rect(b.x, y, 260, 32), on ? "Random disasters: ON" : "Random disasters: OFF", on))
                 s.Budget.DisastersEnabled = !on;
             y += 42;
-            Disaster[] all = { Disaster.Fire, Disaster.Flood, Disaster.AirplaneCrash,
-                               Disaster.Tornado, Disaster.Earthquake, Disaster.Nuke, Disaster.ShipCrash,
-                               Disaster.MonsterAttack, Disaster.Meteor, Disaster.AlienCrash, Disaster.Riots };
+            Disaster[] all = { Disaster.Fire, Disaster.Flood, Disaster.PlaneCrash,
+                               Disaster.Tornado, Disaster.Earthquake, Disaster.Meltdown, Disaster.ShipCrash,
+                               Disaster.Monster, Disaster.Meteor, Disaster.AlienCrash, Disaster.Riot };
             for (int i = 0; i < all.Length; i++)
             {
                 // Two columns 220 px apart; i / 2 picks the row.
@@ -1500,7 +1500,7 @@ namespace CitySim.CityPlay
                 int ax = _qx + m.AnchorDx[ai], ay = _qy + m.AnchorDy[ai];
                 // Kinds from BuildingAnchor upward count as buildings, here and elsewhere in this
                 // file.
-                if (m.InBounds(ax, ay) && m.Kind[m.Index(ax, ay)] >= TileKind.BuildingAnchor)
+                if (m.InBounds(ax, ay) && m.Kind[m.Index(ax, ay)] >= TileKind.Developed)
                     anchor = m.Index(ax, ay);
             }
             var mk = _r != null ? _r.Markers : null;
@@ -1674,7 +1674,7 @@ namespace CitySim.CityPlay
             float bx = x + 2f;
             // Bulldoze is offered for buildings and parks; Repair takes the rest of the footer
             // width.
-            if (kind >= TileKind.BuildingAnchor || kind == TileKind.Park || kind == TileKind.BigPark)
+            if (kind >= TileKind.Developed || kind == TileKind.SmallPark || kind == TileKind.BigPark)
             {
                 if (BPill(new Rect(bx, footTop + 12, 116, 32), "Bulldoze it"))
                     _g!.Do(new BulldozeCommand(_qx, _qy));
@@ -1705,10 +1705,10 @@ namespace CitySim.CityPlay
             {
                 if (m.Kind[i] != want) continue;
                 // Building kinds match only on their anchor tile, so each building is found once.
-                if (want >= TileKind.BuildingAnchor && !m.IsAnchor(i)) continue;
+                if (want >= TileKind.Developed && !m.IsAnchor(i)) continue;
                 if (level >= 0 && m.Level[i] != level) continue;
                 // A None kind counts only when the tile is zoned, which finds an empty zoned lot.
-                if (want == TileKind.None && m.Zone[i] == ZoneCode.None) continue;
+                if (want == TileKind.Empty && m.Zone[i] == ZoneCode.None) continue;
                 _qx = i % m.Size; _qy = i / m.Size; _queryOpen = true;
                 Debug.Log("Info find: " + want + " at tile " + _qx + "," + _qy
                           + ", world " + (_g.X0 + _qx + 0.5f).ToString("0.0") + "," + (_g.Z1 - _qy - 0.5f).ToString("0.0"));
@@ -1768,7 +1768,7 @@ namespace CitySim.CityPlay
             _infoName = Heading(i, at, kind);
 
             // Problems are checked only for a building whose anchor is really an anchor tile.
-            int mask = (int)kind >= (int)TileKind.BuildingAnchor && m.IsAnchor(at)
+            int mask = (int)kind >= (int)TileKind.Developed && m.IsAnchor(at)
                 ? CityProblems.Mask(sc, at) : 0;
             // Keeps the mask current, so the snooze in ProblemViewSync uses the latest problems.
             if (at == _viewAnchor) _viewMask = mask;
@@ -1778,7 +1778,7 @@ namespace CitySim.CityPlay
                 Add(0, "Flood", CityProblems.DefOf(CityProblems.P.Flood).label, Red);
             if (m.Zone[i] != ZoneCode.None)
                 Add(0, "Zone", ZoneName(m.Zone[i]));
-            if (kind == TileKind.BuildingAnchor)
+            if (kind == TileKind.Developed)
                 Add(0, "Building level", m.Level[at].ToString());
 
             Add(0, "Land value", Band(m.LandValue.AtTile(_qx, _qy)) + " (" + m.LandValue.AtTile(_qx, _qy) + ")");
@@ -1790,12 +1790,12 @@ namespace CitySim.CityPlay
             Add(0, "Fire cover", Band(m.Fire.AtTile(_qx, _qy)) + " (" + m.Fire.AtTile(_qx, _qy) + ")");
 
             // A zoned tile with no building on it yet.
-            bool zonedSkeleton = m.Zone[i] != ZoneCode.None && kind < TileKind.BuildingAnchor
-                && kind != TileKind.Park && kind != TileKind.BigPark;
+            bool zonedSkeleton = m.Zone[i] != ZoneCode.None && kind < TileKind.Developed
+                && kind != TileKind.SmallPark && kind != TileKind.BigPark;
             // Relies on enum order: kinds up to Power take the growth note.
-            if (m.Zone[i] != ZoneCode.None && (byte)m.Kind[i] <= (byte)TileKind.Power)
+            if (m.Zone[i] != ZoneCode.None && (byte)m.Kind[i] <= (byte)TileKind.PowerLine)
                 Add(0, "Can it grow?", GrowthNote(_qx, _qy));
-            if (kind == TileKind.BuildingAnchor && sc.Traffic.Active)
+            if (kind == TileKind.Developed && sc.Traffic.Active)
             {
                 string v = Commuting(m, sc.Traffic, at);
                 Add(0, "Commuting", v, v == "High" ? Green : v == "Medium" ? Warn : Red);
@@ -1812,7 +1812,7 @@ namespace CitySim.CityPlay
             {
                 ZonePowerRow(1);
                 YesNo(1, "Water supplied", m.IsWatered(i));
-                if (m.Under[i] == Underground.Water || m.Under[i] == Underground.Both)
+                if (m.Under[i] == Underground.Pipe || m.Under[i] == Underground.PipeSubwayCrossing)
                     Add(1, "Pipe", "Yes", Green);
             }
             else
@@ -1828,7 +1828,7 @@ namespace CitySim.CityPlay
             Add(2, "Grid", _qx + ", " + _qy);
             Add(2, "Height level", m.LandLevel(_qx, _qy).ToString());
             Add(2, "Description", GroundWord(i));
-            if (kind >= TileKind.BuildingAnchor)
+            if (kind >= TileKind.Developed)
             {
                 Add(2, "Model code", ModelCode(i));
                 Add(2, "State", StateWord(m.State[at]));
@@ -1933,7 +1933,7 @@ namespace CitySim.CityPlay
         private string Heading(int i, int ai, TileKind k)
         {
             var m = _g!.Sim.Map;
-            if (k == TileKind.BuildingAnchor)
+            if (k == TileKind.Developed)
             {
                 var cls = Zones.ClassOf(m.Zone[ai]);
                 string kind = cls == ZoneClass.Industrial ? "Industrial"
@@ -1946,28 +1946,28 @@ namespace CitySim.CityPlay
                 string type = PowerSystem.PlantTypes[Mathf.Clamp((int)m.Level[ai], 0, 8)];
                 return char.ToUpperInvariant(type[0]) + type.Substring(1) + " power plant";
             }
-            if (k >= TileKind.BuildingAnchor || k == TileKind.Park || k == TileKind.BigPark)
+            if (k >= TileKind.Developed || k == TileKind.SmallPark || k == TileKind.BigPark)
                 return Spaced(k.ToString());
             if (m.Zone[i] != ZoneCode.None)
                 return ZoneHeading(m.Zone[i]);
             switch (k)
             {
                 case TileKind.Road: return "Street";
-                case TileKind.Avenue: return "Main Road";
-                case TileKind.AvenueLevelCrossing: return "Main Road level crossing";
-                case TileKind.Motorway: return "Motorway";
-                case TileKind.SlipRoad: return "Slip road";
+                case TileKind.MainRoad: return "Main Road";
+                case TileKind.MainRoadRailCrossing: return "Main Road level crossing";
+                case TileKind.Highway: return "Motorway";
+                case TileKind.OnRamp: return "Slip road";
                 case TileKind.Rail: return "Rail";
-                case TileKind.LevelCrossing: return "Level crossing";
-                case TileKind.Power: return "Power line";
+                case TileKind.RoadRailCrossing: return "Level crossing";
+                case TileKind.PowerLine: return "Power line";
                 case TileKind.Rubble: return "Rubble";
-                case TileKind.Rad: return "Radiation";
-                case TileKind.Forest: return "Trees";
+                case TileKind.Radiation: return "Radiation";
+                case TileKind.Trees: return "Trees";
             }
             if (!m.IsLand(_qx, _qy)) return !m.IsSalt(i) ? "Fresh water" : "Salt water";
             var u = m.Under[i];
-            if (u == Underground.Water || u == Underground.Both) return "Water pipe";
-            if (u == Underground.Subway || u == Underground.SubwayJunction) return "Subway";
+            if (u == Underground.Pipe || u == Underground.PipeSubwayCrossing) return "Water pipe";
+            if (u == Underground.Subway || u == Underground.SubwayStation) return "Subway";
             if (m.Zone[i] == ZoneCode.None) return "Empty ground";
             return ZoneName(m.Zone[i]) + " zone";
         }
@@ -1989,15 +1989,15 @@ namespace CitySim.CityPlay
         {
             switch (z)
             {
-                case ZoneCode.Low: return "Light residential";
-                case ZoneCode.High: return "Dense residential";
-                case ZoneCode.LowCommercial: return "Light commercial";
-                case ZoneCode.HighCommercial: return "Dense commercial";
-                case ZoneCode.LowIndustrial: return "Light industrial";
-                case ZoneCode.HighIndustrial: return "Dense industrial";
+                case ZoneCode.ResLight: return "Light residential";
+                case ZoneCode.ResDense: return "Dense residential";
+                case ZoneCode.ComLight: return "Light commercial";
+                case ZoneCode.ComDense: return "Dense commercial";
+                case ZoneCode.IndLight: return "Light industrial";
+                case ZoneCode.IndDense: return "Dense industrial";
                 case ZoneCode.Military: return "Military";
                 case ZoneCode.Airport: return "Airport";
-                case ZoneCode.Port: return "Seaport";
+                case ZoneCode.Seaport: return "Seaport";
                 default: return z.ToString();
             }
         }
@@ -2006,12 +2006,12 @@ namespace CitySim.CityPlay
         {
             switch (z)
             {
-                case ZoneCode.Low: return "Residential, low density (zoned)";
-                case ZoneCode.High: return "Residential, high density (zoned)";
-                case ZoneCode.LowCommercial: return "Commercial, low density (zoned)";
-                case ZoneCode.HighCommercial: return "Commercial, high density (zoned)";
-                case ZoneCode.LowIndustrial: return "Industrial, low density (zoned)";
-                case ZoneCode.HighIndustrial: return "Industrial, high density (zoned)";
+                case ZoneCode.ResLight: return "Residential, low density (zoned)";
+                case ZoneCode.ResDense: return "Residential, high density (zoned)";
+                case ZoneCode.ComLight: return "Commercial, low density (zoned)";
+                case ZoneCode.ComDense: return "Commercial, high density (zoned)";
+                case ZoneCode.IndLight: return "Industrial, low density (zoned)";
+                case ZoneCode.IndDense: return "Industrial, high density (zoned)";
                 default: return ZoneName(z) + " (zoned)";
             }
         }
@@ -2021,7 +2021,7 @@ namespace CitySim.CityPlay
         private static string StateWord(BuildingState st)
         {
             if (st == BuildingState.Abandoned) return "Abandoned";
-            if (st == BuildingState.Constructing) return "Under construction";
+            if (st == BuildingState.Construction) return "Under construction";
             return "Normal";
         }
 
@@ -2043,7 +2043,7 @@ namespace CitySim.CityPlay
             int a = m.Index(_qx + m.AnchorDx[i], _qy + m.AnchorDy[i]);
             // Zoned buildings read class letter, level and variant: commercial level 2, variant 0
             // gives "C2-0".
-            if (m.Kind[a] == TileKind.BuildingAnchor)
+            if (m.Kind[a] == TileKind.Developed)
             {
                 string letter = Zones.ClassOf(m.Zone[a]) == ZoneClass.Residential ? "R"
                               : Zones.ClassOf(m.Zone[a]) == ZoneClass.Commercial ? "C" : "I";
@@ -2053,10 +2053,10 @@ namespace CitySim.CityPlay
             Color unused;
             string letter2;
             CityPalette.Info(k, out unused, out letter2);
-            if (k == TileKind.Park) letter2 = "PK";
+            if (k == TileKind.SmallPark) letter2 = "PK";
             else if (k == TileKind.BigPark) letter2 = "PB";
             else if (k == TileKind.PowerPlant) letter2 += "CHOGNWSMF"[Mathf.Clamp(m.Level[a], 0, 8)];
-            else if (k == TileKind.Market || k == TileKind.CollegeAnchor || k == TileKind.Goto
+            else if (k == TileKind.Market || k == TileKind.College || k == TileKind.Goto
                      || k == TileKind.Gas) letter2 += m.Level[a].ToString();
             return letter2;
         }
@@ -2112,7 +2112,7 @@ namespace CitySim.CityPlay
             var sc = _g!.Sim; var m = sc.Map; var t = sc.Traffic;
             var rc = TrafficSystem.ClassOf(m.Kind[i]);
             if (rc == RoadClass.None) return;
-            string what = rc == RoadClass.Motorway ? "Motorway" : rc == RoadClass.Avenue ? "Main Road"
+            string what = rc == RoadClass.Motorway ? "Motorway" : rc == RoadClass.MainRoad ? "Main Road"
                 : rc == RoadClass.Street ? "Street" : "Slip road";
             int lanes = t.LanesPerDirection(rc);
             Add(0, "Road class", what);
@@ -2141,7 +2141,7 @@ namespace CitySim.CityPlay
         private void AddTripRows(int i, int ai)
         {
             var sc = _g!.Sim; var m = sc.Map; var t = sc.Traffic;
-            if (m.Kind[i] != TileKind.BuildingAnchor || !t.Active) return;
+            if (m.Kind[i] != TileKind.Developed || !t.Active) return;
             int lv = m.Level[ai];
             var cls = Zones.ClassOf(m.Zone[ai]);
             if (cls == ZoneClass.Residential)
@@ -2182,7 +2182,7 @@ namespace CitySim.CityPlay
                 if (st.Kind == StopKind.BusStop)
                     Add(1, "Bus stop", what + ", buses " + DirNames[st.Dir] + " (" + DirNames[TransitSystem.KerbOf(st.Dir)] + " kerb)");
                 else
-                    Add(1, st.Kind == StopKind.RailStop ? "Rail station" : "Subway station", what
+                    Add(1, st.Kind == StopKind.RailStation ? "Rail station" : "Subway station", what
                         + ", within " + tr.StationCatchmentTiles(st.Kind) + " tiles");
                 Add(1, "Service", TransitSystem.StateText(ss));
                 var r = tr.RouteById(st.RouteId);
@@ -2202,7 +2202,7 @@ namespace CitySim.CityPlay
                     + st.AlightLast.ToString("N0") + " off; today " + st.BoardToday.ToString("N0") + " on, "
                     + st.AlightToday.ToString("N0") + " off");
             }
-            if (m.Kind[i] == TileKind.Depot)
+            if (m.Kind[i] == TileKind.BusDepot)
             {
                 var dep = tr.DepotAt(i);
                 if (dep == null) return;

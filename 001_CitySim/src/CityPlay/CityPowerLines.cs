@@ -158,8 +158,8 @@ namespace CitySim.CityPlay
         {
             if (!_m.InBounds(x, y)) return false;
             int i = y * _size + x;
-            return _m.Kind[i] == CitySim.Simulation.Cities.TileKind.Powerline
-                || (_m.IsNetwork(i) && (_m.Flags[i] & CitySim.Simulation.Cities.TileFlags.PowerO) != 0);
+            return _m.Kind[i] == CitySim.Simulation.Cities.TileKind.PowerLine
+                || (_m.IsNetwork(i) && (_m.Flags[i] & CitySim.Simulation.Cities.TileFlags.Conducts) != 0);
         }
 
         // --- chunk buffers ---------------------------------------------------
@@ -168,8 +168,8 @@ namespace CitySim.CityPlay
         {
             if (!On) return false;
             var k = _m.Kind[i];
-            return k == CitySim.Simulation.Cities.TileKind.Powerline
-                || (_m.IsNetwork(i) && (_m.Flags[i] & CitySim.Simulation.Cities.TileFlags.PowerO) != 0);
+            return k == CitySim.Simulation.Cities.TileKind.PowerLine
+                || (_m.IsNetwork(i) && (_m.Flags[i] & CitySim.Simulation.Cities.TileFlags.Conducts) != 0);
         }
 
         // Hash of the tiles in and around a chunk, so the renderer sees when the
@@ -192,7 +192,7 @@ namespace CitySim.CityPlay
                     var k = _m.Kind[i];
                     // Packs the kind in the low 8 bits, the PowerO flag at bit 8 and the level
                     // from bit 9 up.
-                    uint t = (uint)k | ((_m.Flags[i] & CitySim.Simulation.Cities.TileFlags.PowerO) != 0 ? 1u : 0u) << 8
+                    uint t = (uint)k | ((_m.Flags[i] & CitySim.Simulation.Cities.TileFlags.Conducts) != 0 ? 1u : 0u) << 8
                         | (uint)_m.Level[i] << 9;
                     s = (s ^ t) * 1099511628211UL;
                 }
@@ -385,15 +385,15 @@ namespace CitySim.CityPlay
                 if (!_m.InBounds(nx, ny)) continue;
                 int ni = ny * _size + nx;
                 bool same;
-                if (k == CitySim.Simulation.Cities.TileKind.PowerplineMotorway)
-                    same = _m.Kind[ni] == CitySim.Simulation.Cities.TileKind.PowerplineMotorway
-                        || _m.Kind[ni] == CitySim.Simulation.Cities.TileKind.PowerlineMotorwayOverpass;
+                if (k == CitySim.Simulation.Cities.TileKind.Highway)
+                    same = _m.Kind[ni] == CitySim.Simulation.Cities.TileKind.Highway
+                        || _m.Kind[ni] == CitySim.Simulation.Cities.TileKind.OnRamp;
                 else
                     // A wire on rail follows only the track; the others follow
                     // the road, and a rail tunnel follows both.
-                    same = (k != CitySim.Simulation.Cities.TileKind.PowerlineRail && _m.IsRoadLike(ni))
-                        || ((k == CitySim.Simulation.Cities.TileKind.PowerlineRail
-                          || k == CitySim.Simulation.Cities.TileKind.PowerlineRailTunnel) && _m.IsRailLike(ni));
+                    same = (k != CitySim.Simulation.Cities.TileKind.Rail && _m.IsRoadLike(ni))
+                        || ((k == CitySim.Simulation.Cities.TileKind.Rail
+                          || k == CitySim.Simulation.Cities.TileKind.RoadRailCrossing) && _m.IsRailLike(ni));
                 if (same) m |= dir;
             }
             return m;
@@ -500,7 +500,7 @@ namespace CitySim.CityPlay
         // track the wire runs along; motorway poles come from the motorway layout.
         Vector2 PolePos(int x, int y, CitySim.Simulation.Cities.TileKind k)
         {
-            if (k == CitySim.Simulation.Cities.TileKind.PowerplineMotorway && _r != null && _r.Motorways != null && _r.Motorways.On)
+            if (k == CitySim.Simulation.Cities.TileKind.Highway && _r != null && _r.Motorways != null && _r.Motorways.On)
                 return _r.Motorways.PolePos(x, y);
             int nm = NetMask(x, y, k);
             if (nm == 0) nm = E | W;
@@ -508,9 +508,9 @@ namespace CitySim.CityPlay
             // The set-back from the tile centre is in tile units: 0.36 on roads, 0.30 beside
             // track, 0.305 on bridges, overpasses and rail tunnels.
             float arm = (k == CitySim.Simulation.Cities.TileKind.PowerplineBridge
-                      || k == CitySim.Simulation.Cities.TileKind.PowerlineMotorwayOverpass
-                      || k == CitySim.Simulation.Cities.TileKind.PowerlineRailTunnel) ? 0.305f
-                      : (k == CitySim.Simulation.Cities.TileKind.PowerlineRail ? 0.30f : 0.36f);
+                      || k == CitySim.Simulation.Cities.TileKind.OnRamp
+                      || k == CitySim.Simulation.Cities.TileKind.RoadRailCrossing) ? 0.305f
+                      : (k == CitySim.Simulation.Cities.TileKind.Rail ? 0.30f : 0.36f);
             // h = 0.33 puts corner poles 0.17 from two edges; a four-way junction uses the
             // north-west corner.
             float off = 0.50f, h = 0.33f;
@@ -542,7 +542,7 @@ namespace CitySim.CityPlay
         {
             float wx = _g.X0 + x + n.Pos.x, wz = _g.Z1 - y - n.Pos.y;
             bool deck = n.OnNet && _r != null && _r.Motorways != null && _r.Motorways.On
-                        && _m.Kind[y * _size + x] == CitySim.Simulation.Cities.TileKind.PowerplineMotorway;
+                        && _m.Kind[y * _size + x] == CitySim.Simulation.Cities.TileKind.Highway;
             // Motorway deck poles stand on the verge height, and other network poles on the
             // pavement lift. Poles off the network sink slightly into the ground to hide the seam.
             float lift = deck ? MotorwayDims.HVerge : (n.OnNet ? PaveLift : -0.004f);
@@ -645,7 +645,7 @@ namespace CitySim.CityPlay
         static void Face(Buf b, Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, Vector3 normal, Color32 col, Color32 colLow)
         {
             float l = Lit(normal);
-            var hi = Tone(col, l), lo = Tone(colLow, l);
+            Color32 hi = Tone(col, l), lo = Tone(colLow, l);
             // Two triangles a-c-d and a-d-e, wound in the order p0, p1, p2, p3.
             int a = b.Vert(p0, lo), c = b.Vert(p1, lo), d = b.Vert(p2, hi), e = b.Vert(p3, hi);
             b.Tri(a, c, d); b.Tri(a, d, e);
@@ -790,7 +790,7 @@ namespace CitySim.CityPlay
         // Crossarm plank across the pole along Lateral(ax).
         void Arm(Node n, Vector3 bw, int ax, Color32 col, float half)
         {
-            var l = Lateral(ax), fwd = ax == 0 ? new Vector3(1f, 0f, 0f) : new Vector3(0f, 0f, 1f);
+            Vector3 l = Lateral(ax), fwd = ax == 0 ? new Vector3(1f, 0f, 0f) : new Vector3(0f, 0f, 1f);
             var c = bw + Vector3.up * (ArmY(n, ax) * M);
             Box(_bn, c, l * (half * M), Vector3.up * (0.14f * M), fwd * (0.13f * M), col, false);
             Box(_bm, c, l * (half * M), Vector3.up * (0.14f * M), fwd * (0.13f * M), col, false);

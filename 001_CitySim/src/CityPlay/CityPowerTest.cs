@@ -64,8 +64,8 @@ namespace CitySim.CityPlay
             // run along roads or end at buildings find them already there.
             foreach (int[] r in Roads) refused += Run(g, x0 + r[0], y0 + r[1], x0 + r[2], y0 + r[3], TileKind.Road);
             bool plant = g.Sim.Apply(new PlantCommand(x0 + 3, y0 + 21, 0));
-            bool civic = g.Sim.Apply(new BuildCommand(TileKind.Police, x0 + 17, y0 + 22));
-            foreach (int[] l in Lines) refused += Run(g, x0 + l[0], y0 + l[1], x0 + l[2], y0 + l[3], TileKind.Wire);
+            bool civic = g.Sim.Apply(new BuildCommand(TileKind.PoliceStation, x0 + 17, y0 + 22));
+            foreach (int[] l in Lines) refused += Run(g, x0 + l[0], y0 + l[1], x0 + l[2], y0 + l[3], TileKind.PowerLine);
 
             pl.SetOn(true);
             g.Step();
@@ -118,7 +118,7 @@ namespace CitySim.CityPlay
                     // Kinds at or above Civic, plus bulldozed and rubble tiles, count as built.
                     // Zoning is counted only on tiles not already counted as built.
                     if (kind >= TileKind.Civic || kind == TileKind.Bulldoze || kind == TileKind.Rubble) built++;
-                    else if (m.Zone[i] != Zone.None) zoned++;
+                    else if (m.Zone[i] != ZoneCode.None) zoned++;
                 }
             if (water + built + zoned == 0) return null;
             // For example, 3 water and 5 built tiles give "3 water tiles and 5 zoned or built
@@ -183,7 +183,7 @@ namespace CitySim.CityPlay
         {
             int c = 0;
             for (int i = 0; i < n * n; i++)
-                if (m.Kind[i] == TileKind.Wire || (m.IsNetwork(i) && ((byte)m.Flags[i] & 2) != 0)) c++;
+                if (m.Kind[i] == TileKind.PowerLine || (m.IsNetwork(i) && ((byte)m.Flags[i] & 2) != 0)) c++;
             return c;
         }
 
@@ -191,7 +191,7 @@ namespace CitySim.CityPlay
         static void Lay(CityGame g, int ax, int ay, int bx, int by)
         {
             // Claiming blocked tiles is not the benchmark's point; a refusal still costs nothing.
-            Run(g, ax, ay, bx, by, TileKind.Wire);
+            Run(g, ax, ay, bx, by, TileKind.PowerLine);
         }
 
         /// <summary>Roads under lines.</summary>
@@ -199,7 +199,7 @@ namespace CitySim.CityPlay
         {
             // The road goes first so the wire is laid over it.
             Run(g, ax, ay, bx, by, TileKind.Road);
-            Run(g, ax, ay, bx, by, TileKind.Wire);
+            Run(g, ax, ay, bx, by, TileKind.PowerLine);
         }
 
         /// <summary>Counts from the power lines, plus what was drawn last frame.</summary>

@@ -19,7 +19,7 @@ namespace CitySim.CityPlay
         };
 
         /// <summary>Bit index; a building's mask is <c>1 &lt;&lt; (int)P.X</c>.</summary>
-        public enum P { Fire, Flood, ShutDown, NoPower, Abandoned, NoWater, Crime, Pollution, NoPolice, NoFireCover, LongCommute, NoRoute }
+        public enum P { Fire, Flood, ShutDown, NoPower, Abandoned, NoWater, Crime, Pollution, NoPolice, NoFireCover, LongCommute, NoRoute, Severe = Fire, NoPath = NoRoute }
 
         [Serializable]
         public sealed class Def
@@ -128,16 +128,16 @@ namespace CitySim.CityPlay
             if (ai < 0 || ai >= map.Kind.Length) return 0;
             var kind = map.Kind[ai];
             // Buildings only; roads and land parcels don't have these readings.
-            if ((int)kind < (int)TileKind.Zone) return 0;
+            if ((int)kind < (int)TileKind.Developed) return 0;
             // The map index is y * size + x.
             int size = map.Size, x = ai % size, y = ai / size, m = 0;
             // A building under construction can still burn, flood, shut down or be abandoned. It
             // is spared only the power, water and zone checks.
-            bool placed = map.State[ai] != BuildingState.UnderConstruction;
-            int w = Math.Max(1, map.Footprint[ai]), d = w;
+            bool placed = map.State[ai] != BuildingState.Construction;
+            int w = Math.Max(1, (int)map.Footprint[ai]), d = w;
             // For these services the depth comes from Variant while the width stays the footprint.
             // With footprint 2 and variant 3, the cells scanned are x..x+1 and y-2..y.
-            if (kind == TileKind.PolicePost || kind == TileKind.FireStation || kind == TileKind.Hospital) d = Math.Max(1, (int)map.Variant[ai]);
+            if (kind == TileKind.PoliceStation || kind == TileKind.FireStation || kind == TileKind.Hospital) d = Math.Max(1, (int)map.Variant[ai]);
             var dis = s.Disasters;
             // A building's footprint reaches back from its anchor towards y-1, so fire and flood on those cells are the same building's problem.
             for (int yy = y - d + 1; yy <= y; yy++)
@@ -156,7 +156,7 @@ namespace CitySim.CityPlay
             if (placed && kind != TileKind.Substation && !map.IsPowered(ai)) m |= Bit(P.NoPower);
             // With no water supply anywhere there is no "no water" problem; the water facilities themselves are exempt.
             if (placed && s.Water.TotalSupply > 0 && !map.IsWatered(ai) && kind != TileKind.WaterPump && kind != TileKind.WaterTower && kind != TileKind.WaterTreatment && kind != TileKind.Reservoir) m |= Bit(P.NoWater);
-            if (kind == TileKind.Zone && placed)
+            if (kind == TileKind.Developed && placed)
             {
                 var cls = Zones.ClassOf(map.Zone[ai]);
                 // Any class that is neither residential nor commercial is matched against 'I'.

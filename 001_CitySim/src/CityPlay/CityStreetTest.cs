@@ -63,10 +63,10 @@ namespace CitySim.CityPlay
                     int X0 = bx + rn[0], Y0 = y0 + rn[1], X1 = bx + rn[2], Y1 = y0 + rn[3];
                     // If the whole run is refused, each tile is tried alone and only the tiles
                     // that still fail are counted.
-                    if (!g.Sim.Apply(new LineCommand(X0, Y0, X1, Y1, TileKind.RoadH)))
+                    if (!g.Sim.Apply(new LineCommand(X0, Y0, X1, Y1, TileKind.Road)))
                         for (int y = Mathf.Min(Y0, Y1); y <= Mathf.Max(Y0, Y1); y++)
                             for (int x = Mathf.Min(X0, X1); x <= Mathf.Max(X0, X1); x++)
-                                if (!g.Sim.Apply(new LineCommand(x, y, x, y, TileKind.RoadH))) refused++;
+                                if (!g.Sim.Apply(new LineCommand(x, y, x, y, TileKind.Road))) refused++;
                 }
                 // Force one land value band per strip and power every strip.
                 st.ForceBand(bx, y0, bx + StripW - 1, y0 + StripH - 1, i == 1 ? 1 : (i == 0 ? 2 : 0));
@@ -128,7 +128,7 @@ namespace CitySim.CityPlay
             {
                 int bx = x0 + i * (BlockW + BlockGap);
                 foreach (int[] rn in StreetRuns)
-                    refused += LayRun(g, new LineCommand(bx + rn[0], y0 + rn[1], bx + rn[2], y0 + rn[3], TileKind.RoadH));
+                    refused += LayRun(g, new LineCommand(bx + rn[0], y0 + rn[1], bx + rn[2], y0 + rn[3], TileKind.Road));
                 foreach (int[] rn in MainRuns)
                     refused += LayRun(g, new MainRoadCommand(bx + rn[0], y0 + rn[1], bx + rn[2], y0 + rn[3]));
             }
@@ -161,7 +161,7 @@ namespace CitySim.CityPlay
                 {
                     // Single tiles keep the kind of the refused run, so a failed main road never
                     // falls back to plain streets.
-                    ICommand one = lc != null ? (ICommand)new LineCommand(x, y, x, y, TileKind.RoadH) : new MainRoadCommand(x, y, x, y);
+                    ICommand one = lc != null ? (ICommand)new LineCommand(x, y, x, y, TileKind.Road) : new MainRoadCommand(x, y, x, y);
                     if (!g.Sim.Apply(one)) refused++;
                 }
             return refused;
@@ -181,8 +181,8 @@ namespace CitySim.CityPlay
                     // A tile counts as built if its kind is TownGround or later in the enum, or is
                     // a park or parking. It counts as zoned only if it is not built, but it can
                     // also count as water.
-                    if (k >= TileKind.TownGround || k == TileKind.Park || k == TileKind.Parking) built++;
-                    else if (m.Zone[i] != Zone.None) zoned++;
+                    if (k >= TileKind.Developed || k == TileKind.SmallPark || k == TileKind.Parking) built++;
+                    else if (m.Zone[i] != ZoneCode.None) zoned++;
                 }
             if (water + built + zoned == 0) return null;
             // Water 3, built 2 and zoned 1 gives "3 water tiles and 3 zoned or built tiles".
@@ -196,7 +196,7 @@ namespace CitySim.CityPlay
             int count = 0;
             for (int y = y0; y < y0 + h; y++)
                 for (int x = x0; x < x0 + w; x++)
-                    if (m.Kind[m.Index(x, y)] == TileKind.RoadH || m.Kind[m.Index(x, y)] == TileKind.Bridge) count++;
+                    if (m.Kind[m.Index(x, y)] == TileKind.Road || m.Kind[m.Index(x, y)] == TileKind.Road) count++;
             return count;
         }
 
@@ -251,10 +251,10 @@ namespace CitySim.CityPlay
         private static void Lay(CityGame g, int ax, int ay, int bx, int by)
         {
             // Refused tiles are silently skipped here, unlike in the other builders.
-            if (g.Sim.Apply(new LineCommand(ax, ay, bx, by, TileKind.RoadH))) return;
+            if (g.Sim.Apply(new LineCommand(ax, ay, bx, by, TileKind.Road))) return;
             for (int y = Mathf.Min(ay, by); y <= Mathf.Max(ay, by); y++)
                 for (int x = Mathf.Min(ax, bx); x <= Mathf.Max(ax, bx); x++)
-                    g.Sim.Apply(new LineCommand(x, y, x, y, TileKind.RoadH));
+                    g.Sim.Apply(new LineCommand(x, y, x, y, TileKind.Road));
         }
 
         public static string StatsText(CityStreets st)

@@ -128,7 +128,7 @@ namespace CitySim.CityPlay
         {
             // Tile indices are row-major: index = ty * _size + tx.
             int tx = tile % _size, ty = tile / _size;
-            bool wide = _m.Kind[tile] == TileKind.Avenue;
+            bool wide = _m.Kind[tile] == TileKind.MainRoad;
             // Avenues get a wider strip, which pushes the furniture further out.
             var f = new Frame { Tx = tx, Ty = ty, A = wide ? 0.34f : 0.23f };
             // The ground is sampled once at the tile centre, so all of a stop's furniture sits on
@@ -181,7 +181,7 @@ namespace CitySim.CityPlay
 
             foreach (var s in _t.Stops)
             {
-                if (s.Kind != StopKind.Stop) continue;
+                if (s.Kind != StopKind.BusStop) continue;
                 int kerb = TransitSystem.KerbOf(s.Dir);
                 var f = FrameOf(s.Tile, kerb);
                 float inner = 0.5f - f.A;                     // toward the kerb line

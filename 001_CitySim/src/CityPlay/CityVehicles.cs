@@ -329,10 +329,10 @@ namespace CitySim.CityPlay
             // Ground means any road but a motorway carriageway; ramps count as ground. So streets
             // and ramps link freely, a carriageway is entered only from a ramp, and left only to a
             // ramp or carriageway.
-            bool ga = ca != RoadClass.None && ka != TileKind.Motorway, gb = cb != RoadClass.None && kb != TileKind.Motorway;
+            bool ga = ca != RoadClass.None && ka != TileKind.Highway, gb = cb != RoadClass.None && kb != TileKind.Highway;
             if (ga && gb) return true;                        // same surface
-            if (ka == TileKind.MotorwayRamp && kb == TileKind.Motorway) return true;   // merge onto it
-            if (ka == TileKind.Motorway && (kb == TileKind.Motorway || kb == TileKind.MotorwayRamp)) return true; // leave it
+            if (ka == TileKind.OnRamp && kb == TileKind.Highway) return true;   // merge onto it
+            if (ka == TileKind.Highway && (kb == TileKind.Highway || kb == TileKind.OnRamp)) return true; // leave it
             return false;
         }
 
@@ -342,7 +342,7 @@ namespace CitySim.CityPlay
         bool IsJunction(int tile)
         {
             // Motorway carriageways ask the motorway net, cached per tile.
-            if (_m.Kind[tile] == TileKind.Motorway && Mw(tile)) return MwJunction(tile);
+            if (_m.Kind[tile] == TileKind.Highway && Mw(tile)) return MwJunction(tile);
             int links = 0;
             for (int d = 0; d < 4; d++)
             {
@@ -678,7 +678,7 @@ namespace CitySim.CityPlay
             MotorwayNet net = null;
             int cell = 0;
             int back = onMw ? Nb(tile, Opp(din)) : -1;
-            bool fromRamp = back >= 0 && _m.Kind[back] == TileKind.MotorwayRamp;
+            bool fromRamp = back >= 0 && _m.Kind[back] == TileKind.OnRamp;
             if (onMw) net = _r.Motorways.NetOf(tile, out cell);
             int next = -1;
             float sum = 0f;
@@ -694,9 +694,9 @@ namespace CitySim.CityPlay
                 {
                     // On a motorway the net decides which exits this lane may take; after a turn
                     // in a junction piece only straight on is allowed.
-                    if (!net.Allowed(cell, din, d, c.Lane, fromRamp, _m.Kind[nb] == TileKind.MotorwayRamp) || (c.Turned && net.Junction && d != din)) { w[d] = -1f; continue; }
+                    if (!net.Allowed(cell, din, d, c.Lane, fromRamp, _m.Kind[nb] == TileKind.OnRamp) || (c.Turned && net.Junction && d != din)) { w[d] = -1f; continue; }
                 }
-                else if (_m.Kind[nb] == TileKind.Motorway && Mw(nb) && !MwCanEnterFromRamp(nb, d)) { w[d] = -1f; continue; }
+                else if (_m.Kind[nb] == TileKind.Highway && Mw(nb) && !MwCanEnterFromRamp(nb, d)) { w[d] = -1f; continue; }
                 // Weighted by the density ahead so cars follow the busy roads; the small epsilon
                 // keeps empty roads selectable, and straight on gets 15 % more.
                 float wt = _rho[nb * 4 + d] + 0.0005f;
@@ -761,7 +761,7 @@ namespace CitySim.CityPlay
             c.Chunk = ChunkOf(tile);
             if (onMw)
             {
-                bool toRamp = _m.Kind[next] == TileKind.MotorwayRamp;
+                bool toRamp = _m.Kind[next] == TileKind.OnRamp;
                 if (!MwMakeSeg(tile, din, dout, c.Lane, fromRamp, toRamp, out c.S)) return false;
                 MwCount(net, din, dout, fromRamp, toRamp);
             }
@@ -1259,7 +1259,7 @@ namespace CitySim.CityPlay
             if (_mwJunc != null) System.Array.Clear(_mwJunc, 0, _mwJunc.Length);
         }
 
-        bool Mw(int tile) => _r != null && _r.Motorways != null && _m.Kind[tile] == TileKind.Motorway && _r.Motorways.Handles(tile);
+        bool Mw(int tile) => _r != null && _r.Motorways != null && _m.Kind[tile] == TileKind.Highway && _r.Motorways.Handles(tile);
 
         // cached per tile: 0 unknown, 1 no, 2 yes
         bool MwJunction(int tile)
@@ -1284,7 +1284,7 @@ namespace CitySim.CityPlay
         int Pri(int tile)
         {
             if (_r != null && _r.Motorways != null && _r.Motorways.Handles(tile))
-                return _m.Kind[tile] != TileKind.Motorway ? 0 : 9;
+                return _m.Kind[tile] != TileKind.Highway ? 0 : 9;
             return Class(tile);
         }
 
@@ -1292,7 +1292,7 @@ namespace CitySim.CityPlay
         {
             MotorwayNet net = _r.Motorways.NetOf(tile, out int cell);
             int back = Nb(tile, Opp(din));
-            bool fromRamp = back >= 0 && _m.Kind[back] == TileKind.MotorwayRamp;
+            bool fromRamp = back >= 0 && _m.Kind[back] == TileKind.OnRamp;
             int mask = net.LanesAt(cell, din, fromRamp);
             // Mask 0 sets no limit; otherwise the lane is kept if allowed, else the lowest allowed
             // lane is used.
@@ -1381,7 +1381,7 @@ namespace CitySim.CityPlay
             for (int k = 0; k < roads.Length; k++)
             {
                 int tile = roads[k];
-                if (_m.Kind[tile] != TileKind.Motorway || !Mw(tile)) continue;
+                if (_m.Kind[tile] != TileKind.Highway || !Mw(tile)) continue;
                 int bx = tile % _size, bz = tile / _size;
                 int blk = (bz >> 1) * half + (bx >> 1);
                 // Several tiles of one block appear in the list; the stamp lets only the first
@@ -1406,7 +1406,7 @@ namespace CitySim.CityPlay
                             // block.
                             int anyTile = (pz + (c >> 1)) * _size + px + (c & 1);
                             // Sums the flow heading inward from side d over that side's tiles.
-                            if (_m.Kind[anyTile] == TileKind.Motorway) _fin[d] += Rate(anyTile, Opp(d), hour, simHour, simFrac);
+                            if (_m.Kind[anyTile] == TileKind.Highway) _fin[d] += Rate(anyTile, Opp(d), hour, simHour, simFrac);
                         }
                     }
                 }
@@ -1417,7 +1417,7 @@ namespace CitySim.CityPlay
                         if ((net.Contacts & 1 << m * 2 + w) == 0) continue;
                         MotorwayShape.ContactTile(m, w, out int bsU, out int bt);
                         int c = Mathf.Clamp(bt, 0, 1) * 2 + Mathf.Clamp(bsU, 0, 1), anyTile = (pz + (c >> 1)) * _size + px + (c & 1);
-                        if (_m.Kind[anyTile] == TileKind.Motorway) _fin[4 + m * 2 + w] = TestRate > 0f ? TestRate * 3f : _t.Active ? Rate(anyTile, Opp(m), hour, simHour, simFrac) : 0f;
+                        if (_m.Kind[anyTile] == TileKind.Highway) _fin[4 + m * 2 + w] = TestRate > 0f ? TestRate * 3f : _t.Active ? Rate(anyTile, Opp(m), hour, simHour, simFrac) : 0f;
                     }
                 }
                 // Fills 16 values, four travel directions for each of the four cells.
@@ -1514,7 +1514,7 @@ namespace CitySim.CityPlay
                 TransitStop stop = k < r.StopIds.Count ? _tr.StopById(r.StopIds[k]) : null;
                 // A stop counts only if it faces the direction of travel and the bus reaches it
                 // going straight, so the stop tile is straight.
-                if (stop != null && stop.Kind == StopKind.Bus && stop.Dir == dir[s] && dir[(s + n - 1) % n] == dir[s]) bus.IsStop[s] = true;
+                if (stop != null && stop.Kind == StopKind.BusStop && stop.Dir == dir[s] && dir[(s + n - 1) % n] == dir[s]) bus.IsStop[s] = true;
             }
             float acc = 0f;
             for (int i = 0; i < n; i++)
@@ -1601,7 +1601,7 @@ namespace CitySim.CityPlay
 
         int AnchorOf(int tile) => tile + _m.AnchorDy[tile] * _size + _m.AnchorDx[tile];
 
-        bool IsFoot(int tile, int anchor) => _m.Kind[tile] == TileKind.RailStation && AnchorOf(tile) == anchor;
+        bool IsFoot(int tile, int anchor) => _m.Kind[tile] == TileKind.RailDepot && AnchorOf(tile) == anchor;
 
         // Breadth-first search over rail tiles; returns the path to `to`, or null.
         List<int> Bfs(int from, int to)
@@ -1669,7 +1669,7 @@ namespace CitySim.CityPlay
             foreach (int stopId in r.StopIds)
             {
                 TransitStop stop = _tr.StopById(stopId);
-                if (stop != null && stop.Kind == StopKind.Rail && _m.Kind[stop.Tile] == TileKind.RailStation) stations.Add(stop.Tile);
+                if (stop != null && stop.Kind == StopKind.RailStation && _m.Kind[stop.Tile] == TileKind.RailDepot) stations.Add(stop.Tile);
             }
             if (stations.Count < 2) return null;
             // order the stations by track distance from the one farthest from the first

@@ -231,7 +231,7 @@ namespace CitySim.CityPlay
         }
         // With the trial on: a commercial, level-2, 2x2 anchor that is not abandoned, in a commercial zone.
         public static bool IsC2(CityMap m, int i)
-            => On && m.Kind[i] == TileKind.Commercial && m.IsAnchor(i) && m.Level[i] == 2 && m.Footprint[i] == 2
+            => On && m.Kind[i] == TileKind.Developed && m.IsAnchor(i) && m.Level[i] == 2 && m.Footprint[i] == 2
                && m.State[i] != BuildingState.Abandoned
                && CitySim.Simulation.Cities.Zones.ClassOf(m.Zone[i]) == ZoneClass.Commercial;
     }
@@ -281,7 +281,7 @@ namespace CitySim.CityPlay
         /// is never read.
         /// </summary>
         public static bool IsC3(CityMap m, int i)
-            => On && m.Kind[i] == TileKind.Commercial && m.IsAnchor(i) && m.Level[i] == 3 && m.Footprint[i] == 2
+            => On && m.Kind[i] == TileKind.Developed && m.IsAnchor(i) && m.Level[i] == 3 && m.Footprint[i] == 2
                && m.State[i] != BuildingState.Abandoned
                && CitySim.Simulation.Cities.Zones.ClassOf(m.Zone[i]) == ZoneClass.Commercial;
     }

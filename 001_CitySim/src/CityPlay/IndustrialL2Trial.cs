@@ -57,8 +57,8 @@ namespace CitySim.CityPlay
             // On is part of the test, so with the switch off no tile qualifies. Only the anchor of
             // a level-2 industrial building with footprint 2 counts, and derelict ones are
             // excluded.
-            return On && m.Kind[i] == TileKind.Building && m.IsAnchor(i) && m.Level[i] == 2
-                && m.Footprint[i] == 2 && m.State[i] != BuildingState.Derelict
+            return On && m.Kind[i] == TileKind.Developed && m.IsAnchor(i) && m.Level[i] == 2
+                && m.Footprint[i] == 2 && m.State[i] != BuildingState.Abandoned
                 && Zones.ClassOf(m.Zone[i]) == ZoneClass.Industrial;
         }
     }
@@ -103,8 +103,8 @@ namespace CitySim.CityPlay
         public static bool IsI3(CityMap m, int i)
         {
             // Same rule as IsI2 at level 3. The footprint is still 2.
-            return On && m.Kind[i] == TileKind.Building && m.IsAnchor(i) && m.Level[i] == 3
-                && m.Footprint[i] == 2 && m.State[i] != BuildingState.Derelict
+            return On && m.Kind[i] == TileKind.Developed && m.IsAnchor(i) && m.Level[i] == 3
+                && m.Footprint[i] == 2 && m.State[i] != BuildingState.Abandoned
                 && Zones.ClassOf(m.Zone[i]) == ZoneClass.Industrial;
         }
     }
@@ -150,8 +150,8 @@ namespace CitySim.CityPlay
         {
             // Level 4 with a footprint of 3, the value of FootprintTiles. Otherwise it is the same
             // rule as IsI2.
-            return On && m.Kind[i] == TileKind.Building && m.IsAnchor(i) && m.Level[i] == 4
-                && m.Footprint[i] == 3 && m.State[i] != BuildingState.Derelict
+            return On && m.Kind[i] == TileKind.Developed && m.IsAnchor(i) && m.Level[i] == 4
+                && m.Footprint[i] == 3 && m.State[i] != BuildingState.Abandoned
                 && Zones.ClassOf(m.Zone[i]) == ZoneClass.Industrial;
         }
     }

@@ -4,8 +4,8 @@ using System.Reflection;
 using System.Security.Cryptography;
 using UnityEngine;
 using CitySim.Buildings;
-using CitySim.Buildings.AtlasRoles;
-using CitySim.Buildings.PaneList;
+using static CitySim.Buildings.AtlasRoles;
+using static CitySim.Buildings.PaneList;
 using CitySim.Simulation.Cities;
 using Mini = CitySim.Buildings.MiniJson;
 
@@ -57,8 +57,8 @@ namespace CitySim.CityPlay
         {
             // Only the anchor tile counts, so each level-1 industrial building is seen once.
             // Derelict ones are excluded.
-            return m.Kind[i] == TileKind.Building && m.IsAnchor(i) && m.Level[i] == 1
-                && m.State[i] != BuildingState.Derelict
+            return m.Kind[i] == TileKind.Developed && m.IsAnchor(i) && m.Level[i] == 1
+                && m.State[i] != BuildingState.Abandoned
                 && Zones.ClassOf(m.Zone[i]) == ZoneClass.Industrial;
         }
 

@@ -30,7 +30,7 @@ namespace CitySim.CityPlay {
         /// yard, wall and sign offsets and its built height.</summary>
         public static readonly CivicSpec Spec = new CivicSpec {
             Key = "mu1", Folder = "CivicMuseumMu1/output", Id = "museum_mu1", Label = "MU1 museum",
-            DataKey = "museum", FilePrefix = "museum_mu1", Kind = TileKind.MuseumMu1, Footprint = 3,
+            DataKey = "museum", FilePrefix = "museum_mu1", Kind = TileKind.Museum, Footprint = 3,
             Door     = new Vector3(-3.5f, -5.78f, 1.5f),
             Second   = new Vector3(14.5f, -24.0f, 1.0f),
             Props    = new Vector3(20.25f, -13.40f, 1.0f),

@@ -24,8 +24,8 @@ namespace CitySim.CityPlay {
         /// that draw as a shop.</summary>
         public static bool IsShop(CityMap m, int i) {
             // The i is the flat tile index, y * Size + x.
-            return m.Kind[i] == TileKind.ZonedCommercial && m.IsAnchor(i) && m.Level[i] == 1
-                && m.State[i] != BuildingState.Constructing && Zones.ClassOf(m.Zone[i]) == ZoneClass.Medium;
+            return m.Kind[i] == TileKind.Developed && m.IsAnchor(i) && m.Level[i] == 1
+                && m.State[i] != BuildingState.Construction && Zones.ClassOf(m.Zone[i]) == ZoneClass.Commercial;
         }
 
         /// <summary>0/1/2 forces every shop onto the low/medium/high tier, -1 keeps each shop's own tier.</summary>

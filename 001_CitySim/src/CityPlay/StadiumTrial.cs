@@ -43,7 +43,7 @@ namespace CitySim.CityPlay {
         /// wall and sign offsets, its built height and its reference frame.</summary>
         public static readonly CivicSpec Spec = new CivicSpec {
             Key = "st2", Folder = "CivicStadiumSt2/output", Id = "stadium_st2", Label = "ST2 stadium",
-            DataKey = "stadium", FilePrefix = "stadium_st2", Kind = TileKind.StadiumSt2, Footprint = 4,
+            DataKey = "stadium", FilePrefix = "stadium_st2", Kind = TileKind.Stadium, Footprint = 4,
             Door     = new Vector3(0f, -23.78f, 1.5f),
             Second   = new Vector3(-27.2f, -24.0f, 1.2f),
             Props    = new Vector3(0f, -18.0f, 3.0f),
@@ -60,7 +60,7 @@ namespace CitySim.CityPlay {
         /// spec's placements.</summary>
         public static readonly CivicSpec Corrected = new CivicSpec {
             Key = "st2c", Folder = "CivicStadiumSt2Corrected/output", Id = "stadium_st2", Label = "ST2 stadium (corrected)",
-            DataKey = "stadium", FilePrefix = "stadium_st2c", Kind = TileKind.StadiumSt2, Footprint = 4,
+            DataKey = "stadium", FilePrefix = "stadium_st2c", Kind = TileKind.Stadium, Footprint = 4,
             Door     = Spec.Door, Second = Spec.Second, Props = Spec.Props, Yard = Spec.Yard,
             Wall     = Spec.Wall, WallClose = Spec.WallClose, Sign = Spec.Sign,
             HeightM  = 16.1f,

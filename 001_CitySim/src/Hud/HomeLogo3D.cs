@@ -443,7 +443,7 @@ namespace CitySim.Hud
         public bool IsReady => _zoomTarget >= 1f && _zoom >= 0.995f;
         public float Zoom => _zoom;
 
-        public void SetPointer(bool hover, bool pressed)
+        public void SetPointer(bool hover, bool pressed = false)
         {
             _wantHover = hover;
             _wantPress = pressed;

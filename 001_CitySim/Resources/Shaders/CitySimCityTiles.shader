@@ -1,0 +1,1 @@
+Shader "CitySim/CityTiles" { SubShader { Pass { } } }

@@ -1,0 +1,1 @@
+Shader "CitySim/GradeFace" { SubShader { Pass { } } }

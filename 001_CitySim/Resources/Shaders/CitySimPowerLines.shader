@@ -1,0 +1,1 @@
+Shader "CitySim/PowerLines" { SubShader { Pass { } } }

@@ -1,0 +1,1 @@
+Shader "CitySim/ProblemMarker" { SubShader { Pass { } } }

@@ -1,0 +1,1 @@
+Shader "CitySim/Streets" { SubShader { Pass { } } }

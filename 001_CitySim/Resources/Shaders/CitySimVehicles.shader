@@ -1,0 +1,1 @@
+Shader "CitySim/Vehicles" { SubShader { Pass { } } }
