@@ -14,8 +14,6 @@ namespace UnityEngine
         public int y { get { return m_YMin; } set { m_YMin = value; } }
         public int width { get { return m_Width; } set { m_Width = value; } }
         public int height { get { return m_Height; } set { m_Height = value; } }
-        public int xMin { get { return Math.Min(m_XMin, m_XMin + m_Width); } set { int old = xMax; m_XMin = value; m_Width = old - m_XMin; } }
-        public int yMin { get { return Math.Min(m_YMin, m_YMin + m_Height); } set { int old = yMax; m_YMin = value; m_Height = old - m_YMin; } }
         public int xMax { get { return Math.Max(m_XMin, m_XMin + m_Width); } set { m_Width = value - m_XMin; } }
         public int yMax { get { return Math.Max(m_YMin, m_YMin + m_Height); } set { m_Height = value - m_YMin; } }
 
