@@ -32,7 +32,6 @@ namespace UnityEngine.Networking
         volatile bool m_Aborted;
         Result m_Result = Result.InProgress;
         string m_Error;
-        long m_ResponseCode;
 
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
@@ -58,7 +57,6 @@ namespace UnityEngine.Networking
         public bool isDone { get { return m_Done; } }
         public Result result { get { return m_Done ? m_Result : Result.InProgress; } }
         public string error { get { return m_Done ? m_Error : null; } }
-        public long responseCode { get { return m_Done ? m_ResponseCode : 0; } }
         public ulong downloadedBytes { get { return (ulong)Interlocked.Read(ref m_Downloaded); } }
 
         // Fraction received: 0 until the length is known (or when the server sends none), 1 once done.
@@ -104,7 +102,6 @@ namespace UnityEngine.Networking
                             request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     using (var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
                     {
-                        m_ResponseCode = (long)response.StatusCode;
                         long? length = response.Content.Headers.ContentLength;
                         if (length.HasValue) Interlocked.Exchange(ref m_Length, length.Value);
                         if (download != null) download.Begin();

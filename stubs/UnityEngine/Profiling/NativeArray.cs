@@ -16,13 +16,8 @@ namespace Unity.Collections
     {
         T[] m_Array;
 
-        public NativeArray(int length, Allocator allocator) { m_Array = new T[length]; }
-
         // Copies the given elements, as the engine does.
         public NativeArray(T[] array, Allocator allocator) { m_Array = (T[])array.Clone(); }
-
-        public int Length { get { return m_Array == null ? 0 : m_Array.Length; } }
-        public bool IsCreated { get { return m_Array != null; } }
 
         public T this[int index]
         {

@@ -23,8 +23,6 @@ namespace Unity.Profiling
 
         public ProfilerCategory(string categoryName) { m_Name = categoryName; }
 
-        public string Name { get { return m_Name; } }
-
         public static ProfilerCategory Render { get { return new ProfilerCategory("Render"); } }
         public static ProfilerCategory Memory { get { return new ProfilerCategory("Memory"); } }
         public static ProfilerCategory Internal { get { return new ProfilerCategory("Internal"); } }
@@ -35,7 +33,6 @@ namespace Unity.Profiling
     public struct ProfilerRecorderSample
     {
         public long Value { get { return 0L; } }
-        public long Count { get { return 0L; } }
     }
 
     public struct ProfilerRecorder : IDisposable
