@@ -17,16 +17,30 @@ namespace UnityEngine
         /// <summary>Environment variable that points persistentDataPath at another folder.</summary>
         public const string PersistentDataPathVariable = "CITYSIM_PERSISTENT_DATA_PATH";
 
-        static string _persistent, _version;
+        static string _dataPath, _persistent, _version;
+        static RuntimePlatform? _platform;
         internal static bool _quit;
         internal static Assembly _game;
 
-        /// <summary>The game's folder (001_CitySim), which stands for the Assets folder.</summary>
-        public static string dataPath { get; internal set; }
+        /// <summary>The game's folder (001_CitySim), which stands for the Assets folder: by default the one found from
+        /// the working folder or the program's folder upwards.</summary>
+        public static string dataPath
+        {
+            get { return _dataPath ?? (_dataPath = FindDataPath()); }
+            internal set { _dataPath = value; }
+        }
 
+        /// <summary>A per-user folder, or the folder the CITYSIM_PERSISTENT_DATA_PATH variable names.</summary>
         public static string persistentDataPath
         {
-            get { Directory.CreateDirectory(_persistent); return _persistent; }
+            get
+            {
+                if (_persistent == null)
+                    _persistent = Path.GetFullPath(Environment.GetEnvironmentVariable(PersistentDataPathVariable)
+                        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CitySim"));
+                Directory.CreateDirectory(_persistent);
+                return _persistent;
+            }
             internal set { _persistent = value; }
         }
 
@@ -35,7 +49,13 @@ namespace UnityEngine
             get { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "CitySim")).FullName; }
         }
 
-        public static RuntimePlatform platform { get; internal set; }
+        /// <summary>The platform the run asks for (-platform), else this machine's.</summary>
+        public static RuntimePlatform platform
+        {
+            get { return _platform ?? ThisMachine(); }
+            internal set { _platform = value; }
+        }
+
         public static bool isBatchMode { get; internal set; }
         public static int targetFrameRate { get; set; } = -1;
         public static bool isPlaying { get { return true; } }
@@ -61,7 +81,18 @@ namespace UnityEngine
 
         public static void Quit() { _quit = true; }
 
-        internal static RuntimePlatform ThisMachine()
+        static string FindDataPath()
+        {
+            foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                {
+                    if (dir.Name == "001_CitySim") return dir.FullName;
+                    if (Directory.Exists(Path.Combine(dir.FullName, "001_CitySim"))) return Path.Combine(dir.FullName, "001_CitySim");
+                }
+            return Directory.GetCurrentDirectory();
+        }
+
+        static RuntimePlatform ThisMachine()
         {
             if (OperatingSystem.IsWindows()) return RuntimePlatform.WindowsPlayer;
             return OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
@@ -69,6 +100,8 @@ namespace UnityEngine
 
         internal static void Reset()
         {
+            _dataPath = _persistent = null;
+            _platform = null;
             _quit = false;
             _version = null;
             targetFrameRate = -1;

@@ -91,12 +91,10 @@ namespace UnityEngine
             Resources.Reset();
             PlayerPrefs.Reset();
             GUI.Reset();
-            Application.dataPath = Path.GetFullPath(Arg(args, "-datapath") ?? FindDataPath());
-            Application.persistentDataPath = Path.GetFullPath(Arg(args, "-persistentdatapath")
-                ?? Environment.GetEnvironmentVariable(Application.PersistentDataPathVariable)
-                ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CitySim"));
-            string platform = Arg(args, "-platform");
-            Application.platform = platform == null ? Application.ThisMachine() : (RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), platform);
+            string dataPath = Arg(args, "-datapath"), persistent = Arg(args, "-persistentdatapath"), platform = Arg(args, "-platform");
+            if (dataPath != null) Application.dataPath = Path.GetFullPath(dataPath);
+            if (persistent != null) Application.persistentDataPath = Path.GetFullPath(persistent);
+            if (platform != null) Application.platform = (RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), platform);
             Application.isBatchMode = Array.IndexOf(args, "-batchmode") >= 0;
             Screen.Reset(int.TryParse(Arg(args, "-screen-width"), out int w) ? w : 1920,
                 int.TryParse(Arg(args, "-screen-height"), out int h) ? h : 1080);
@@ -203,18 +201,6 @@ namespace UnityEngine
             string value = null;
             for (int i = 0; i < args.Length - 1; i++) if (args[i] == name) value = args[i + 1];
             return value;
-        }
-
-        /// <summary>The 001_CitySim folder, looked for from the working folder and from the program's folder upwards.</summary>
-        static string FindDataPath()
-        {
-            foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
-                {
-                    if (dir.Name == "001_CitySim") return dir.FullName;
-                    if (Directory.Exists(Path.Combine(dir.FullName, "001_CitySim"))) return Path.Combine(dir.FullName, "001_CitySim");
-                }
-            return Directory.GetCurrentDirectory();
         }
     }
 }
