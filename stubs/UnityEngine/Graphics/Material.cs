@@ -98,7 +98,6 @@ namespace UnityEngine
         {
             if (shader == null) throw new System.ArgumentNullException(nameof(shader));
             _shader = shader;
-            name = "";
         }
 
         // A copy of every property, keyword, tag and setting of source.
