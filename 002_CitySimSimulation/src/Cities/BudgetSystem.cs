@@ -3,16 +3,6 @@ using CitySim.Simulation.Core;
 
 namespace CitySim.Simulation.Cities
 {
-    /// Ordinances, in the order of BudgetSystem.OrdinanceNames.
-    public enum Ordinance : byte
-    {
-        SalesTax, IncomeTax, Gambling, ParkingFines, VolunteerFire,
-        SmokingBan, FreeClinics, JuniorSports, ProReading, AntiDrug,
-        CprTraining, NeighbourhoodWatch, TouristAdvertising,
-        BusinessAdvertising, CityBeautification, AnnualCarnival,
-        EnergyConservation, NuclearFree, HomelessShelters, PollutionControls,
-    }
-
     /// The city's treasury: taxes, the upkeep of services and transit,
     /// ordinances, bonds, the prime rate and the regional fund.
     public sealed class BudgetSystem

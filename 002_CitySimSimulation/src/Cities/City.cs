@@ -297,7 +297,7 @@ namespace CitySim.Simulation.Cities
         // Simulation day tick (order is part of the contract)
         // =====================================================================
         /// <summary>True while a disaster is in progress: game time freezes, world ticks do not.</summary>
-        public bool InDisaster => Disasters.Active != DisasterKind.None;
+        public bool InDisaster => Disasters.Active != Disaster.None;
 
         public void Tick()
         {

@@ -441,11 +441,12 @@ namespace CitySim.Simulation.Cities
         public bool IsSubway(int i) { return Under[i] == Underground.Subway || Under[i] == Underground.PipeSubwayCrossing || Under[i] == Underground.SubwayStation; }
         /// <summary>Networked built tile.</summary>
         public bool IsNetwork(int i) { return IsNetworkKind(Kind[i]); }
-        /// <summary>Networked kind: road/rail/power tiles and crossings (Main Roads join the network).</summary>
+        /// <summary>Networked kind: road/rail tiles and crossings (Main Roads join the network); a power line
+        /// is not one, it conducts.</summary>
         public static bool IsNetworkKind(TileKind k)
         {
-            // Relies on enum order: every kind from Road through PowerLine is a network kind.
-            return (k >= TileKind.Road && k <= TileKind.PowerLine) || k == TileKind.MainRoad || k == TileKind.MainRoadRailCrossing;
+            // Relies on enum order: every kind from Road through RoadRailCrossing is a network kind.
+            return (k >= TileKind.Road && k <= TileKind.RoadRailCrossing) || k == TileKind.MainRoad || k == TileKind.MainRoadRailCrossing;
         }
         public bool IsConnection(int i) { return (Flags[i] & TileFlags.Connection) != 0; }
         public bool IsEdge(int x, int y) { return x == 0 || y == 0 || x == Size - 1 || y == Size - 1; }
@@ -455,7 +456,7 @@ namespace CitySim.Simulation.Cities
         public bool IsClearable(int i) { return (byte)Kind[i] <= (byte)TileKind.ResidualRubble && Kind[i] != TileKind.Radiation; }
 
         /// <summary>Write multi-tile footprints with anchor links.</summary>
-        public void PlaceBuilding(int ax, int ay, int footprint, TileKind kind, byte level, BuildingState state, byte variant, bool zoneTiles)
+        public void PlaceBuilding(int ax, int ay, int footprint, TileKind kind, byte level, BuildingState state, byte variant, bool setFlagMask)
         {
             Edits++;
             for (int dy = 0; dy < footprint; dy++)
@@ -470,9 +471,10 @@ namespace CitySim.Simulation.Cities
                     // The links point back to the anchor. Example: anchor (10,20), tile (12,18)
                     // stores -2, 2, and (12-2, 18+2) = (10,20).
                     Variant[i] = variant; AnchorDx[i] = (sbyte)(-dx); AnchorDy[i] = (sbyte)dy;
-                    // Drops Powered, Watered, Connection and every other flag except Salt. Edits
-                    // is bumped but LayoutEdits is not.
-                    Flags[i] = (Flags[i] & TileFlags.Salt) | TileFlags.Conducts | TileFlags.Piped;
+                    // Drops Powered, Watered, Connection and every other flag except Salt; the
+                    // Conducts and Piped mask only when setFlagMask. Edits is bumped but
+                    // LayoutEdits is not.
+                    Flags[i] = (Flags[i] & TileFlags.Salt) | (setFlagMask ? TileFlags.Conducts | TileFlags.Piped : TileFlags.None);
                     if (dx == 0 && dy == 0) Flags[i] |= TileFlags.Anchor;
                 }
             }

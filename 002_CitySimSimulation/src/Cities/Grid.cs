@@ -53,7 +53,9 @@ namespace CitySim.Simulation.Cities {
         IndDense,     // 6
         Military,     // 7
         Airport,      // 8
-        Seaport       // 9
+        Seaport,      // 9
+        /// <summary>Never stored on a tile: "leave the zoning as it is" (None de-zones).</summary>
+        Free          // 10
     }
 
     /// <summary>
@@ -75,12 +77,18 @@ namespace CitySim.Simulation.Cities {
 
     public enum TileKind : byte {
         Empty = 0, Trees = 1, Rubble = 2, Radiation = 3, PowerLine = 4,
+        /// <summary>Plain ground, zoned or not (the same code as Empty).</summary>
+        Zoned = Empty,
+        /// <summary>The last kind a bulldozer clears without a building to remove (the same code as Rubble).</summary>
+        ResidualRubble = Rubble,
 
         Road = 8, Rail = 9, Highway = 10, OnRamp = 11,
         RoadRailCrossing = 12, SmallPark = 13, BigPark = 14,
         MainRoad = 15,
 
         MainRoadRailCrossing = 16,
+        /// <summary>The last road piece; every kind up to it is plain ground or network.</summary>
+        Roundabout = 17,
 
         Developed = 112,
         /// <summary>
@@ -88,6 +96,8 @@ namespace CitySim.Simulation.Cities {
         /// switch can't list both.
         /// </summary>
         ZoneBuilding = 112, // alias for Developed
+        /// <summary>Every kind from here upward is a building (aliases of Developed).</summary>
+        Residential = 112, DetailBase = 112,
         Church = 113, PowerPlant = 114, Civic = 115,
         WaterPump = 116, WaterTower = 117, WaterTreatment = 118,
         Desalination = 119, BusDepot = 120, RailDepot = 121,

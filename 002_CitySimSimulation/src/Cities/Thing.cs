@@ -3,10 +3,10 @@ using CitySim.Simulation.Core;
 namespace CitySim.Simulation.Cities
 {
     /// <summary>The kinds of moving unit.</summary>
-    public enum UnitKind
+    public enum MoverKind
     {
         /// <summary>
-        /// As the first member, None is the value of a new Thing's Unit.
+        /// As the first member, None is the default.
         /// </summary>
         None,
         Monster,

@@ -6,7 +6,8 @@ namespace CitySim.Simulation.Cities {
         Pipe,
         Subway,
         PipeSubwayCrossing,
-        SubwayStation
+        SubwayStation,
+        Nothing = None
     }
 
     public enum StopKind : byte {

@@ -3,7 +3,7 @@ using CitySim.Simulation.Cities;
 using CitySim.Simulation.Core;
 using CitySim.Simulation.Random;
 
-namespace CitySim.Simulation.Player
+namespace CitySim.Simulation.Cities
 {
     /// <summary>
     /// §13.5: zoning over rectangles. Skips tiles off the map, water, steep ground, and
