@@ -82,9 +82,12 @@ namespace CitySim.Simulation.Cities
                 }
             }
             else if (census < total)
-                for (int b = 0; b < Bands; b++)
+                // Scaled cumulatively, so the bands add up to the census exactly.
+                for (long b = 0, cum = 0, kept = 0; b < Bands; b++)
                 {
-                    long keep = Count[b] * census / total;
+                    cum += Count[b];
+                    long keep = cum * census / total - kept;
+                    kept += keep;
                     EqSum[b] = Share(EqSum[b], keep, Count[b]); LeSum[b] = Share(LeSum[b], keep, Count[b]);
                     Count[b] = keep;
                 }
