@@ -138,8 +138,8 @@ public sealed class WaterSystem {
                     int cell = queue[head++];
                     order[nOrder++] = cell;
                     int cx = cell % size, cy = cell / size;
-                    // Land and pipes below the water buildings neither give nor take.
-                    if (kind[cell] >= TileKind.WaterTower) {
+                    // Land and pipes neither give nor take; every building does.
+                    if (kind[cell] >= TileKind.Developed) {
                         switch (kind[cell]) {
                             case TileKind.WaterTreatment:
                                 break;
@@ -187,7 +187,7 @@ public sealed class WaterSystem {
                     switch (kind[cell]) {
                         // portion shrinks as consumers are served in flood order, so pipe tiles
                         // past the last watered consumer stay dry.
-                        case TileKind t when t < TileKind.WaterTower: if (portion > 0) flags[cell] |= TileFlags.Watered; break;
+                        case TileKind t when t < TileKind.Developed: if (portion > 0) flags[cell] |= TileFlags.Watered; break;
                         case TileKind.WaterPump: case TileKind.WaterTreatment: case TileKind.Desalination:
                             if (!_m.IsPowered(cell) && kind[cell] != TileKind.WaterTreatment) break; // a treatment plant is marked even unpowered
                             flags[cell] |= TileFlags.Watered;

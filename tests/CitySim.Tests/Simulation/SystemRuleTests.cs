@@ -65,6 +65,16 @@ namespace CitySim.Tests.Simulation
         }
 
         [Fact]
+        public void APoweredPumpOnThePipesWatersTheZoneBuildings()
+        {
+            City c = TestCity.Found();
+            TestCity.LayTown(c);
+            TestCity.Years(c, 1);
+            Assert.True(c.Water.TotalSupply > 0);
+            Assert.True(c.Water.WateredConsumers > 0);
+        }
+
+        [Fact]
         public void TheClockTurnsTicksIntoDatesAndBack()
         {
             GameClock clock = GameClock.FromData(TestData.LoadSimData(), 1950);
