@@ -7,6 +7,8 @@ public enum Disaster {
     /// </summary>
     None, Fire, Flood, Riot, ToxicSpill, AirCrash, Earthquake, Tornado, Monster, Meltdown, Microwave, Volcano,
     Firestorm, MassRiots, MassFloods, PollutionAccident, Hurricane, HelicopterCrash, PlaneCrash,
+    /// <summary>Named by the game's disaster buttons; nothing starts them yet.</summary>
+    ShipCrash, Meteor, AlienCrash,
 }
 
 }

@@ -55,7 +55,9 @@ namespace CitySim.Simulation.Cities {
         Airport,      // 8
         Seaport,      // 9
         /// <summary>Never stored on a tile: "leave the zoning as it is" (None de-zones).</summary>
-        Free          // 10
+        Free,         // 10
+        /// <summary>A farm zone the game's demo names; no zone class grows on it.</summary>
+        Agriculture   // 11
     }
 
     /// <summary>
@@ -89,6 +91,9 @@ namespace CitySim.Simulation.Cities {
         MainRoadRailCrossing = 16,
         /// <summary>The last road piece; every kind up to it is plain ground or network.</summary>
         Roundabout = 17,
+        /// <summary>Ground and network kinds the game's views name; the simulation makes none of them.</summary>
+        Bush = 18, Dirt = 19, Shore = 20, Sidewalk = 21, Pipe = 22, Pipe2 = 23, Pipe3 = 24, WaterPipe = 25,
+        Pond = 26, Parking = 27, Bulldoze = 28, PowerplineBridge = 29,
 
         Developed = 112,
         /// <summary>
@@ -104,12 +109,14 @@ namespace CitySim.Simulation.Cities {
         SubwayStation = 122, SubwayRailJunction = 123, PoliceStation = 124,
         FireStation = 125, Hospital = 126, Prison = 127,
         School = 128, College = 129, Library = 130, Museum = 131,
-        Zoo = 132, Stadium = 133, Marina = 134,
+        Zoo = 132, Stadium = 133, Marina = 134, Substation = 135,
         MayorHouse = 136, CityHall = 137, Statue = 138,
         Dome = 139, Arcology = 140,
         AirportPart = 141,
         SeaportPart = 142,
-        MilitaryPart = 143
+        MilitaryPart = 143,
+        /// <summary>Buildings the game's views name; the simulation places none of them.</summary>
+        Reservoir = 144, CargoTerminal = 145, Demolition = 146, Market = 147, Goto = 148, Gas = 149
     }
 
     public enum UnitKind : int { Fire, Police, Military }
