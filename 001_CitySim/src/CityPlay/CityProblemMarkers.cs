@@ -388,7 +388,7 @@ namespace CitySim.CityPlay
                 {
                     var b = _batches[k];
                     if (b.N == 0) continue;
-                    Graphics.RenderMeshInstanced(ref rp, _quad, 0, b.M, b.N);
+                    Graphics.RenderMeshInstanced(rp, _quad, 0, b.M, b.N);
                     calls++;
                 }
             }
