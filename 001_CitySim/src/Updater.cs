@@ -203,7 +203,8 @@ Start-Process -FilePath (Join-Path $Install $Exe) -ArgumentList '-updated' -Wind
             ui.Status = "Checking for updates";
             ui.Progress = 0.02f;
             Latest info = null;
-            using (UnityWebRequest req = UnityWebRequest.Get(Site + "latest.json?t=" + DateTime.UtcNow.Ticks))
+            // CITYSIM_UPDATE_SITE, when set, points the check at another site (a local one: stubs/UpdateSite).
+            using (UnityWebRequest req = UnityWebRequest.Get((Environment.GetEnvironmentVariable("CITYSIM_UPDATE_SITE") ?? Site) + "latest.json?t=" + DateTime.UtcNow.Ticks))
             {
                 req.timeout = 4;
                 req.SetRequestHeader("Cache-Control", "no-cache");
