@@ -1,5 +1,6 @@
 // A stand-in for the Unity engine's API (UnityEngine.Time): a simulated clock that advances by a fixed step each
-// frame (1 / Application.targetFrameRate, or 1/60 s when no rate is set), so runs are repeatable.
+// frame (1 / Application.targetFrameRate, or 1/60 s when no rate is set), so runs are repeatable. While a web request
+// is in flight, a frame lasts at least that step of real time, so the clock never runs ahead of a real transfer.
 namespace UnityEngine
 {
     public static class Time
@@ -19,6 +20,7 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             _unscaledDelta = Application.targetFrameRate > 0 ? 1f / Application.targetFrameRate : 1f / 60f;
+            if (Networking.UnityWebRequest.InFlight > 0) System.Threading.Thread.Sleep((int)(_unscaledDelta * 1000f));
             _delta = _unscaledDelta * timeScale;
             _frameCount++;
             _time += _delta;

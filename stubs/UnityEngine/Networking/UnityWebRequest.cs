@@ -22,6 +22,7 @@ namespace UnityEngine.Networking
         }
 
         static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        internal static int InFlight;     // requests sent and not done (Time paces frames to real time meanwhile)
 
         readonly Dictionary<string, string> m_Headers = new Dictionary<string, string>();
         CancellationTokenSource m_Cancel;
@@ -83,6 +84,7 @@ namespace UnityEngine.Networking
             m_Operation = new UnityWebRequestAsyncOperation(this);
             m_Cancel = new CancellationTokenSource();
             if (timeout > 0) m_Cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
+            Interlocked.Increment(ref InFlight);
             Task.Run(() => Run(m_Cancel.Token));
             return m_Operation;
         }
@@ -149,6 +151,7 @@ namespace UnityEngine.Networking
             m_Result = result;
             m_Error = error;
             m_Done = true;
+            Interlocked.Decrement(ref InFlight);
         }
 
         // Stops a transfer in flight; it ends as a ConnectionError ("Request aborted").
