@@ -24,6 +24,7 @@ namespace UnityEngine
                 return Shader.Register(m.Success ? m.Groups[1].Value : path);
             };
             loaders[typeof(Material)] = (path, file) => new Material(Shader.Find("Universal Render Pipeline/Lit"));
+            RegisterMeshLoader(loaders);
         }
 
         // A file that is no image leaves the new texture as it is: 1x1, transparent black.
