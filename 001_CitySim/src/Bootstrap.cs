@@ -236,6 +236,8 @@ namespace CitySim
             var plot = _region.Plots[index];
             var go = new GameObject("City game");
             _game = CityGame.Create(go, RegionForPlay(), _field, index, _options.Cols, _options.Rows, _options.PlotSize, plot.Name, Seed);
+            Debug.Log(_game.Message);                    // the greeting said as it opened; later lines as they are said
+            _game.OnMessage = Debug.Log;
             _readouts.Reset();                           // the graphs query what most recently happened
             // A preview is marked as discarded right after creation, before any layer is attached
             // or any tick runs.

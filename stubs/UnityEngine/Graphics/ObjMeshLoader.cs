@@ -1,7 +1,8 @@
 // A stand-in for the Unity engine's API (not the engine): how Resources turns a Wavefront OBJ text file (.obj) into a
 // Mesh, as Unity's model importer would: OBJ is right-handed, so x is mirrored and the winding reversed; polygons are
 // fanned into triangles; each distinct position/uv/normal corner becomes one vertex; normals are computed when the file
-// gives none. Lines other than v, vt, vn and f (o, g, s, usemtl, comments) are ignored.
+// gives none. Lines other than v, vt, vn and f (o, g, s, usemtl, comments) are ignored. Loaded as a GameObject, the
+// file is a model prefab holding that mesh.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +17,19 @@ namespace UnityEngine
         {
             loaders[typeof(Mesh)] = (path, file) =>
                 string.Equals(Path.GetExtension(file), ".obj", StringComparison.OrdinalIgnoreCase) ? ReadObj(File.ReadAllLines(file)) : null;
+            loaders[typeof(GameObject)] = (path, file) =>
+                string.Equals(Path.GetExtension(file), ".obj", StringComparison.OrdinalIgnoreCase) ? ObjModel(file) : null;
+        }
+
+        /// <summary>A model file as a prefab, the way Unity imports one: an object outside the scene (Instantiate makes the
+        /// scene's copies) holding the mesh in a MeshFilter and a MeshRenderer.</summary>
+        static GameObject ObjModel(string file)
+        {
+            var model = new GameObject(Path.GetFileNameWithoutExtension(file));
+            GameObject.All.Remove(model);
+            model.AddComponent<MeshFilter>().sharedMesh = ReadObj(File.ReadAllLines(file));
+            model.AddComponent<MeshRenderer>();
+            return model;
         }
 
         static float F(string s) { return float.Parse(s, CultureInfo.InvariantCulture); }
