@@ -69,8 +69,8 @@ namespace CitySim
             if (_homeActive) HomeUpdate();
             if (_regionPlay != null) _regionPlay.StartQueuedSave();
             if (_orbit == null || _proofCamera) return;
-            // The camera takes input once the home screen has gone, never under a dialog.
-            if (!_homeActive) _orbit.InputEnabled = !HudUi.Modal && !_entering && !_leaving;
+            // The camera takes input once the home screen has gone, never under a dialog or while a panel's field is typed in.
+            if (!_homeActive) _orbit.InputEnabled = !HudUi.Modal && !_entering && !_leaving && (_panels == null || !_panels.TextFocused);
             bool back = Input.GetKeyDown(KeyCode.Escape);
             if (Input.GetMouseButtonDown(1)) _rightAt = Input.mousePosition;
             if (_mode == Mode.Region && _plots != null && !_homeActive && !HudUi.Modal && !_entering)
