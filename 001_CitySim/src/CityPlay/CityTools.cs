@@ -284,10 +284,10 @@ namespace CitySim.CityPlay
                 case "bridge": return PlanLine(p, new LineCommand(x0, y0, x1, y1, TileKind.Road));
                 case "rail": return PlanLine(p, new LineCommand(x0, y0, x1, y1, TileKind.Rail));
                 case "line": return PlanLine(p, new LineCommand(x0, y0, x1, y1, TileKind.PowerLine));
-                case "pipe": return PlanUnder(p, new PipeCommand(x0, y0, x1, y1));
+                case "pipe": return PlanLine(p, new PipeCommand(x0, y0, x1, y1));
                 case "subway":
                     p.Why = Invented(Invention.Subways);
-                    return PlanUnder(p, new SubwayCommand(x0, y0, x1, y1));
+                    return PlanLine(p, new SubwayCommand(x0, y0, x1, y1));
                 case "highway":
                     p.Why = Invented(Invention.Highways);
                     p.Price = HighwayPrice(c, x0, y0, x1, y1);
@@ -392,29 +392,17 @@ namespace CitySim.CityPlay
             }
         }
 
-        /// <summary>A straight line of road, rail or power line: refused whole where any tile is.</summary>
+        /// <summary>A straight line of road, rail, power line, pipe or subway: refused whole where any tile is.</summary>
         Plan PlanLine(Plan p, ICommand cmd)
         {
+            CityMap m = _g.Sim.Map;
+            GameData d = _g.Sim.Data;
             int made;
             Grading.LinePlan lp;
-            var line = cmd as LineCommand;
-            long cost = line != null ? line.CostOn(_g.Sim.Map, _g.Sim.Data, out made, out lp)
-                : ((MainRoadCommand)cmd).CostOn(_g.Sim.Map, _g.Sim.Data, out made, out lp);
-            return Priced(p, cmd, cost, made, lp);
-        }
-
-        Plan PlanUnder(Plan p, ICommand cmd)
-        {
-            int made;
-            Grading.LinePlan lp;
-            var pipe = cmd as PipeCommand;
-            long cost = pipe != null ? pipe.CostOn(_g.Sim.Map, _g.Sim.Data, out made, out lp)
-                : ((SubwayCommand)cmd).CostOn(_g.Sim.Map, _g.Sim.Data, out made, out lp);
-            return Priced(p, cmd, cost, made, lp);
-        }
-
-        Plan Priced(Plan p, ICommand cmd, long cost, int made, Grading.LinePlan lp)
-        {
+            long cost = cmd is LineCommand line ? line.CostOn(m, d, out made, out lp)
+                : cmd is MainRoadCommand main ? main.CostOn(m, d, out made, out lp)
+                : cmd is PipeCommand pipe ? pipe.CostOn(m, d, out made, out lp)
+                : ((SubwayCommand)cmd).CostOn(m, d, out made, out lp);
             p.Price = cost;
             if (made > 0) p.Why = p.Why ?? LineWhy(lp);
             else if (cost <= 0) p.Why = p.Why ?? MsgNothing;
