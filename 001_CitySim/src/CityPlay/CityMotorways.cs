@@ -1493,7 +1493,7 @@ namespace CitySim.CityPlay
             public int TrisSurf, TrisDetail, TrisFurn, TrisPool, TrisText, HighwayTiles, RampTiles;
         }
 
-        private class Buf
+        internal class Buf
         {
             public readonly List<Vector3> V = new List<Vector3>();
             public readonly List<Color32> C = new List<Color32>();

@@ -68,7 +68,8 @@ namespace CitySim.CityPlay
         private Material _surf, _detail, _furn, _pool;
         private Cell[] _cells;
         private Cell _cur;
-        private readonly Buf _bs = new Buf(), _bd = new Buf(), _bf = new Buf(), _bp = new Buf();
+        // The motorways' build buffers: UV0 carries (kind, wear), UV1 the tile.
+        private readonly CityMotorways.Buf _bs = new CityMotorways.Buf(), _bd = new CityMotorways.Buf(), _bf = new CityMotorways.Buf(), _bp = new CityMotorways.Buf();
         // Forced band (0..2) and power (0 off, 1 on) per tile; -1 reads the city.
         private sbyte[] _band, _power;
         private readonly Dictionary<int, KeepClear> _keep = new Dictionary<int, KeepClear>();
@@ -81,34 +82,6 @@ namespace CitySim.CityPlay
             public Vector3 Centre;
             public bool Any;
             public int RoadTiles, TrisSurface, TrisDetail, TrisFurn, TrisLamps, Lamps, TrisPools, Trees;
-        }
-
-        private sealed class Buf
-        {
-            public readonly List<Vector3> V = new List<Vector3>();
-            public readonly List<Color32> C = new List<Color32>();
-            public readonly List<Vector2> UV = new List<Vector2>();
-            public readonly List<Vector2> UV2 = new List<Vector2>();
-            public readonly List<int> T = new List<int>();
-            public Vector2 Tile;
-            public void Clear() { V.Clear(); C.Clear(); UV.Clear(); UV2.Clear(); T.Clear(); }
-
-            // UV0 carries (kind, wear) and UV1 the tile, as on the motorways.
-            public int Vert(Vector3 p, Color32 c, float kind, float aux)
-            {
-                V.Add(p); C.Add(c); UV.Add(new Vector2(kind, aux)); UV2.Add(Tile); return V.Count - 1;
-            }
-
-            public void Tri(int a, int b, int c) { T.Add(a); T.Add(b); T.Add(c); }
-
-            public void Apply(Mesh m)
-            {
-                m.Clear();
-                if (V.Count == 0) return;
-                m.indexFormat = V.Count > 60000 ? IndexFormat.UInt32 : IndexFormat.UInt16;
-                m.SetVertices(V); m.SetColors(C); m.SetUVs(0, UV); m.SetUVs(1, UV2);
-                m.SetTriangles(T, 0, false); m.RecalculateBounds();
-            }
         }
 
         // ---------------------------------------------------------------------------------------
@@ -408,8 +381,8 @@ namespace CitySim.CityPlay
             var c = _cur;
             if (c == null) return;
             _bs.Apply(c.Surf); _bd.Apply(c.Detail); _bf.Apply(c.Furn); _bp.Apply(c.Pool);
-            c.TrisSurface = _bs.T.Count / 3; c.TrisDetail = _bd.T.Count / 3;
-            c.TrisFurn = _bf.T.Count / 3; c.TrisPools = _bp.T.Count / 3;
+            c.TrisSurface = _bs.T0.Count / 3; c.TrisDetail = _bd.T0.Count / 3;
+            c.TrisFurn = _bf.T0.Count / 3; c.TrisPools = _bp.T0.Count / 3;
             c.Any = _bs.V.Count > 0;
             c.Go.SetActive(c.Any && On);
             _cur = null;
@@ -446,9 +419,9 @@ namespace CitySim.CityPlay
                 if (band == 0 && ((x + y + k) & 1) != 0) continue;
                 var sl = sh.Lamps[k];
                 if (KeptClear(_g.X0 + x + sl.Pos.x, _g.Z1 - y - sl.Pos.y)) continue;
-                int t0 = _bf.T.Count;
+                int t0 = _bf.T0.Count;
                 Lamp(W(x, y, sl.Pos, co, PaveLift), new Vector3(sl.ToRoad.x, 0f, -sl.ToRoad.y), lit);
-                c.TrisLamps += (_bf.T.Count - t0) / 3;
+                c.TrisLamps += (_bf.T0.Count - t0) / 3;
                 c.Lamps++;
             }
             for (int k = 0; k < sh.Trees.Count; k++)
@@ -467,7 +440,7 @@ namespace CitySim.CityPlay
             return new Vector3(_g.X0 + x + p.x, PlaneAuto(co, p.x, p.y) + lift, _g.Z1 - y - p.y);
         }
 
-        private void Emit(CityStreetShape.Layer l, int x, int y, Corners co, Color32 col, float kind, float lift, Buf b)
+        private void Emit(CityStreetShape.Layer l, int x, int y, Corners co, Color32 col, float kind, float lift, CityMotorways.Buf b)
         {
             if (l == null || l.Idx.Length == 0) return;
             int baseV = b.V.Count;
@@ -480,14 +453,14 @@ namespace CitySim.CityPlay
         // ---------------------------------------------------------------------------------------
         // Furniture
         // ---------------------------------------------------------------------------------------
-        private static void Face(Buf b, Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, Color32 col, float kind)
+        private static void Face(CityMotorways.Buf b, Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, Color32 col, float kind)
         {
             int a = b.Vert(p0, col, kind, 0), c = b.Vert(p1, col, kind, 0), d = b.Vert(p2, col, kind, 0), e = b.Vert(p3, col, kind, 0);
             b.Tri(a, c, d); b.Tri(a, d, e);
         }
 
         // Four-sided frustum standing on p.
-        private static void Taper(Buf b, Vector3 p, float r0, float r1, float h, Color32 col)
+        private static void Taper(CityMotorways.Buf b, Vector3 p, float r0, float r1, float h, Color32 col)
         {
             for (int i = 0; i < 4; i++)
             {
