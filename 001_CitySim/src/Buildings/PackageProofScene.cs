@@ -27,6 +27,35 @@ namespace CitySim.Buildings
 
         public Entry Shown => Entries[Current];
 
+        /// Stages the entries in a row along x, Spacing apart (where "all" frames them), each
+        /// package loaded and given its look, with a hidden twin of the first, and captures the
+        /// day lighting that SetNight and Configure blend from.
+        public void Build(Camera cam, OrbitCamera orbit, Light sun, List<Entry> entries)
+        {
+            _cam = cam; Orbit = orbit; Sun = sun;
+            _sunShadows = sun.shadows; _sunDay = sun.color; _sunIntensity = sun.intensity; _sunRot = sun.transform.rotation;
+            _ambientSky = RenderSettings.ambientSkyColor; _ambientEq = RenderSettings.ambientEquatorColor;
+            _ambientGround = RenderSettings.ambientGroundColor; _fogDay = RenderSettings.fogColor;
+            foreach (var e in entries)
+            {
+                e.Package ??= BuildingPackage.Load(e.Folder, e.Id);
+                if (e.Look.Transitions != null) e.Package.LodTransitions = (float[])e.Look.Transitions.Clone();
+                if (e.Look.Emission >= 0) e.Package.Material.SetFloat("_EmissionStrength", e.Look.Emission);
+                if (e.Look.Normal >= 0) e.Package.Material.SetFloat("_NormalStrength", e.Look.Normal);
+                if (e.Look.Groups != null) e.Groups = e.Look.Groups;
+                e.Footprint = e.Package.FootprintTiles;
+                e.Height = e.Package.Lods[0].bounds.max.y;
+                Entries.Add(e);
+            }
+            for (int k = 0; k < Entries.Count; k++)
+            {
+                Entries[k].Building = Entries[k].Package.Spawn(transform, new Vector3(Spacing * k, 0, 0), 0, Entries[k].Name);
+                Entries[k].Model = Entries[k].Building.gameObject;
+            }
+            Twin = Entries[0].Package.Spawn(transform, new Vector3(Spacing, 0, 0), 0, Entries[0].Name + " twin");
+            Twin.gameObject.SetActive(false);
+        }
+
         /// Centre to centre: the pair view and Configure's twin offset.
         public float Spacing
         {
