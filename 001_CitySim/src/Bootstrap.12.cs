@@ -54,11 +54,23 @@ namespace CitySim
         }
 
         /// <summary>
-        /// Builds the proof scene asked for, which stands in place of the island: the civic or
+        /// True when a proof scene stands in place of the island and the home screen: the civic or
         /// residential proof, the package proof of PackageProofEntries, or the tower proof on flat
-        /// ground (-towerproof flat, or a tower or commercial bench without -towerproof: the
-        /// bench views are the flat grid's). False when none is wanted.
+        /// ground (-towerproof flat, or a tower or commercial bench without -towerproof: the bench
+        /// views are the flat grid's).
         /// </summary>
+        private static bool ProofSceneWanted()
+        {
+            return CivicProofWanted() || ResidentialProofWanted() || PackageProofEntries != null || FlatTowerProofWanted();
+        }
+
+        private static bool FlatTowerProofWanted()
+        {
+            string tower = Arg("-towerproof");
+            return tower == "flat" || (tower == null && (TowerBench.Wanted() || CommercialBench.Wanted()));
+        }
+
+        /// <summary>Builds the proof scene that ProofSceneWanted asks for; false when none is wanted.</summary>
         private bool BuildProofScene()
         {
             if (CivicProofWanted())
@@ -78,8 +90,7 @@ namespace CitySim
                 PackageProof = new GameObject("Package proof").AddComponent<PackageProofScene>();
                 PackageProof.Build(_cam, _orbit, _sun, PackageProofEntries);
             }
-            else if (Arg("-towerproof") == "flat" || (Arg("-towerproof") == null && (TowerBench.Wanted() || CommercialBench.Wanted())))
-                _towerProof = BuildTowerProof(p => p.BuildFlat(_cam, _orbit, _sun));
+            else if (FlatTowerProofWanted()) _towerProof = BuildTowerProof(p => p.BuildFlat(_cam, _orbit, _sun));
             else return false;
             _proofCamera = true;
             return true;
