@@ -37,6 +37,9 @@ namespace UnityEngine
 
         public void ResetAspect() { _aspect = -1f; }
 
+        // One render by hand (the camera may be disabled): its target then reads back as its background.
+        public void Render() { if (_target != null) _target.Fill(backgroundColor); }
+
         // The first enabled camera, on an active object, tagged MainCamera.
         public static Camera main
         {

@@ -12,6 +12,27 @@ namespace CitySim.Tests.CityView
     public class CityViewRuleTests
     {
         [Fact]
+        public void FootprintIsTheWholeBuildingFromAnyOfItsTiles()
+        {
+            City c = TestCity.Found();
+            Assert.True(c.Apply(new BuildCommand(TileKind.PoliceStation, 20, 20)));
+            int f = c.Map.Footprint[c.Map.Index(20, 20)];
+            Assert.True(f > 1);
+            for (int y = 20 - f + 1; y <= 20; y++)
+                for (int x = 20; x < 20 + f; x++)
+                {
+                    CityInfoPreview.Footprint(c.Map, x, y, out int x0, out int y0, out int x1, out int y1);
+                    Assert.Equal((20, 21 - f, 19 + f, 20), (x0, y0, x1, y1));
+                }
+            // An airport part is Footprint wide and Variant deep; a single tile is itself.
+            c.Map.PlaceRect(40, 40, 4, 2, TileKind.AirportPart, 1);
+            CityInfoPreview.Footprint(c.Map, 43, 39, out int a0, out int b0, out int a1, out int b1);
+            Assert.Equal((40, 39, 43, 40), (a0, b0, a1, b1));
+            CityInfoPreview.Footprint(c.Map, 5, 6, out a0, out b0, out a1, out b1);
+            Assert.Equal((5, 6, 5, 6), (a0, b0, a1, b1));
+        }
+
+        [Fact]
         public void AMeshBufferOverSixteenBitIndicesWritesThirtyTwoBitOnes()
         {
             var b = new CityMeshBuf();
