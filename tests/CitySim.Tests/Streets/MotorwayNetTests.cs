@@ -17,8 +17,10 @@ namespace CitySim.Tests.Streets
         {
             // A 20-tile lake east of the network for the bridge; 256 tiles for the west-edge rows.
             var c = new StreetCity(256, new[] { 150, 180, 169, 190 });
+            // As the "motorwaytest" verb: lay, power the streets over the plot, build every chunk.
             string msg = CityMotorwayTest.Lay(c.G, 80, 80);
-            c.Build();
+            c.Streets.ForcePower(0, 0, 255, 255, true);
+            c.R.BuildAllNow();
             CityMotorways.Stats s = c.Motorways.Count();
             Assert.Equal(c.CountKind(TileKind.Highway), s.HighwayTiles);
             Assert.Equal(9, c.CountKind(TileKind.OnRamp));
@@ -37,8 +39,7 @@ namespace CitySim.Tests.Streets
             CityVehicles.TestRate = 400f;
             try
             {
-                var veh = c.G.gameObject.AddComponent<CityVehicles>();
-                veh.Init(c.G, c.G.GetComponent<CityRenderer>());
+                CityVehicles veh = c.R.Vehicles;
                 veh.SetOn(true, false);
                 var cam = new GameObject("Camera").AddComponent<Camera>();
                 cam.transform.position = new Vector3(c.G.X0 + 80f, 120f, c.G.Z1 - 80f);

@@ -22,7 +22,7 @@ namespace CitySim.Tests.Streets
         {
             var c = new StreetCity(128);
             string msg = CityStreetTest.Lay(c.G, c.Streets, 64, 64);
-            c.Build();
+            c.R.BuildAllNow();
             CityStreets.Stats s = c.Streets.Count();
             int roads = c.CountKind(TileKind.Road, TileKind.MainRoad);
             Assert.Contains(": " + roads + " road tiles", msg);
@@ -36,10 +36,10 @@ namespace CitySim.Tests.Streets
 
             // Low-value streets get every other lamp and no trees; high ones every lamp and tree.
             c.Streets.ClearForced(); c.Streets.ForceBand(0, 0, 127, 127, 0);
-            c.Build();
+            c.R.BuildAllNow();
             CityStreets.Stats low = c.Streets.Count();
             c.Streets.ForceBand(0, 0, 127, 127, 2);
-            c.Build();
+            c.R.BuildAllNow();
             CityStreets.Stats high = c.Streets.Count();
             Assert.Equal(0, low.Trees);
             Assert.True(high.Trees > s.Trees && high.Lamps > s.Lamps && s.Lamps > low.Lamps);
@@ -48,7 +48,7 @@ namespace CitySim.Tests.Streets
 
             // Off, the layer leaves every tile to the grid and draws nothing.
             c.Streets.SetOn(false);
-            c.Build();
+            c.R.BuildAllNow();
             Assert.False(c.Streets.Handles(c.Map.Kind.ToList().IndexOf(TileKind.Road)));
             Assert.Equal(0, c.Streets.Count().RoadTiles);
         }
@@ -58,7 +58,7 @@ namespace CitySim.Tests.Streets
         {
             var c = new StreetCity(128);
             string msg = CityStreetTest.LayMain(c.G, c.Streets, 64, 64);
-            c.Build();
+            c.R.BuildAllNow();
             CityStreets.Stats s = c.Streets.Count();
             Assert.Contains("coal plant", msg);
             Assert.Equal(c.CountKind(TileKind.Road, TileKind.MainRoad), s.RoadTiles);
@@ -96,7 +96,7 @@ namespace CitySim.Tests.Streets
             var c = new StreetCity(64);
             Assert.True(c.G.Sim.Apply(new LineCommand(10, 10, 30, 10, TileKind.Road)));
             c.Streets.ForceBand(0, 0, 63, 63, 2);
-            c.Build();
+            c.R.BuildAllNow();
             CityStreets.Stats before = c.Streets.Count();
             // The north pavement of tile 20,10, from its centre line out over half a tile either way.
             var sector = new CityStreets.KeepClear
@@ -104,16 +104,21 @@ namespace CitySim.Tests.Streets
                 O = new Vector2(c.G.X0 + 20.5f, c.G.Z1 - 10.5f), F = new Vector2(0f, 1f), L = new Vector2(1f, 0f),
                 U0 = -0.3f, U1 = 0.3f, S0 = 0f, S1 = 0.5f
             };
+            ulong here = c.Streets.Salt(0, 0), beside = c.Streets.Salt(32, 0);
             Assert.True(c.Streets.SetKeepClear(7, sector));
-            Assert.Equal(1, c.Build());
+            // Only the chunk under the sector is built again.
+            Assert.NotEqual(here, c.Streets.Salt(0, 0));
+            Assert.Equal(beside, c.Streets.Salt(32, 0));
+            c.R.BuildAllNow();
             CityStreets.Stats kept = c.Streets.Count();
             Assert.Equal(before.Lamps - 1, kept.Lamps);
             Assert.Equal(before.Trees - 1, kept.Trees);
             // The same sector again changes nothing; dropping it brings the furniture back.
+            here = c.Streets.Salt(0, 0);
             Assert.False(c.Streets.SetKeepClear(7, sector));
-            Assert.Equal(0, c.Build());
+            Assert.Equal(here, c.Streets.Salt(0, 0));
             Assert.True(c.Streets.SetKeepClear(7, null));
-            c.Build();
+            c.R.BuildAllNow();
             Assert.Equal(before.Lamps, c.Streets.Count().Lamps);
         }
     }
