@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using CitySim.Buildings;
 using CitySim.Hud;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -32,7 +31,7 @@ namespace CitySim
             ParseArgs();
             // -seed picks the island; without it, the one picked last time.
             if (Arg("-seed") == null) HomeLoadSeed();
-            _homeEnabled = HomeAllowed();
+            _homeEnabled = HomeAllowed() && !ProofSceneWanted();
             _loading = gameObject.AddComponent<LoadingScreen>();
             gameObject.AddComponent<WindowMode>();       // its Start applies the saved display mode
             gameObject.AddComponent<DebugOverlay>();
@@ -45,12 +44,9 @@ namespace CitySim
             Coroutine build = _homeEnabled ? StartCoroutine(HomeBuildQuietly()) : null;
             yield return Updater.Run(_loading);
             if (Updater.Restarting) yield break;
-            if (CivicProofWanted() || ResidentialProofWanted())
+            if (BuildProofScene())
             {
-                _proofCamera = true;
                 _loading.Finish();
-                if (CivicProofWanted()) new GameObject("Civic proof").AddComponent<CivicProofScene>().Build(_cam, _orbit, _sun);
-                else new GameObject("Residential proof").AddComponent<ResidentialProofScene>().Build(_cam, _orbit, _sun);
                 yield break;
             }
             if (_homeEnabled)

@@ -70,15 +70,6 @@ namespace CitySim.Tests.Updater
             return log.ToString();
         }
 
-        /// <summary>When a player run loads this assembly as its game (the -noupdate test), the updater starts at boot, as
-        /// the game's Bootstrap starts it.</summary>
-        [RuntimeInitializeOnLoadMethod]
-        static void StartUpdater()
-        {
-            var ui = new GameObject("Loading").AddComponent<LoadingScreen>();
-            ui.StartCoroutine(CitySim.Updater.Run(ui));
-        }
-
         [Theory]
         [InlineData("1.2.4", "1.2.3", true)]
         [InlineData("1.10.0", "1.9.9", true)]
@@ -128,7 +119,7 @@ namespace CitySim.Tests.Updater
         {
             // The updater reads the process's own command line, so this one is a whole player run.
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "CitySimPlayer.dll"), "-game", typeof(UpdaterTests).Assembly.Location,
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "CitySimPlayer.dll"), "-game", "CitySim",
                 "-platform", "WindowsPlayer", "-noupdate", "-frames", "3" })
                 start.ArgumentList.Add(a);
             start.Environment[Application.PersistentDataPathVariable] = Path.Combine(m_Dir, "data");
