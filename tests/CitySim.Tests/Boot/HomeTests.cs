@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace CitySim.Tests.Boot
+{
+    [Collection("Game")]
+    public sealed class HomeTests : IDisposable
+    {
+        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-home-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose() { Directory.Delete(m_Dir, true); }
+
+        [Fact]
+        public void TheGameBootsToTheHomeScreenBuildsTheIslandBehindItAndEnterFliesToTheRegion()
+        {
+            using (var run = new GameRun(m_Dir, true, "900 key Return"))
+            {
+                run.Until("HOMETIME: island ready");
+                run.To(2400);
+                string log = run.Log;
+                Assert.Contains("HOMETIME: home screen up", log);
+                Assert.Contains("Island " + GameRun.Seed + " ready", log);
+                Assert.Contains("HOMETIME: click: the flight starts", log);
+                Assert.Contains("HOMETIME: click to island view", log);
+            }
+            // The island that built is the one the next start opens.
+            Assert.Contains("\"Seed\":" + GameRun.Seed, File.ReadAllText(Path.Combine(m_Dir, "island.json")));
+        }
+
+        [Fact]
+        public void TheStartCommandsSeedAndNoHomeOpenThatIslandStraightAwayAndRememberIt()
+        {
+            // The game reads the process's own command line, so this one is a whole player run.
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "CitySimPlayer.dll"), "-datapath", GameRun.SmallGame,
+                "-persistentdatapath", m_Dir, "-seed", "42", "-nohome", "-frames", "30000" })
+                start.ArgumentList.Add(a);
+            using (Process player = Process.Start(start))
+            {
+                string log = player.StandardOutput.ReadToEnd();
+                player.WaitForExit();
+                Assert.Contains("Island 42 ready", log);
+                Assert.DoesNotContain("HOMETIME", log);
+            }
+            Assert.Contains("\"Seed\":42", File.ReadAllText(Path.Combine(m_Dir, "island.json")));
+        }
+    }
+}
