@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using CitySim.CityPlay;
+using CitySim.Hud;
 using Xunit;
 
 namespace CitySim.Tests.Boot
@@ -16,7 +17,7 @@ namespace CitySim.Tests.Boot
         static CityGame Game { get { return UnityEngine.Object.FindAnyObjectByType<Bootstrap>().Game; } }
 
         [Fact]
-        public void ACityClaimedAndPlayedIsSavedOnLeavingFoundAgainOnTheNextStartAndDeleted()
+        public void ACityClaimedAndPlayedIsSavedOnLeavingAndOnQuittingFoundOnTheNextStartAndDeleted()
         {
             string save = Path.Combine(m_Dir, "play-" + GameRun.Seed + "-0.bin"), regionFile = Path.Combine(m_Dir, "region-" + GameRun.Seed + ".json");
             using (var run = new GameRun(m_Dir, false,
@@ -35,6 +36,8 @@ namespace CitySim.Tests.Boot
                 Assert.Equal("Ashgrove", region.Plots[0].Name);
                 Assert.Equal("Robin", region.Mayor);
                 Assert.Contains("Welcome to Ashgrove.", run.Log);
+                Assert.True(UnityEngine.Object.FindAnyObjectByType<Bootstrap>().CityHudShown);
+                Assert.Equal("Ashgrove", UnityEngine.Object.FindAnyObjectByType<HudScreen>().CityName);
                 Assert.Equal(1, Game.SpeedIndex);
                 int days = Game.Sim.Days;
                 run.To(1199);
@@ -58,17 +61,18 @@ namespace CitySim.Tests.Boot
                 Assert.Null(Game);
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(save), 10000));
             }
-            using (var run = new GameRun(m_Dir, false,
-                "600 click 480 540", "800 click 751 980",        // Enter City
-                "1000 key Escape", "1050 click 832 593",
-                "1300 click 1169 980", "1400 click 832 618"))    // Delete City, and Yes
+            using (var run = new GameRun(m_Dir, false, "600 click 480 540", "800 click 751 980"))    // Enter City
             {
                 run.Until("Island " + GameRun.Seed + " ready");
                 run.To(1000);
                 Assert.Contains("Back in Ashgrove.", run.Log);
-                run.To(1399);
-                Assert.True(File.Exists(save));
-                run.To(1450);
+                File.Delete(save);
+            }
+            Assert.True(File.Exists(save));                       // quitting in the city saved it
+            using (var run = new GameRun(m_Dir, false, "600 click 480 540", "800 click 1169 980", "900 click 832 618"))
+            {                                                     // Delete City, and Yes
+                run.Until("Island " + GameRun.Seed + " ready");
+                run.To(950);
                 Assert.False(File.Exists(save));
             }
         }
