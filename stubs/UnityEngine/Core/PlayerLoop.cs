@@ -75,7 +75,17 @@ namespace UnityEngine
             }
             Boot(game);
             int limit = int.TryParse(Arg(args, "-frames"), out int n) ? n : int.MaxValue;
-            for (int i = 0; i < limit && !Application._quit; i++) Step();
+            // As the engine's player does with vSync or a target frame rate, a frame lasts at least its step of real
+            // time, so the game's clock keeps pace with the world outside (threads, files, the network).
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (int i = 0; i < limit && !Application._quit; i++)
+            {
+                clock.Restart();
+                Step();
+                double left = Time.unscaledDeltaTime - clock.Elapsed.TotalSeconds;
+                if ((QualitySettings.vSyncCount > 0 || Application.targetFrameRate > 0) && left > 0)
+                    System.Threading.Thread.Sleep(TimeSpan.FromSeconds(left));
+            }
             Shutdown();
             return 0;
         }

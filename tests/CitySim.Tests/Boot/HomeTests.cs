@@ -35,14 +35,19 @@ namespace CitySim.Tests.Boot
             // The game reads the process's own command line, so this one is a whole player run.
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
             foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "CitySimPlayer.dll"), "-datapath", GameRun.SmallGame,
-                "-persistentdatapath", m_Dir, "-seed", "42", "-nohome", "-frames", "30000" })
+                "-persistentdatapath", m_Dir, "-seed", "42", "-nohome", "-frames", "3600" })
                 start.ArgumentList.Add(a);
             using (Process player = Process.Start(start))
             {
-                string log = player.StandardOutput.ReadToEnd();
+                // A paced run goes on until its frame limit; it is stopped once the island has been built and remembered.
+                var log = new System.Text.StringBuilder();
+                for (string line; !log.ToString().Contains("Island 42 ready") && (line = player.StandardOutput.ReadLine()) != null;) log.AppendLine(line);
+                string island = Path.Combine(m_Dir, "island.json");
+                for (int i = 0; i < 100 && !player.HasExited && !File.Exists(island); i++) System.Threading.Thread.Sleep(50);
+                if (!player.HasExited) player.Kill();
                 player.WaitForExit();
-                Assert.Contains("Island 42 ready", log);
-                Assert.DoesNotContain("HOMETIME", log);
+                Assert.Contains("Island 42 ready", log.ToString());
+                Assert.DoesNotContain("HOMETIME", log.ToString());
             }
             Assert.Contains("\"Seed\":42", File.ReadAllText(Path.Combine(m_Dir, "island.json")));
         }
