@@ -77,7 +77,7 @@ namespace CitySim.CityPlay
             // Zone every block of the network, cycling the zone kinds.
             ZoneCode[] kinds = { ZoneCode.ResLight, ZoneCode.ComLight,
                 ZoneCode.ResLight, ZoneCode.IndLight,
-                ZoneCode.ComLight, ZoneCode.None,
+                ZoneCode.ComLight, ZoneCode.OpenSpace,
                 ZoneCode.ResLight, ZoneCode.IndDense,
                 ZoneCode.ComLight, ZoneCode.IndLight,
                 ZoneCode.Agriculture, ZoneCode.ResLight };

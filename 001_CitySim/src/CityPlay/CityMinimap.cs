@@ -129,7 +129,7 @@ namespace CitySim.CityPlay
                 return m.IsSalt(i) ? new Color32(30, 70, 130, 255) : new Color32(46, 100, 150, 255);
             }
             // Forest and shore are checked only for unzoned land tiles.
-            if (k == TileKind.Trees) { score = 2; return new Color32(48, 100, 52, 255); }
+            if (k == TileKind.PermForest) { score = 2; return new Color32(48, 100, 52, 255); }
             if (k == TileKind.Shore) { score = 5; return new Color32(240, 200, 50, 255); }
             score = 1; return new Color32(98, 132, 78, 255);       // grass
         }

@@ -1285,7 +1285,7 @@ namespace CitySim.CityPlay
                 // Arm bits are set only for in-map neighbours, so k is in range here.
                 int k = (y + dy[e]) * _size + x + dx[e];
                 var kind = _m.Kind[k];
-                armCol[e] = kind == CS.TileKind.MainRoadRailCrossing || kind == CS.TileKind.MainRoad ? MainTarmac
+                armCol[e] = kind == CS.TileKind.PedWide || kind == CS.TileKind.PedNarrow ? MainTarmac
                     : kind == CS.TileKind.OnRamp ? TarmacC : StreetTarmac;
             }
             EmitBlend(L.Road, x, y, co, mask, armCol, tLift, _bs);
@@ -1299,7 +1299,7 @@ namespace CitySim.CityPlay
                 int nx = x + dx[e], ny = y + dy[e];
                 int k = ny * _size + nx;
                 var kind = _m.Kind[k];
-                if (kind != CS.TileKind.Road && kind != CS.TileKind.MainRoad) continue;
+                if (kind != CS.TileKind.Road && kind != CS.TileKind.PedNarrow) continue;
                 // Skirts are added only where the street renderer draws a ground-level street on
                 // the neighbour.
                 if (_m.Variant[k] == 1 || _r.Streets == null || !_r.Streets.Handles(k)) continue;

@@ -42,7 +42,7 @@ namespace CitySim.CityPlay
                 case ZoneCode.ComDense: return C(0.26f, 0.48f, 0.88f);
                 case ZoneCode.IndLight: return C(0.95f, 0.86f, 0.45f);
                 case ZoneCode.IndDense: return C(0.88f, 0.70f, 0.20f);
-                case ZoneCode.Military: return C(0.45f, 0.50f, 0.36f);
+                case ZoneCode.Agriculture: return C(0.45f, 0.50f, 0.36f);
                 case ZoneCode.Airport: return C(0.70f, 0.74f, 0.80f);
                 case ZoneCode.Seaport: return C(0.40f, 0.62f, 0.72f);
                 default: return C(0.50f, 0.50f, 0.50f);

@@ -387,13 +387,13 @@ namespace CitySim.CityPlay
                 bool same;
                 if (k == CitySim.Simulation.Cities.TileKind.Highway)
                     same = _m.Kind[ni] == CitySim.Simulation.Cities.TileKind.Highway
-                        || _m.Kind[ni] == CitySim.Simulation.Cities.TileKind.OnRamp;
+                        || _m.Kind[ni] == CitySim.Simulation.Cities.TileKind.PowerlineMotorwayOverpass;
                 else
                     // A wire on rail follows only the track; the others follow
                     // the road, and a rail tunnel follows both.
                     same = (k != CitySim.Simulation.Cities.TileKind.Rail && _m.IsRoadLike(ni))
                         || ((k == CitySim.Simulation.Cities.TileKind.Rail
-                          || k == CitySim.Simulation.Cities.TileKind.RoadRailCrossing) && _m.IsRailLike(ni));
+                          || k == CitySim.Simulation.Cities.TileKind.PowerlineRailTunnel) && _m.IsRailLike(ni));
                 if (same) m |= dir;
             }
             return m;
@@ -508,8 +508,8 @@ namespace CitySim.CityPlay
             // The set-back from the tile centre is in tile units: 0.36 on roads, 0.30 beside
             // track, 0.305 on bridges, overpasses and rail tunnels.
             float arm = (k == CitySim.Simulation.Cities.TileKind.PowerplineBridge
-                      || k == CitySim.Simulation.Cities.TileKind.OnRamp
-                      || k == CitySim.Simulation.Cities.TileKind.RoadRailCrossing) ? 0.305f
+                      || k == CitySim.Simulation.Cities.TileKind.PowerlineMotorwayOverpass
+                      || k == CitySim.Simulation.Cities.TileKind.PowerlineRailTunnel) ? 0.305f
                       : (k == CitySim.Simulation.Cities.TileKind.Rail ? 0.30f : 0.36f);
             // h = 0.33 puts corner poles 0.17 from two edges; a four-way junction uses the
             // north-west corner.

@@ -57,7 +57,9 @@ namespace CitySim.Simulation.Cities {
         /// <summary>Never stored on a tile: "leave the zoning as it is" (None de-zones).</summary>
         Free,         // 10
         /// <summary>A farm zone the game's demo names; no zone class grows on it.</summary>
-        Agriculture   // 11
+        Agriculture,  // 11
+        /// <summary>Open space the game's demo names; no zone class grows on it.</summary>
+        OpenSpace     // 12
     }
 
     /// <summary>
@@ -94,6 +96,7 @@ namespace CitySim.Simulation.Cities {
         /// <summary>Ground and network kinds the game's views name; the simulation makes none of them.</summary>
         Bush = 18, Dirt = 19, Shore = 20, Sidewalk = 21, Pipe = 22, Pipe2 = 23, Pipe3 = 24, WaterPipe = 25,
         Pond = 26, Parking = 27, Bulldoze = 28, PowerplineBridge = 29,
+        PowerlineMotorwayOverpass = 30, PowerlineRailTunnel = 31, PedWide = 32, PedNarrow = 33, PermForest = 34,
 
         Developed = 112,
         /// <summary>
