@@ -57,7 +57,7 @@ public sealed class TripSystem
     /// </summary>
     private int State(int tile,Mode mode)=>tile*(int)Mode.Count+(byte)mode;
     /// <summary>Run ONE zone tile's trip query, charging traffic along the way.</summary>
-    public bool Run(int accessTile,ZoneClass origin,int level,IRandom rng,bool commit=true,bool considerStart=false)
+    public bool Run(int accessTile,ZoneClass origin,int level,IRandom rng,bool commit=true,bool considerStart=true)
     { int limit=level==1?_costLimitLevel1:_costLimit;
         // One roll per trip decides which of two equal-cost states is expanded first.
         int startRoll=rng.Below(2);
@@ -84,7 +84,7 @@ for(int s=1;s<open.Count;s++)if(_cost[open[s]]<_cost[open[bestSlot]]||(_cost[ope
 open.RemoveAt(bestSlot);
             int i=state/(int)Mode.Count,x=i%_m.Size,y=i/_m.Size;var mode=(Mode)(state%(int)Mode.Count);
             // The goal test runs when a state is taken, not when it is added, so states are tested
-            // in cost order; the start tile is tested only when considerStart is set.
+            // in cost order; the start tile is tested too, unless considerStart is false.
             if((considerStart||state!=start)&&(HasDestination(x,y,origin)||(_edgeConnections&&_m.IsConnection(i)&&ConnectionLive(i,x,y))))
             { found=true;goal=state;break; }
             foreach(var (dx,dy) in new[]{(0,-1),(1,0),(0,1),(-1,0)})
