@@ -65,15 +65,8 @@ namespace CitySim
         /// <summary>The trimmed text of a settings file one folder above Application.dataPath, null when there is none.</summary>
         public static string FileSetting(string fileName)
         {
-            try
-            {
-                string path = Path.GetFullPath(Path.Combine(Application.dataPath, "..", fileName));
-                if (File.Exists(path)) return File.ReadAllText(path).Trim();
-            }
-            catch (Exception)
-            {
-            }
-            return null;
+            string path = Path.GetFullPath(Path.Combine(Application.dataPath, "..", fileName));
+            return File.Exists(path) ? File.ReadAllText(path).Trim() : null;
         }
 
         // The cache serves the cached seed and the persisted one.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using CitySim.Simulation.Core;
-using CitySim.Simulation.Random;
 using CitySim.Simulation.Region;
 
 namespace CitySim.Simulation.Cities

@@ -7,7 +7,7 @@ public enum Disaster {
     /// </summary>
     None, Fire, Flood, Riot, ToxicSpill, AirCrash, Earthquake, Tornado, Monster, Meltdown, Microwave, Volcano,
     Firestorm, MassRiots, MassFloods, PollutionAccident, Hurricane, HelicopterCrash, PlaneCrash,
-    /// <summary>Named by the game's disaster buttons; nothing starts them yet.</summary>
+    /// <summary>Named by the game's disaster buttons; the disaster system starts nothing for them.</summary>
     ShipCrash, Meteor, AlienCrash,
 }
 

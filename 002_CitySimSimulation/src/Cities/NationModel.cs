@@ -22,8 +22,8 @@ namespace CitySim.Simulation.Cities
             _cycle = d.IntArray("nation.cycle");
             _popGrowth = d.IntArray("nation.population_growth_per_mille");
             _valueGrowth = d.IntArray("nation.value_growth_per_mille");
-            _reviseChance = Math.Max(1, d.Int("budget.prime.revise_chance"));
-            _valueRand = Math.Max(1, d.Int("nation.value_rand_per_mille"));
+            _reviseChance = d.Int("budget.prime.revise_chance");
+            _valueRand = d.Int("nation.value_rand_per_mille");
             int years = Math.Max(0, foundingYear - d.Int("nation.base_year"));
             // A later founding year starts further along the cycle, with more people.
             CycleIndex = years % _cycle.Length;
@@ -31,7 +31,7 @@ namespace CitySim.Simulation.Cities
                                   + years * d.Long("nation.population_thousands_per_year");
             Value = d.Long("nation.start_value");
             // The difficulty sets the opening trend, as it does the city's.
-            Trend = d.Int("budget.start_trend." + Math.Max(0, Math.Min(2, difficulty)));
+            Trend = d.Int("budget.start_trend." + difficulty);
         }
 
         /// <summary>One month: maybe revise (step the cycle), then grow by the trend.
@@ -44,9 +44,8 @@ namespace CitySim.Simulation.Cities
                 CycleIndex = (CycleIndex + 1) % _cycle.Length;
                 Trend = _cycle[CycleIndex];
             }
-            int t = Math.Min(Trend, _popGrowth.Length - 1);
-            PopulationThousands += PopulationThousands * _popGrowth[t] / 1000;
-            Value += Value * (_valueGrowth[Math.Min(Trend, _valueGrowth.Length - 1)] + rng.Below(_valueRand)) / 1000;
+            PopulationThousands += PopulationThousands * _popGrowth[Trend] / 1000;
+            Value += Value * (_valueGrowth[Trend] + rng.Below(_valueRand)) / 1000;
         }
     }
 }

@@ -29,7 +29,7 @@ namespace CitySim.Simulation.Cities
         public PopulationSystem(IRandom rng, GameData d)
         {
             _rng = rng;
-            _monthsPerBand = Math.Max(1, d.Int("population.months_per_band"));
+            _monthsPerBand = d.Int("population.months_per_band");
             _workFirst = d.Int("population.workforce_first_band");
             _workLast = d.Int("population.workforce_last_band");
             _migrantShares = d.IntArray("population.migrant_shares");
@@ -42,9 +42,9 @@ namespace CitySim.Simulation.Cities
             _leBase = d.Int("population.le.base");
             _leHealth = d.Int("population.le.health_bonus");
             _leOrdinance = d.Int("population.le.ordinance_bonus");
-            _lePollutionDiv = Math.Max(1, d.Int("population.le.pollution_divisor"));
-            _leAbandonedDiv = Math.Max(1, d.Int("population.le.abandoned_units_per_year"));
-            _leDrift = Math.Max(1, d.Int("population.le.drift_divisor"));
+            _lePollutionDiv = d.Int("population.le.pollution_divisor");
+            _leAbandonedDiv = d.Int("population.le.abandoned_units_per_year");
+            _leDrift = d.Int("population.le.drift_divisor");
             WorkforceEq = _startEq;
             WorkforceLe = _startLe;
         }

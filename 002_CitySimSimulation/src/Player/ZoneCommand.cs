@@ -1,7 +1,6 @@
 using System;
 using CitySim.Simulation.Cities;
 using CitySim.Simulation.Core;
-using CitySim.Simulation.Random;
 
 namespace CitySim.Simulation.Cities
 {

@@ -35,8 +35,6 @@ namespace UnityEngine
             if (!(this is GameObject) && !(this is Component)) lock (_assets) _assets.Add(new WeakReference<Object>(this));
         }
 
-        public int GetInstanceID() { return _id; }
-
         public override string ToString() { return (_destroyed ? "null" : name) + " (" + GetType().FullName + ")"; }
 
         public override bool Equals(object other) { return other is Object o ? this == o : other == null && _destroyed; }

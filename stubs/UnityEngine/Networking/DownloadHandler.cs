@@ -64,12 +64,7 @@ namespace UnityEngine.Networking
         }
     }
 
-    public class UploadHandler : IDisposable
+    public class UploadHandler
     {
-        internal UploadHandler(byte[] data) { this.data = data; }
-
-        public byte[] data { get; private set; }
-
-        public virtual void Dispose() { }
     }
 }

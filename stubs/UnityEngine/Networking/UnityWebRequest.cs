@@ -39,7 +39,6 @@ namespace UnityEngine.Networking
             this.url = url;
             this.method = method;
             this.downloadHandler = downloadHandler;
-            this.uploadHandler = uploadHandler;
         }
 
         public static UnityWebRequest Get(string uri)
@@ -50,7 +49,6 @@ namespace UnityEngine.Networking
         public string url { get; set; }
         public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public UploadHandler uploadHandler { get; set; }
 
         // Seconds before the whole request is abandoned; 0 waits for ever.
         public int timeout { get; set; }
@@ -98,10 +96,7 @@ namespace UnityEngine.Networking
             {
                 using (var request = new HttpRequestMessage(new HttpMethod(method), url))
                 {
-                    if (uploadHandler != null && uploadHandler.data != null) request.Content = new ByteArrayContent(uploadHandler.data);
-                    foreach (var h in m_Headers)
-                        if (!request.Headers.TryAddWithoutValidation(h.Key, h.Value) && request.Content != null)
-                            request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
+                    foreach (var h in m_Headers) request.Headers.TryAddWithoutValidation(h.Key, h.Value);
                     using (var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
                     {
                         long? length = response.Content.Headers.ContentLength;
@@ -167,7 +162,6 @@ namespace UnityEngine.Networking
         {
             Abort();
             if (downloadHandler != null) downloadHandler.Dispose();
-            if (uploadHandler != null) uploadHandler.Dispose();
         }
     }
 
@@ -175,7 +169,7 @@ namespace UnityEngine.Networking
     {
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
 
-        public UnityWebRequest webRequest { get; private set; }
+        internal UnityWebRequest webRequest { get; private set; }
 
         public override bool isDone { get { return webRequest.isDone; } }
     }

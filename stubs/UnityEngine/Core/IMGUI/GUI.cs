@@ -64,7 +64,7 @@ namespace UnityEngine
             enabled = true;
             depth = b._guiDepth;
             Clips.Clear();
-            _callerId = b.GetInstanceID();
+            _callerId = b._id;
             _controlCount = 0;
         }
 
