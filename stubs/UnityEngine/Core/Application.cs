@@ -61,7 +61,7 @@ namespace UnityEngine
         public static bool isPlaying { get { return true; } }
         public static bool isEditor { get { return false; } }
         public static bool isFocused { get { return true; } }
-        public static string unityVersion { get { return "6000.0.0f1"; } }
+        public static string unityVersion { get { return typeof(Application).Assembly.GetName().Version.ToString(); } }
 
         /// <summary>The game assembly's version (its build file's Version), as a player build reports its bundle version.</summary>
         public static string version

@@ -30,7 +30,7 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static string graphicsDeviceName { get { return "Null Device"; } }
-        public static string graphicsDeviceVendor { get { return "Unity Technologies"; } }
+        public static string graphicsDeviceVendor { get { return ""; } }
         public static GraphicsDeviceType graphicsDeviceType { get { return GraphicsDeviceType.Null; } }
         public static int graphicsMemorySize { get { return 0; } }
         public static int processorCount { get { return System.Environment.ProcessorCount; } }
