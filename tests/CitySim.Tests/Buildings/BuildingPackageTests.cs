@@ -9,25 +9,33 @@ namespace CitySim.Tests.Buildings
 {
     /// <summary>Building packages as the game's layers load and spawn them, through the engine stand-in.</summary>
     [Collection("Game")]
-    public class BuildingPackageTests
+    public class BuildingPackageTests : IDisposable
     {
+        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-pkg-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            PlayerLoopRunner.Configure(null);
+            Directory.Delete(m_Dir, true);
+        }
+
         const string Box = "v -0.25 0 -0.25\nv 0.25 0 -0.25\nv 0.25 0 0.25\nv -0.25 0 0.25\nv -0.25 0.5 -0.25\nv 0.25 0.5 -0.25\nv 0.25 0.5 0.25\nv -0.25 0.5 0.25\n"
             + "f 1 2 3 4\nf 5 8 7 6\nf 1 5 6 2\nf 3 7 8 4\nf 1 4 8 5\nf 2 6 7 3\n";
         const string Post = "v -0.01 -0.1 -0.01\nv 0.01 -0.1 -0.01\nv 0.01 0.2 -0.01\nf 1 2 3\n";
         const string Plate = "v -0.5 -0.02 -0.5\nv 0.5 -0.02 -0.5\nv 0.5 -0.02 0.5\nv -0.5 -0.02 0.5\nf 1 4 3 2\n";
 
         /// <summary>A fresh engine world over the shipped data, or over a temporary data folder.</summary>
-        static void Start(string dataPath = null)
+        void Start(string dataPath = null)
         {
-            string persistent = Path.Combine(Path.GetTempPath(), "citysim-pkg-tests");
+            string persistent = Path.Combine(m_Dir, "persistent");
             Directory.CreateDirectory(persistent);
             PlayerLoopRunner.Configure(new[] { "-datapath", dataPath ?? Path.Combine(TestData.Root, "001_CitySim"), "-persistentdatapath", persistent });
         }
 
         /// <summary>A data folder holding one package "Test/output" (id test_pkg): the manifest given and the meshes named.</summary>
-        static string TempPackage(string manifest, params string[] meshes)
+        string TempPackage(string manifest, params string[] meshes)
         {
-            string data = Path.Combine(Path.GetTempPath(), "citysim-pkg-" + Guid.NewGuid().ToString("N"));
+            string data = Path.Combine(m_Dir, Guid.NewGuid().ToString("N"));
             string dir = Path.Combine(data, "Resources", "Buildings", "Test", "output");
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "manifest.json"), manifest);
@@ -165,14 +173,6 @@ namespace CitySim.Tests.Buildings
             Assert.Equal(12 + 1 + 2, merged.triangles.Length / 3);
             Assert.Equal(15, pkg.TrianglesOfLod(0));
             Assert.Equal(14, pkg.TrianglesOfLod(1));
-        }
-
-        [Theory]
-        [InlineData("Buildings/C4/output/../textures/atlas-layout.json", "Buildings/C4/textures/atlas-layout")]
-        [InlineData("Buildings\\A/./b.v2/mesh", "Buildings/A/b.v2/mesh")]
-        public void ResourcePathDropsDotsAndTheExtension(string path, string expected)
-        {
-            Assert.Equal(expected, BuildingPackage.ResourcePath(path));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,13 +15,20 @@ namespace CitySim.Tests.CityView
     /// <summary>The city view as Bootstrap.StartCityPlay builds it: a city founded on a plot of a flat island
     /// through RegionPlay and CityGame, CityRenderer added to the "City game" object and initialised.</summary>
     [Collection("Game")]
-    public class CityViewTests
+    public class CityViewTests : IDisposable
     {
-        static CityGame Found(out CityRenderer r, int rise = 0)
+        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-view-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
         {
-            string persistent = Path.Combine(Path.GetTempPath(), "citysim-view-tests");
-            Directory.CreateDirectory(persistent);
-            PlayerLoopRunner.Configure(new[] { "-datapath", Path.Combine(TestData.Root, "001_CitySim"), "-persistentdatapath", persistent });
+            PlayerLoopRunner.Configure(null);
+            Directory.Delete(m_Dir, true);
+        }
+
+        CityGame Found(out CityRenderer r, int rise = 0)
+        {
+            Directory.CreateDirectory(m_Dir);
+            PlayerLoopRunner.Configure(new[] { "-datapath", Path.Combine(TestData.Root, "001_CitySim"), "-persistentdatapath", m_Dir });
             var t = new RegionTerrain(64, 64) { SeaLevel = 4 };
             for (int i = 0; i < t.Heights.Length; i++) t.Heights[i] = 8 + rise * (i / 65) / 6;
             var go = new GameObject("City game");
@@ -32,7 +40,7 @@ namespace CitySim.Tests.CityView
         }
 
         /// <summary>A town zoned, wired and grown for the given ticks.</summary>
-        static CityGame Town(int ticks, out CityRenderer r, int rise = 0)
+        CityGame Town(int ticks, out CityRenderer r, int rise = 0)
         {
             CityGame g = Found(out r, rise);
             g.Sim.Funds = 1000000;

@@ -9,13 +9,16 @@ namespace CitySim.Tests.Game
     [CollectionDefinition("Game", DisableParallelization = true)]
     public sealed class GameCollection : ICollectionFixture<GameEnv> { }
 
-    public sealed class GameEnv
+    public sealed class GameEnv : IDisposable
     {
+        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-game-tests-" + Guid.NewGuid().ToString("N"));
+
         public GameEnv()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "citysim-game-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable(UnityEngine.Application.PersistentDataPathVariable, folder);
+            Directory.CreateDirectory(m_Dir);
+            Environment.SetEnvironmentVariable(UnityEngine.Application.PersistentDataPathVariable, m_Dir);
         }
+
+        public void Dispose() { Directory.Delete(m_Dir, true); }
     }
 }
