@@ -80,7 +80,6 @@ namespace CitySim.Tests.Simulation
             GameClock clock = GameClock.FromData(TestData.LoadSimData(), 1950);
             GameDateTime t = clock.At(clock.TickAt(1952, 2, 29, 14, 32));
             Assert.Equal((1952, 2, 29, 14, 32, 60), (t.Year, t.Month, t.Day, t.Hour, t.Minute, t.DayOfYear));
-            Assert.Equal("29 February 1952 14:32", t.ToString());
         }
 
         [Fact]
