@@ -178,7 +178,7 @@ namespace CitySim.CityPlay
             for (int u = 0; u < 2; u++)
             {
                 int tx = x + u, ty = y + v;
-                // All four tiles must be in bounds, not land and exactly Water.
+                // All four tiles must be in bounds, not land and exactly open water (Empty).
                 if (!m.InBounds(tx, ty) || m.IsLand(tx, ty) || m.Kind[m.Index(tx, ty)] != TileKind.Empty) return false;
             }
             return true;
