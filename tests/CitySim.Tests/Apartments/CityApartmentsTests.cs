@@ -120,6 +120,22 @@ namespace CitySim.Tests.Apartments
         }
 
         [Fact]
+        public void TheRendererPlacesTheGrownTowersAndTheQueryToolsPickFindsThem()
+        {
+            // The city as StartCityPlay opens it: the renderer starts the layer and builds every chunk.
+            var c = new CitySim.Tests.Streets.StreetCity(64);
+            Tower(c.Map, 10, 11, 2, 0);
+            Tower(c.Map, 40, 41, 3, 1);
+            c.R.BuildAllNow();
+            CityApartments apts = c.R.Apartments;
+            Assert.Same(apts, c.G.Apartments);
+            Assert.Equal(2, apts.Count);
+            Assert.StartsWith("2 apartment towers standing (lowrise L2 1, highrise L3 1;", apts.Summary());
+            Assert.True(c.G.Pick(new Ray(Over(c.G, 41, 40) + Vector3.up * 50f, Vector3.down), out int x, out int y));
+            Assert.Equal((40, 41), (x, y));
+        }
+
+        [Fact]
         public void SetAllStatesChangesWhatTheLayerReports()
         {
             CityGame g = Grown(out CityApartments apts);

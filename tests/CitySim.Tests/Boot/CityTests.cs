@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using CitySim.CityPlay;
 using CitySim.Hud;
+using CitySim.Simulation.Cities;
 using Xunit;
 
 namespace CitySim.Tests.Boot
@@ -15,6 +17,16 @@ namespace CitySim.Tests.Boot
         public void Dispose() { Directory.Delete(m_Dir, true); }
 
         static CityGame Game { get { return UnityEngine.Object.FindAnyObjectByType<Bootstrap>().Game; } }
+
+        /// <summary>Plot 1 claimed as Ashgrove and entered: the city is up by frame 1100, under a camera that looks north
+        /// over the plot (tile 60,40 at pixel 892,300, tile 70,40 at 1089,265, the north shore's sea beyond row 11).</summary>
+        static readonly string[] Claim =
+        {
+            "600 click 480 540", "800 click 960 980", "900 click 960 485", "905 text Ashgrove", "910 click 960 588", "915 text Robin",
+            "920 click 831 707"
+        };
+
+        static int Count(CityMap m, TileKind kind) { return m.Kind.Count(k => k == kind); }
 
         [Fact]
         public void ACityClaimedAndPlayedIsSavedOnLeavingAndOnQuittingFoundOnTheNextStartAndDeleted()
@@ -74,6 +86,71 @@ namespace CitySim.Tests.Boot
                 run.Until("Island " + GameRun.Seed + " ready");
                 run.To(950);
                 Assert.False(File.Exists(save));
+            }
+        }
+
+        [Fact]
+        public void TheRailsStreetToolLaysADragForThePriceShownRefusesOneIntoTheSeaAndTheQueryToolOpensTheTilesInformation()
+        {
+            using (var run = new GameRun(m_Dir, false, Claim.Concat(new[]
+            {
+                "1150 key Space",
+                "1200 move 55 170", "1230 click 326 209",                               // the rail's roads, and Street in its menu
+                "1260 mousedown 892 300", "1270 move 1089 265", "1290 mouseup 1089 265", // tiles 60,40 to 70,40
+                "1320 mousedown 1235 192", "1330 move 1199 173", "1350 mouseup 1199 173", // tile 80,24 out over the sea
+                "1380 move 55 574", "1410 click 326 612", "1440 click 989 284"          // Query, and tile 65,40
+            }).ToArray()))
+            {
+                run.Until("Island " + GameRun.Seed + " ready");
+                run.To(1289);
+                var hud = UnityEngine.Object.FindAnyObjectByType<HudScreen>();
+                CityMap m = Game.Sim.Map;
+                long funds = Game.Sim.Funds;
+                Assert.Equal("road", hud.ActiveTool);
+                Assert.StartsWith("Street 11x1", hud.Live.Note);
+                long price = long.Parse(hud.Live.Price.TrimStart('$').Replace(",", ""));
+                Assert.Equal(0, Count(m, TileKind.Road));
+                run.To(1292);
+                for (int x = 60; x <= 70; x++) Assert.Equal(TileKind.Road, m.Kind[m.Index(x, 40)]);
+                Assert.Equal(11, Count(m, TileKind.Road));
+                Assert.Equal(funds - price, Game.Sim.Funds);
+
+                run.To(1353);
+                Assert.Equal(Grading.MsgWater, Game.GetComponent<CityTools>().Refusal);
+                Assert.Equal(Grading.MsgWater, hud.Live.Message);
+                Assert.Equal(11, Count(m, TileKind.Road));
+                Assert.Equal(funds - price, Game.Sim.Funds);
+
+                run.To(1445);
+                Assert.True(Game.GetComponent<CityPanels>().AnyOpen);
+                // The queried tile wears the selection band.
+                UnityEngine.Bounds band = UnityEngine.GameObject.Find("Selection band").GetComponent<UnityEngine.MeshFilter>().sharedMesh.bounds;
+                Assert.Equal(Game.X0 + 65.5f, band.center.x, 2);
+                Assert.Equal(Game.Z1 - 40.5f, band.center.z, 2);
+            }
+        }
+
+        [Fact]
+        public void TheStreetMainRoadAndMotorwayTestVerbsLayTheirNetworksInTheCityAndReportWhatTheyLaid()
+        {
+            using (var run = new GameRun(m_Dir, false, Claim))
+            {
+                run.Until("Island " + GameRun.Seed + " ready");
+                run.To(1100);
+                var boot = UnityEngine.Object.FindAnyObjectByType<Bootstrap>();
+                CityMap m = Game.Sim.Map;
+                CityRenderer r = Game.GetComponent<CityRenderer>();
+                string street = boot.CityScript("streettest,85,27");
+                Assert.StartsWith("Street test laid at 60,18: " + Count(m, TileKind.Road) + " road tiles", street);
+                Assert.Equal(Count(m, TileKind.Road), r.Streets.Count().RoadTiles);
+                int streets = Count(m, TileKind.Road);
+                Assert.StartsWith("Main road test laid at 46,40: two blocks", boot.CityScript("maintest,83,48"));
+                Assert.True(Count(m, TileKind.MainRoad) > 0 && Count(m, TileKind.Road) > streets);
+                Assert.Equal(Count(m, TileKind.Road) + Count(m, TileKind.MainRoad), r.Streets.Count().RoadTiles);
+                string mw = boot.CityScript("motorwaytest");
+                Assert.Contains("; motorway tiles " + Count(m, TileKind.Highway) + " (bridge 0), slip roads " + Count(m, TileKind.OnRamp) + ", refused 0;", mw);
+                Assert.Equal(Count(m, TileKind.Highway), r.Motorways.Count().HighwayTiles);
+                Assert.Contains(mw, run.Log);
             }
         }
     }
