@@ -4,6 +4,7 @@ using CitySim.CityPlay;
 using CitySim.Simulation.Cities;
 using CitySim.Simulation.Region;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Apartments
@@ -19,7 +20,7 @@ namespace CitySim.Tests.Apartments
         /// <paramref name="slope"/> levels a row), with the layer started.</summary>
         static CityGame City(out CityApartments apts, int slope = 0)
         {
-            string persistent = Path.Combine(Path.GetTempPath(), "citysim-apt-tests");
+            string persistent = Path.Combine(GameEnv.Root, "apartments");
             Directory.CreateDirectory(persistent);
             PlayerLoopRunner.Configure(new[] { "-datapath", Path.Combine(TestData.Root, "001_CitySim"), "-persistentdatapath", persistent });
             var t = new RegionTerrain(64, 64);

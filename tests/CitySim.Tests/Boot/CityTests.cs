@@ -5,6 +5,7 @@ using System.Threading;
 using CitySim.CityPlay;
 using CitySim.Hud;
 using CitySim.Simulation.Cities;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Boot
@@ -12,7 +13,7 @@ namespace CitySim.Tests.Boot
     [Collection("Game")]
     public sealed class CityTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-city-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-city-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose() { Directory.Delete(m_Dir, true); }
 

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Boot
@@ -71,7 +72,7 @@ namespace CitySim.Tests.Boot
 
         static string CopyGame()
         {
-            string game = Path.Combine(Path.GetTempPath(), "citysim-boot-" + Guid.NewGuid().ToString("N"), "001_CitySim");
+            string game = Path.Combine(GameEnv.Root, "citysim-boot-" + Guid.NewGuid().ToString("N"), "001_CitySim");
             string from = Path.Combine(TestData.Root, "001_CitySim", "Resources");
             foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Boot
@@ -8,7 +9,7 @@ namespace CitySim.Tests.Boot
     [Collection("Game")]
     public sealed class HomeTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-home-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-home-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose() { Directory.Delete(m_Dir, true); }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Boot
@@ -7,7 +8,7 @@ namespace CitySim.Tests.Boot
     [Collection("Game")]
     public sealed class RegionTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-region-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-region-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose() { Directory.Delete(m_Dir, true); }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using CitySim.Buildings;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Buildings
@@ -11,7 +12,7 @@ namespace CitySim.Tests.Buildings
     [Collection("Game")]
     public class BuildingPackageTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-pkg-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-pkg-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
         {

@@ -8,6 +8,7 @@ using CitySim.Simulation.Cities;
 using CitySim.Simulation.Region;
 using CitySim.Tests.Simulation;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.CityView
@@ -17,7 +18,7 @@ namespace CitySim.Tests.CityView
     [Collection("Game")]
     public class CityViewTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-view-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-view-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
         {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using CitySim.Buildings;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Proofs
@@ -11,7 +12,7 @@ namespace CitySim.Tests.Proofs
     [Collection("Game")]
     public sealed class BenchTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-bench-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-bench-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
         {

@@ -4,6 +4,7 @@ using System.IO;
 using CitySim.Buildings;
 using CitySim.Simulation.Region;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Proofs
@@ -13,7 +14,7 @@ namespace CitySim.Tests.Proofs
     [Collection("Game")]
     public sealed class ProofSceneTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-proofs-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-proofs-" + Guid.NewGuid().ToString("N"));
         Camera m_Cam;
         OrbitCamera m_Orbit;
         Light m_Sun;

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using CitySim.Tests.Boot;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Proofs
@@ -12,7 +13,7 @@ namespace CitySim.Tests.Proofs
     [Collection("Game")]
     public sealed class StartTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-proofstart-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-proofstart-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose() { Directory.Delete(m_Dir, true); }
 

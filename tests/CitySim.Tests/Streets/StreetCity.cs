@@ -2,6 +2,7 @@ using System.IO;
 using CitySim.CityPlay;
 using CitySim.Simulation.Cities;
 using CitySim.Simulation.Region;
+using CitySim.Tests.Game;
 using UnityEngine;
 
 namespace CitySim.Tests.Streets
@@ -20,7 +21,7 @@ namespace CitySim.Tests.Streets
         /// <param name="lake">Tiles x0,y0,x1,y1 of a fresh-water lake, or null.</param>
         public StreetCity(int size, int[] lake = null)
         {
-            string persistent = Path.Combine(Path.GetTempPath(), "citysim-street-tests");
+            string persistent = Path.Combine(GameEnv.Root, "streets");
             Directory.CreateDirectory(persistent);
             PlayerLoopRunner.Configure(new[] { "-datapath", Path.Combine(TestData.Root, "001_CitySim"), "-persistentdatapath", persistent });
             var t = new RegionTerrain(size, size) { SeaLevel = 4 };

@@ -6,6 +6,7 @@ using CitySim.CityPlay;
 using CitySim.Simulation.Cities;
 using CitySim.Simulation.Region;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Tools
@@ -30,7 +31,7 @@ namespace CitySim.Tests.Tools
             for (int i = 0; i < terrain.Heights.Length; i++) terrain.Heights[i] = 6;
             for (int y = 0; y < 64; y++) for (int x = 48; x < 52; x++) terrain.Water[y * 64 + x] = 1;
             var field = new RegionHeightField(terrain);
-            string dir = Path.Combine(Path.GetTempPath(), "citysim-tools-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(GameEnv.Root, "citysim-tools-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var args = new List<string> { "-datapath", Path.Combine(TestData.Root, "001_CitySim"), "-persistentdatapath", dir };
             PlayerLoopRunner.Configure(args.ToArray());

@@ -5,6 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using CitySim.UpdateSite;
 using UnityEngine;
+using CitySim.Tests.Game;
 using Xunit;
 
 namespace CitySim.Tests.Updater
@@ -14,7 +15,7 @@ namespace CitySim.Tests.Updater
     [Collection("Game")]
     public sealed class UpdaterTests : IDisposable
     {
-        readonly string m_Dir = Path.Combine(Path.GetTempPath(), "citysim-updater-" + Guid.NewGuid().ToString("N"));
+        readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-updater-" + Guid.NewGuid().ToString("N"));
         readonly StaticSite m_Site;
 
         public UpdaterTests()
