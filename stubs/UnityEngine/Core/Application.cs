@@ -105,6 +105,7 @@ namespace UnityEngine
             _quit = false;
             _version = null;
             targetFrameRate = -1;
+            QualitySettings.vSyncCount = 1;
         }
     }
 
