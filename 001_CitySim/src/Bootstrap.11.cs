@@ -53,6 +53,9 @@ namespace CitySim
             {
                 _loading.Finish();
                 HomeShow();
+                // A shots run (e.g. homeflow) goes on while the home screen is up; the background build does not start it.
+                string shots = FileSetting("uipreview.txt");
+                if (shots != null && shots.StartsWith("shots")) StartCoroutine(ShotsRun(shots));
                 yield return build;
             }
             else yield return BuildIslandAsync(Seed, Arg("-towerproof") != null);

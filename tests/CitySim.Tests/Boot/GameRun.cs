@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using UnityEngine;
@@ -68,6 +69,23 @@ namespace CitySim.Tests.Boot
             PlayerLoopRunner.Shutdown();
             Console.SetOut(_console);
             PlayerLoopRunner.Configure(null);
+        }
+
+        /// <summary>A whole player run (the game reads the process's own command line) on the small island to its end,
+        /// with its persistent data in <paramref name="data"/>; what it logged.</summary>
+        public static string Play(string data, params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "CitySimPlayer.dll"), "-datapath", SmallGame,
+                "-persistentdatapath", data })
+                start.ArgumentList.Add(a);
+            foreach (string a in args) start.ArgumentList.Add(a);
+            using (Process player = Process.Start(start))
+            {
+                string log = player.StandardOutput.ReadToEnd();
+                player.WaitForExit();
+                return log;
+            }
         }
 
         static string CopyGame()

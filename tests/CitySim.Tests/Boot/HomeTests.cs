@@ -31,6 +31,23 @@ namespace CitySim.Tests.Boot
         }
 
         [Fact]
+        public void WithHomeAShotsRunOfUipreviewGoesOnBehindTheHomeScreenThroughHomeflowThenOpensACityOnThatIsland()
+        {
+            string settings = Path.Combine(Path.GetDirectoryName(GameRun.SmallGame), "uipreview.txt");
+            File.WriteAllText(settings, "shots homeflow city:1 ticks:1");
+            string log;
+            try { log = GameRun.Play(m_Dir, "-home", "-frames", "6000"); }
+            finally { File.Delete(settings); }
+            Assert.Contains("HOMETIME: home screen up", log);
+            Assert.Contains("HOMEFLOW: island ready", log);
+            int faded = log.IndexOf("HOMEFLOW: grid faded in", StringComparison.Ordinal);
+            Assert.True(faded > 0, log);
+            // city:1 then opens plot 1 of the island the home screen built, and the run ends by itself.
+            Assert.True(log.IndexOf("Shots: ticks 1 -> engine day", faded, StringComparison.Ordinal) > 0, log);
+            Assert.Contains("Shots done", log);
+        }
+
+        [Fact]
         public void TheStartCommandsSeedAndNoHomeOpenThatIslandStraightAwayAndRememberIt()
         {
             // The game reads the process's own command line, so this one is a whole player run.

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using CitySim.Tests.Boot;
 using UnityEngine;
@@ -16,22 +15,6 @@ namespace CitySim.Tests.Proofs
         readonly string m_Dir = Path.Combine(GameEnv.Root, "citysim-proofstart-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose() { Directory.Delete(m_Dir, true); }
-
-        /// <summary>A whole player run (the game reads the process's own command line) to its end; what it logged.</summary>
-        string Play(params string[] args)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "CitySimPlayer.dll"), "-datapath", GameRun.SmallGame,
-                "-persistentdatapath", m_Dir })
-                start.ArgumentList.Add(a);
-            foreach (string a in args) start.ArgumentList.Add(a);
-            using (Process player = Process.Start(start))
-            {
-                string log = player.StandardOutput.ReadToEnd();
-                player.WaitForExit();
-                return log;
-            }
-        }
 
         [Fact]
         public void TowerbenchTxtBesideTheGameStartsTheFlatTowerProofWithTheBenchWhichReportsAndQuits()
@@ -54,7 +37,7 @@ namespace CitySim.Tests.Proofs
         [Fact]
         public void TowerProofPutsNineFittedTowersOnTheIslandWithTheTowerBench()
         {
-            string log = Play("-towerproof", "-towerbench", "-benchquit", "1", "-benchout", Path.Combine(m_Dir, "out"), "-benchframes", "30",
+            string log = GameRun.Play(m_Dir, "-towerproof", "-towerbench", "-benchquit", "1", "-benchout", Path.Combine(m_Dir, "out"), "-benchframes", "30",
                 "-benchviews", "4", "-benchnights", "0", "-benchmodes", "off", "-frames", "1200");
 
             Assert.Contains("Island " + GameRun.Seed + " ready", log);
@@ -70,7 +53,7 @@ namespace CitySim.Tests.Proofs
         {
             Directory.CreateDirectory(m_Dir);
             File.WriteAllText(Path.Combine(m_Dir, "input.txt"), "30 key L\n");
-            string log = Play(proof, which, "-input", Path.Combine(m_Dir, "input.txt"), "-frames", "40");
+            string log = GameRun.Play(m_Dir, proof, which, "-input", Path.Combine(m_Dir, "input.txt"), "-frames", "40");
 
             Assert.Contains(line, log);
             Assert.DoesNotContain("Island " + GameRun.Seed, log);
