@@ -35,6 +35,7 @@ namespace CitySim.CityPlay
         public const string MsgNothing = "Nothing to do here.";
         public const string MsgUnavailable = "Not available yet.";
         public const string MsgCoastal = "Coastal sites only.";
+        public const string MsgJunction = "Only where a rail line runs over a subway.";
         const string MsgRefused = "Cannot do that here.";
         /// <summary>A click this soon after a panel's own click belongs to the panel.</summary>
         const float UiClickGrace = 0.25f;
@@ -101,6 +102,7 @@ namespace CitySim.CityPlay
                 case "bulldoze": case "road": case "mainroad": case "bridge": case "highway": case "onramp": case "connection":
                 case "rail": case "subway": case "line": case "pipe": case "bus-stop": case "raise": case "lower": case "level":
                 case "trees": case "query": case "unit-fire": case "unit-police": case "unit-military":
+                case "junction": case "arco-0": case "arco-1": case "arco-2": case "arco-3":
                     return true;
                 default:
                     return Buildings.ContainsKey(id) || Array.IndexOf(PowerSystem.PlantTypes, id) >= 0 || Zone(id) >= 0;
@@ -263,6 +265,13 @@ namespace CitySim.CityPlay
                 if (Enum.TryParse(name, true, out inv)) p.Why = Invented(inv);
                 return PlanPad(p, new PlantCommand(0, 0, plant), "power." + name, x1, y1);
             }
+            if (tool.StartsWith("arco-"))
+            {
+                // Granted at a milestone, then each type waits for its invention.
+                int type = tool[tool.Length - 1] - '0';
+                p.Why = !c.Rewards.ArcologiesGranted ? t.Note : Invented((Invention)d.Int("arcology.invention_slot." + type));
+                return PlanPad(p, new ArcologyCommand(0, 0, type), "arcology", x1, y1, c.Rewards.ArcologyCost(type));
+            }
             switch (tool)
             {
                 case "bulldoze":
@@ -326,6 +335,10 @@ namespace CitySim.CityPlay
                     if (count == 0) p.Why = MsgNothing;
                     return p.With(cmd);
                 }
+                case "junction":
+                    if (!JunctionCommand.Fits(c, x1, y1)) p.Why = MsgJunction;
+                    p.Price = d.Int("transport.subway_rail_junction.cost");
+                    return p.With(new JunctionCommand(x1, y1));
                 case "query": return p;
                 case "unit-fire": case "unit-police": case "unit-military":
                     if (!c.InDisaster) p.Why = t.Note;
@@ -483,17 +496,18 @@ namespace CitySim.CityPlay
         }
 
         /// <summary>Places a pad building so that its square footprint (growing east and north of its anchor)
-        /// is centred on x,y; priced with the pad's grading.</summary>
-        Plan PlanPad(Plan p, ICommand cmd, string prefix, int x, int y)
+        /// is centred on x,y; priced (&lt;prefix&gt;.cost unless a cost is given) with the pad's grading.</summary>
+        Plan PlanPad(Plan p, ICommand cmd, string prefix, int x, int y, long? cost = null)
         {
             City c = _g.Sim;
             int f = c.Data.Int(prefix + ".footprint");
             int ax = x - (f - 1) / 2, ay = y + f / 2;
             var b = cmd as BuildCommand;
-            if (b != null) { b.X = ax; b.Y = ay; } else { var pc = (PlantCommand)cmd; pc.X = ax; pc.Y = ay; }
+            var a = cmd as ArcologyCommand;
+            if (b != null) { b.X = ax; b.Y = ay; } else if (a != null) { a.X = ax; a.Y = ay; } else { var pc = (PlantCommand)cmd; pc.X = ax; pc.Y = ay; }
             Grading.PadPlan pad = Grading.PlanPad(c.Map, c.Data, ax, ay, f);
             if (!pad.Ok) p.Why = p.Why ?? pad.Why;
-            p.Price = c.Data.Int(prefix + ".cost") + pad.Cost;
+            p.Price = (cost ?? c.Data.Int(prefix + ".cost")) + pad.Cost;
             return p.With(cmd);
         }
     }

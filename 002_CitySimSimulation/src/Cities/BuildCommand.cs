@@ -59,12 +59,13 @@ namespace CitySim.Simulation.Cities
             return Place(c, X, Y, p, Kind, 0);
         }
 
-        /// <summary>Grade the pad, pay, and place the building; false, changing nothing, when the site or the funds refuse.</summary>
-        internal static bool Place(City c, int x, int y, string prefix, TileKind kind, byte level)
+        /// <summary>Grade the pad, pay (&lt;prefix&gt;.cost unless a cost is given), and place the building; false, changing
+        /// nothing, when the site or the funds refuse.</summary>
+        internal static bool Place(City c, int x, int y, string prefix, TileKind kind, byte level, long? cost = null)
         {
             int f = c.Data.Int(prefix + ".footprint");
             Grading.PadPlan pad = Grading.PlanPad(c.Map, c.Data, x, y, f);
-            if (!pad.Ok || !c.Spend(c.Data.Int(prefix + ".cost") + pad.Cost)) return false;
+            if (!pad.Ok || !c.Spend((cost ?? c.Data.Int(prefix + ".cost")) + pad.Cost)) return false;
             pad.Apply(c.Map);
             c.Map.PlaceBuilding(x, y, f, kind, level, BuildingState.Normal, 0, setFlagMask: true);
             c.PowerChanged();
@@ -93,6 +94,55 @@ namespace CitySim.Simulation.Cities
         }
 
         public string Describe() { return "plant " + (Type >= 0 && Type < PowerSystem.PlantTypes.Length ? PowerSystem.PlantTypes[Type] : Type.ToString()) + " " + X + "," + Y; }
+    }
+
+    /// <summary>An arcology of type 0 industrial ... 3 rocket at (x, y) once RewardSystem.ArcologyAvailable, for
+    /// ArcologyCost(type), sized by arcology.footprint; its Level is the type and Rewards keeps its record.</summary>
+    public sealed class ArcologyCommand : ICommand
+    {
+        public int X, Y, Type;
+
+        public ArcologyCommand(int x, int y, int type) { X = x; Y = y; Type = type; }
+
+        public bool Apply(City c)
+        {
+            if (!c.Rewards.ArcologyAvailable(Type, c.Year)
+                || !BuildCommand.Place(c, X, Y, "arcology", TileKind.Arcology, (byte)Type, c.Rewards.ArcologyCost(Type))) return false;
+            c.Rewards.RegisterArcology(c.Map.Index(X, Y), Type);
+            return true;
+        }
+
+        public string Describe() { return "arcology " + Type + " " + X + "," + Y; }
+    }
+
+    /// <summary>A subway to rail junction on a rail tile over a subway, for transport.subway_rail_junction.cost: trips
+    /// change between the two there.</summary>
+    public sealed class JunctionCommand : ICommand
+    {
+        public int X, Y;
+
+        public JunctionCommand(int x, int y) { X = x; Y = y; }
+
+        /// <summary>Whether (x, y) is a rail tile with a subway under it.</summary>
+        public static bool Fits(City c, int x, int y)
+        {
+            CityMap m = c.Map;
+            return m.InBounds(x, y) && m.Kind[m.Index(x, y)] == TileKind.Rail && m.IsSubway(m.Index(x, y));
+        }
+
+        public bool Apply(City c)
+        {
+            if (!Fits(c, X, Y) || !c.Spend(c.Data.Int("transport.subway_rail_junction.cost"))) return false;
+            CityMap m = c.Map;
+            int i = m.Index(X, Y);
+            TileFlags wired = m.Flags[i] & TileFlags.Conducts;
+            m.SetSingle(X, Y, TileKind.SubwayRailJunction, m.Variant[i]);
+            m.Flags[i] |= wired;
+            c.PowerChanged();
+            return true;
+        }
+
+        public string Describe() { return "junction " + X + "," + Y; }
     }
 
     /// <summary>

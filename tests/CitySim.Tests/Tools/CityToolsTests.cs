@@ -199,7 +199,7 @@ namespace CitySim.Tests.Tools
             foreach (var group in CitySim.UiMock.UiFrameData.Groups)
                 foreach (var t in group.Tools)
                 {
-                    if (!CityTools.IsKnown(t.Id) || t.Id.StartsWith("reward-") || t.Id.StartsWith("unit-")
+                    if (!CityTools.IsKnown(t.Id) || t.Id.StartsWith("reward-") || t.Id.StartsWith("unit-") || t.Id.StartsWith("arco-") || t.Id == "junction"
                         || t.Id == "query" || t.Id == "bus-stop" || t.Id == "onramp" || t.Id == "connection" || t.Id == "zone-sea") continue;
                     int x = 4 + slot % 6 * 7, y = 4 + slot / 6 * 7;
                     slot++;
@@ -218,8 +218,6 @@ namespace CitySim.Tests.Tools
             Assert.True(CityTools.IsKnown("road"));
             Assert.True(CityTools.IsKnown("zone-sea"));
             Assert.False(CityTools.IsKnown("tunnel"));      // marked locked in the rail
-            Assert.False(CityTools.IsKnown("junction"));    // no command in the simulation
-            Assert.False(CityTools.IsKnown("arco-0"));
             Assert.False(CityTools.IsKnown("nope"));
             Assert.Equal("refused tunnel: Not built yet", _tools.Script("tunnel,10,10,20,10"));
             Assert.Equal("unknown tool nope", _tools.Script("nope,1,1"));
@@ -242,6 +240,62 @@ namespace CitySim.Tests.Tools
             _tool = "reward-mayor";
             Assert.StartsWith("ok build MayorHouse", _tools.Script("reward-mayor,20,20"));
             Assert.Null(_tool);
+        }
+
+        [Fact]
+        public void AGrantedArcologyIsPlacedForItsCostAndBulldozingItForgetsItsRecord()
+        {
+            Start();
+            _g.Sim.Funds = 10_000_000;
+            _g.Sim.Rewards.Granted |= 1 << 4;
+            long funds = _g.Sim.Funds;
+            // The 4x4 footprint is centred on the tile: its anchor is 19,22 and it grows east and north.
+            Assert.StartsWith("ok arcology 0 19,22", _tools.Script("arco-0,20,20"));
+            Assert.Equal(funds - _g.Sim.Rewards.ArcologyCost(0), _g.Sim.Funds);
+            Assert.Equal(TileKind.Arcology, Kind(22, 19));
+            ArcologyRecord record = Assert.Single(_g.Sim.Rewards.Arcologies);
+            Assert.Equal(_g.Sim.Map.Index(19, 22), record.Anchor);
+            Assert.Equal(0, record.Type);
+
+            Assert.StartsWith("ok bulldoze", _tools.Script("bulldoze,21,20"));
+            Assert.Empty(_g.Sim.Rewards.Arcologies);
+            Assert.Equal(TileKind.Empty, Kind(19, 22));
+        }
+
+        [Fact]
+        public void AJunctionWhereARailLineRunsOverASubwayIsPlacedAndCountsAsRail()
+        {
+            Start();
+            _tools.Script("rail,10,30,20,30");
+            _tools.Script("subway,15,25,15,35");
+            long funds = _g.Sim.Funds;
+            Assert.Equal("ok junction 15,30, $" + _g.Data.Int("transport.subway_rail_junction.cost"), _tools.Script("junction,15,30"));
+            Assert.Equal(funds - _g.Data.Int("transport.subway_rail_junction.cost"), _g.Sim.Funds);
+            Assert.Equal(TileKind.SubwayRailJunction, Kind(15, 30));
+            Assert.True(_g.Sim.Map.IsRailLike(_g.Sim.Map.Index(15, 30)));
+        }
+
+        [Fact]
+        public void ArcologiesAndJunctionsAreRefusedWithTheReasonOnTheHudLine()
+        {
+            Start();
+            _g.Sim.Funds = 10_000_000;
+            _tools.Script("rail,10,30,20,30");
+            _tools.Script("subway,30,25,30,35");
+            long funds = _g.Sim.Funds;
+            // Not granted yet: the rail's note.
+            Assert.Equal("refused arco-0: Above 120,000 people", _tools.Script("arco-0,20,20"));
+            Assert.Equal("Arcology A (industrial): Above 120,000 people", _tools.Note);
+            // Granted, but each type waits for its invention.
+            _g.Sim.Rewards.Granted |= 1 << 4;
+            _g.Sim.Inventions.AllAvailable = false;
+            Assert.StartsWith("refused arco-3: Not invented yet", _tools.Script("arco-3,20,20"));
+            // Rail with no subway under it, and a subway under no rail.
+            Assert.Equal("refused junction: " + CityTools.MsgJunction, _tools.Script("junction,12,30"));
+            Assert.Equal("Subway to rail junction: " + CityTools.MsgJunction, _tools.Note);
+            Assert.Equal("refused junction: " + CityTools.MsgJunction, _tools.Script("junction,30,30"));
+            Assert.Equal(funds, _g.Sim.Funds);
+            Assert.Empty(_g.Sim.Rewards.Arcologies);
         }
     }
 }
