@@ -86,7 +86,7 @@ namespace CitySim
 
         private RegionGenResult Generate(ulong seed)
         {
-            TextAsset asset = Resources.Load<TextAsset>("data/region/terrain.json");
+            TextAsset asset = Resources.Load<TextAsset>("data/region/terrain");
             _options = RegionTerrainOptions.FromTable(SimCore.DataTable.Parse(asset.text));
             // The key comes from the options text and goes to both load and save, so a cache entry
             // is tied to this exact file content.
@@ -144,7 +144,7 @@ namespace CitySim
             var sw = Stopwatch.StartNew();
             RegionGenResult result = null;
             Exception error = null;
-            TextAsset asset = Resources.Load<TextAsset>("data/region/terrain.json");
+            TextAsset asset = Resources.Load<TextAsset>("data/region/terrain");
             _options = RegionTerrainOptions.FromTable(SimCore.DataTable.Parse(asset.text));
             // The worker reads this local copy, so a later assignment to _options cannot reach it
             // mid-search.
