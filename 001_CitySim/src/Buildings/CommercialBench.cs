@@ -439,25 +439,23 @@ namespace CitySim.Buildings
         }
 
         // ---------------------------------------------------------------- pop
-        private Color32[] MeanFrame(int frames)
+        private IEnumerator MeanFrame(int frames, Color32[] outp)
         {
             const int N1 = W * H;
             float[] sr = new float[N1], sg = new float[N1], sb = new float[N1];
             for (int f = 0; f < frames; f++)
             {
-                Scene.Tick();
+                Scene.Tick(); yield return null;
                 RenderTexture.active = _rt;
                 _read.ReadPixels(new Rect(0, 0, W, H), 0, 0);
                 RenderTexture.active = null;
                 Color32[] px = _read.GetPixels32();
                 for (int p = 0; p < N1; p++) { sr[p] += px[p].r; sg[p] += px[p].g; sb[p] += px[p].b; }
             }
-            Color32[] outp = new Color32[N1];
             // Adding 0.5 before the byte cast rounds each channel to the nearest value. frames
             // must be positive.
             for (int p = 0; p < N1; p++)
                 outp[p] = new Color32((byte)(sr[p] / frames + 0.5f), (byte)(sg[p] / frames + 0.5f), (byte)(sb[p] / frames + 0.5f), 255);
-            return outp;
         }
 
         // Camera distances at which the middle tower's LODGroup crosses each LOD transition.
@@ -498,13 +496,15 @@ namespace CitySim.Buildings
                     ForceLod(k);
                     // 150 frames settle after each forced LOD before averaging.
                     for (int i = 0; i < 150; i++) { Scene.Tick(); yield return null; }
-                    Color32[] A = MeanFrame(12);
+                    Color32[] A = new Color32[W * H];
+                    yield return MeanFrame(12, A);
                     // The census is taken while LOD k is forced, and towers_in_view_before counts
                     // every slot except culled.
                     int[] census = Census();
                     ForceLod(k + 1);
                     for (int i = 0; i < 150; i++) { Scene.Tick(); yield return null; }
-                    Color32[] B = MeanFrame(12);
+                    Color32[] B = new Color32[W * H];
+                    yield return MeanFrame(12, B);
                     ForceLod(-1);
                     const int N1 = W * H;
                     int over8 = 0, over16 = 0;
