@@ -107,7 +107,7 @@ namespace CitySim.Buildings
             {
                 float ground = prof(x);
                 // No cut where the ground reaches the pad level.
-                return ground >= padRelM ? 0f : depthTotal * (1f - Mathf.Clamp01(padRelM / ground));
+                return ground >= padRelM ? 0f : depthTotal * (1f - Mathf.Clamp01(ground / padRelM));
             };
             float prevX = x0, prevG = prof(x0);
             xs.Add(x0); ds.Add(depthAt(x0));
