@@ -45,7 +45,7 @@ namespace CitySim.Buildings
             var list = new List<Vector2>();
             m.GetUVs(2, list);
             double total = 0, lit = 0;
-            for (int i = 0; i < t.Length; i += 3)
+            for (int i = 0; list.Count > 0 && i < t.Length; i += 3)
             {
                 var uv = list[t[i]];
                 // The triangle's first vertex decides whether it is a window and which group it
