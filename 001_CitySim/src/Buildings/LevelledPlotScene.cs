@@ -219,8 +219,9 @@ namespace CitySim.Buildings
                 // Faces are drawn only where pavement and ground differ by more than 5 mm. Bottoms
                 // go 5 cm below the lower of the two so no gap shows at the seam.
                 if (Mathf.Abs(p0 - gb0) > 0.005f || Mathf.Abs(p1 - gb1) > 0.005f)
-                    faces.Quad(new Vector3(x, p0, back), new Vector3(x2, p1, back),
-                        new Vector3(x2, Mathf.Min(gb1, p1) - 0.05f, back), new Vector3(x, Mathf.Min(gb0, p0) - 0.05f, back), new Vector3(0f, 0f, 1f));
+                    faces.Quad(new Vector3(x, Mathf.Max(gb0, p0), back), new Vector3(x2, Mathf.Max(gb1, p1), back),
+                        new Vector3(x2, Mathf.Min(gb1, p1) - 0.05f, back), new Vector3(x, Mathf.Min(gb0, p0) - 0.05f, back),
+                        gb0 > p0 ? new Vector3(0f, 0f, -1f) : new Vector3(0f, 0f, 1f));
 
                 // In the levelled variant this skips the 12 segments from -24 to 24, where
                 // retaining walls and the cover ramp meet the pavement. The 23.999 tolerance keeps
