@@ -216,7 +216,10 @@ namespace CitySim.CityPlay
                 Try(new LineCommand(i, 0, i, n - 1, TileKind.PowerLine));
             }
             for (int i = 0; i < n; i += 8)
+            {
                 Try(new PipeCommand(0, i, n - 1, i));
+                Try(new PipeCommand(i, 0, i, n - 1));
+            }
             log.Add("roads, power lines and pipes: ok " + ok + ", refused " + refused);
 
             // 2. Zoning: every free 7x7 block, cycling residential, residential, industrial
