@@ -226,10 +226,10 @@ namespace CitySim.CityPlay
                 if (libSig == 1UL) plan = null;
             }
 
-            // A model is rebuilt when its facing, plot match, driveway or library signature
+            // A model is rebuilt when its spec, facing, plot match, driveway or library signature
             // changes. A plot-matched model also rebuilds when its plot height moves, and a
             // ground-fitted one when the fit epoch has moved on since its last fit.
-            bool stale = e.Inst == null || e.Yaw != yaw || matched != e.Matched || driveSig != e.DriveSig || libSig != e.LibSig
+            bool stale = e.Inst == null || e.Spec != spec || e.Yaw != yaw || matched != e.Matched || driveSig != e.DriveSig || libSig != e.LibSig
                 || (matched ? Mathf.Abs(e.Centre.y - plotY) > 1e-6f : e.FitEpoch != _epoch);
             if (stale)
             {
@@ -252,6 +252,7 @@ namespace CitySim.CityPlay
                         if (!CityGrading.IsForced(_m.Index(ax + dx, ay - dy))) { pad = false; break; }
                 float ground = matched ? plotY : pad ? inner.Mean : fit.Mean;
 
+                e.Spec = spec;
                 e.Yaw = yaw;
                 e.Matched = matched;
                 e.DriveSig = driveSig;
