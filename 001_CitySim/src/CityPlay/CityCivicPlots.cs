@@ -171,6 +171,8 @@ namespace CitySim.CityPlay
                 p = new Plot();
                 _plots[tile] = p;
             }
+            if (p.Matched && p.Fp != fp && Unforce(p) && CityGrading.Current != null)
+                CityGrading.Current.Invalidate();
             // Set before the checks so a failed plot still reports its current footprint and
             // facing.
             p.Chunk = chunk; p.Ax = ax; p.Ay = ay; p.Fp = fp; p.Yaw = yaw;
