@@ -243,29 +243,26 @@ namespace CitySim.CityPlay
             _report.AppendLine(string.Join(",\n", rows) + "\n  ],");
         }
 
-        private Color32[] MeanFrame(int frames, out float[] meanLuma)
+        private IEnumerator MeanFrame(int frames, Color32[] mean)
         {
             int n = _w * _h;
             var sumR = new float[n]; var sumG = new float[n]; var sumB = new float[n];
-            meanLuma = new float[n];
             for (int f = 0; f < frames; f++)
             {
+                yield return null;
                 RenderTexture.active = _rt;
                 _read.ReadPixels(new Rect(0, 0, _w, _h), 0, 0);
                 RenderTexture.active = null;
                 Color32[] px = _read.GetPixels32();
                 for (int i = 0; i < n; i++) { sumR[i] += px[i].r; sumG[i] += px[i].g; sumB[i] += px[i].b; }
             }
-            // Average the reads of the render target into one frame and its luma.
-            var mean = new Color32[n];
+            // Average the reads of the render target, one a frame, into one frame.
             for (int i = 0; i < n; i++)
             {
                 // Adding 0.5 before the byte cast rounds to the nearest value instead of
                 // truncating, so 127.6 becomes 128.
                 mean[i] = new Color32((byte)(sumR[i] / frames + 0.5f), (byte)(sumG[i] / frames + 0.5f), (byte)(sumB[i] / frames + 0.5f), 255);
-                meanLuma[i] = 0.2126f * mean[i].r + 0.7152f * mean[i].g + 0.0722f * mean[i].b;
             }
-            return mean;
         }
 
         private IEnumerator Pop()
@@ -290,13 +287,15 @@ namespace CitySim.CityPlay
                     Aim(20f, 38f, dist[k]);
                     houses.ForceLod = k;
                     for (int i = 0; i < 150; i++) yield return null;
-                    Color32[] a = MeanFrame(12, out _);
+                    Color32[] a = new Color32[_w * _h];
+                    yield return MeanFrame(12, a);
                     // The census is taken while LOD k is forced. Index 0 counts houses not drawn
                     // and indices 1..3 count LOD0..LOD2.
                     int[] census = houses.LodCensus();
                     houses.ForceLod = k + 1;
                     for (int i = 0; i < 150; i++) yield return null;
-                    Color32[] b = MeanFrame(12, out _);
+                    Color32[] b = new Color32[_w * _h];
+                    yield return MeanFrame(12, b);
                     // ForceLod is put back to -1 before the dolly, so the dolly shows the LOD
                     // selection as it runs without forcing.
                     houses.ForceLod = -1;
