@@ -40,19 +40,19 @@ namespace CitySim.CityPlay
             if (_g == null || _g.Sim == null || _g.Sim.Map == null) return;
             CityMap m = _g.Sim.Map;
             int n = m.Size;
-            // Tiles per pixel side, at least 1. A 512-tile map gives 4, so each pixel covers 4×4
-            // tiles. A 300-tile map gives 2, and tiles from 256 on are never sampled.
-            int block = Mathf.Max(1, n / Px);
+            // Each pixel samples its own share of the map, at least one tile: a 512-tile map gives
+            // 4×4 tiles a pixel, and the whole map is covered for any size.
             for (int dy = 0; dy < Px; dy++)
             {
                 for (int dx = 0; dx < Px; dx++)
                 {
-                    int x0 = dx * block, y0 = dy * block;
+                    int x0 = dx * n / Px, y0 = dy * n / Px;
+                    int bw = Mathf.Max(1, (dx + 1) * n / Px - x0), bh = Mathf.Max(1, (dy + 1) * n / Px - y0);
                     int bestScore = -1;
                     Color32 col = new Color32(88, 128, 70, 255);
-                    for (int yy = 0; yy < block; yy++)
+                    for (int yy = 0; yy < bh; yy++)
                     {
-                        for (int xx = 0; xx < block; xx++)
+                        for (int xx = 0; xx < bw; xx++)
                         {
                             int idx = (y0 + yy) * n + x0 + xx;
                             int score;
