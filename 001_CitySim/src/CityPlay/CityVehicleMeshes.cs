@@ -305,11 +305,11 @@ namespace CitySim.CityPlay
                     new Vector3(sx, 1.1f, zf - 0.1f), new Vector3(sx, 1.1f, zb + 0.1f), new Vector3(sgn, 0, 0), CityVehicleMeshes.PFixed, cream);
             }
             // Windscreen.
-            b.Quad(new Vector3(-1.05f, 1.15f, zf - 0.147f), new Vector3(1.05f, 1.15f, zf - 0.147f),
-                    new Vector3(1.05f, 2.65f, zf - 0.146f), new Vector3(-1.05f, 2.65f, zf - 0.146f), Vector3.forward, CityVehicleMeshes.PGlass, glass);
+            b.Quad(new Vector3(-1.05f, 1.15f, zf - 0.035f), new Vector3(1.05f, 1.15f, zf - 0.035f),
+                    new Vector3(1.05f, 2.65f, zf - 0.121f), new Vector3(-1.05f, 2.65f, zf - 0.121f), Vector3.forward, CityVehicleMeshes.PGlass, glass);
             // Rear window.
-            b.Quad(new Vector3(-0.9f, 1.4f, zb + 0.147f), new Vector3(0.9f, 1.4f, zb + 0.147f),
-                    new Vector3(0.9f, 2.4f, zb + 0.146f), new Vector3(-0.9f, 2.4f, zb + 0.146f), Vector3.back, CityVehicleMeshes.PGlass, glass);
+            b.Quad(new Vector3(-0.9f, 1.4f, zb + 0.050f), new Vector3(0.9f, 1.4f, zb + 0.050f),
+                    new Vector3(0.9f, 2.4f, zb + 0.107f), new Vector3(-0.9f, 2.4f, zb + 0.107f), Vector3.back, CityVehicleMeshes.PGlass, glass);
             // Radius 0.5 m with axles at z 3.05 and -2.95. The tyres reach x 1.22, which is 0.02 m
             // past the hull base.
             Wheels(b, zf - 1.45f, zb + 1.55f, hw - 0.02f, 0.50f);
@@ -318,10 +318,10 @@ namespace CitySim.CityPlay
             foreach (float t in new[] { -1f, 1f })
             {
                 float hx = t * (hw - 0.3f);
-                b.Quad(new Vector3(hx - 0.20f, 0.62f, zf - 0.14f), new Vector3(hx + 0.20f, 0.62f, zf - 0.14f),
-                    new Vector3(hx + 0.20f, 0.82f, zf - 0.14f), new Vector3(hx - 0.20f, 0.82f, zf - 0.14f), Vector3.forward, CityVehicleMeshes.PHead, warm);
-                b.Quad(new Vector3(hx - 0.20f, 0.62f, zb + 0.14f), new Vector3(hx + 0.20f, 0.62f, zb + 0.14f),
-                    new Vector3(hx + 0.20f, 0.82f, zb + 0.14f), new Vector3(hx - 0.20f, 0.82f, zb + 0.14f), Vector3.back, CityVehicleMeshes.PTail, red);
+                b.Quad(new Vector3(hx - 0.20f, 0.62f, zf - 0.005f), new Vector3(hx + 0.20f, 0.62f, zf - 0.005f),
+                    new Vector3(hx + 0.20f, 0.82f, zf - 0.017f), new Vector3(hx - 0.20f, 0.82f, zf - 0.017f), Vector3.forward, CityVehicleMeshes.PHead, warm);
+                b.Quad(new Vector3(hx - 0.20f, 0.62f, zb + 0.005f), new Vector3(hx + 0.20f, 0.62f, zb + 0.005f),
+                    new Vector3(hx + 0.20f, 0.82f, zb + 0.017f), new Vector3(hx - 0.20f, 0.82f, zb + 0.017f), Vector3.back, CityVehicleMeshes.PTail, red);
             }
             return b.ToMesh("Bus");
         }
