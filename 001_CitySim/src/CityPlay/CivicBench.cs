@@ -330,19 +330,18 @@ namespace CitySim.CityPlay
             _report.AppendLine(string.Join(",\n", rows) + "\n  ],");
         }
 
-        private Color32[] MeanFrame(int frames)
+        private IEnumerator MeanFrame(int frames, Color32[] mean)
         {
             int n = _w * _h;
             var sum = new float[n * 3];
             for (int f = 0; f < frames; f++)
             {
+                yield return null;
                 var px = Grab();
                 for (int i = 0; i < n; i++) { sum[i * 3] += px[i].r; sum[i * 3 + 1] += px[i].g; sum[i * 3 + 2] += px[i].b; }
             }
-            var mean = new Color32[n];
             for (int i = 0; i < n; i++)
                 mean[i] = new Color32((byte)(sum[i * 3] / frames + 0.5f), (byte)(sum[i * 3 + 1] / frames + 0.5f), (byte)(sum[i * 3 + 2] / frames + 0.5f), 255);
-            return mean;
         }
 
         // Screen-height transition fraction -> camera distance for the current field of view and LOD bias.
@@ -384,10 +383,12 @@ namespace CitySim.CityPlay
                     // The ROI is taken once, before the switch, and is used for both the before
                     // and after frames.
                     var roi = Roi();
-                    var cruiseBefore = MeanFrame(12);
+                    var cruiseBefore = new Color32[_w * _h];
+                    yield return MeanFrame(12, cruiseBefore);
                     grp.ForceLOD(k + 1);
                     for (int i = 0; i < 150; i++) yield return null;
-                    var cruiseAfter = MeanFrame(12);
+                    var cruiseAfter = new Color32[_w * _h];
+                    yield return MeanFrame(12, cruiseAfter);
                     // LOD selection returns to automatic before the dolly, so the sheet shows the
                     // switch as it happens in play.
                     grp.ForceLOD(-1);
