@@ -466,6 +466,7 @@ namespace CitySim.CityPlay
                 for (int cc = 0; cc + 1 < cols.Count; cc++)
                 {
                     int fs = cols[cc] + 1, fe = cols[cc + 1];
+                    if (fe < fs) continue;
                     if (cc > 0) Pl.Add(new[] { ys[fs] - Tread, Tx(fs - 1) + HandRail, 1f });
                     Pl.Add(new[] { ys[fe], Tx(fe) + HandRail, 2f });
                 }
