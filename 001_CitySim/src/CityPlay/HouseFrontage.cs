@@ -723,7 +723,7 @@ namespace CitySim.CityPlay
             float m = Mathf.Max(LawnAt(p, z0), LawnAt(p, z1));
             foreach (Level lv in p.Levels)
                 if (lv.ZS > z0 && lv.ZS < z1)
-                    m = Mathf.Max(m, Mathf.Max(lv.TS, lv.TE));
+                    m = Mathf.Max(m, lv.ZE < z1 ? Mathf.Max(lv.TS, lv.TE) : lv.TS);
             return m;
         }
 
