@@ -73,7 +73,7 @@ namespace CitySim.CityPlay
             var missing = new List<string>();
             unconsumedKeys = new List<string>();
             sha256 = "";
-            var asset = Resources.Load<TextAsset>("Buildings/IndustrialL1Workshops/abandoned-parameters.json");
+            var asset = Resources.Load<TextAsset>("Buildings/IndustrialL1Workshops/abandoned-parameters");
             if (asset == null)
             {
                 missing.Add("abandoned-parameters.json is missing at the package root (Buildings/IndustrialL1Workshops/): the workshop derelict look has no parameters and the house defaults are NOT used");
