@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using CitySim.Buildings;
@@ -125,7 +126,22 @@ namespace CitySim.CityPlay {
             // Writes never overlap on the same .tmp files, and they finish in the order they were
             // started.
             WaitForSave();
-            _saving = Task.Run(delegate { SaveAllNow(); });
+            // The cities and the region are turned into bytes here, on the calling thread; only the
+            // file writes run in the background.
+            List<string> paths = new List<string>();
+            List<byte[]> bytes = new List<byte[]>();
+            foreach(RegionZone z in Sim.Zones) {
+                try { byte[] b = SaveSystem.Save(z.City); paths.Add(CityGame.SavePath(Seed, z.Plot)); bytes.Add(b); }
+                catch(Exception e) { Debug.LogWarning("City not saved (plot " + z.Plot + "): " + e.Message); }
+            }
+            try { byte[] rb = RegionSave.Save(Sim); paths.Add(RegionPath(Seed)); bytes.Add(rb); }
+            catch(Exception e) { Debug.LogWarning("Region file not saved: " + e.Message); }
+            _saving = Task.Run(delegate {
+                for(int i = 0; i < paths.Count; i++) {
+                    try { WriteFile(paths[i], bytes[i]); }
+                    catch(Exception e) { Debug.LogWarning("File not saved (" + paths[i] + "): " + e.Message); }
+                }
+            });
         }
 
         /// <summary>Everything previously queued, written in the order queued.</summary>
