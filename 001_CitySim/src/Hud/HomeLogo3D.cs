@@ -11,7 +11,7 @@ namespace CitySim.Hud
     public sealed class HomeLogo3D : MonoBehaviour
     {
         public const string FbxResource = "UI/Title/logo3d";
-        public const string MetaResource = "UI/Title/logo3d.json";
+        public const string MetaResource = "UI/Title/logo3d";
 
         // Starting pose in degrees.
         public const float DefaultAzimuth = 0f;
