@@ -220,14 +220,21 @@ namespace CitySim
                     _v.Add(spine + side * width - Vector3.up * 0.03f);
                     _c.Add(new Color(color.r * shade, color.g * shade, color.b * shade, 0.85f));
                 }
+                int dup = _v.Count - baseIdx;
+                for (int k = 0; k < dup; k++)
+                {
+                    _v.Add(_v[baseIdx + k]);
+                    _c.Add(_c[baseIdx + k]);
+                }
                 for (int i = 0; i < steps; i++)
                 {
                     int s0 = baseIdx + i * 3;
+                    int r0 = s0 + dup;
                     // Four triangles per step, covering the left and right halves of the blade.
                     _t.AddRange(new int[] { s0, s0 + 3, s0 + 1, s0 + 1, s0 + 3, s0 + 4, s0 + 1, s0 + 4, s0 + 2, s0 + 2, s0 + 4, s0 + 5 });
                     // The same triangles with reversed winding, so the blade renders from both
                     // sides.
-                    _t.AddRange(new int[] { s0, s0 + 1, s0 + 3, s0 + 1, s0 + 4, s0 + 3, s0 + 1, s0 + 2, s0 + 4, s0 + 2, s0 + 5, s0 + 4 });
+                    _t.AddRange(new int[] { r0, r0 + 1, r0 + 3, r0 + 1, r0 + 4, r0 + 3, r0 + 1, r0 + 2, r0 + 4, r0 + 2, r0 + 5, r0 + 4 });
                 }
             }
 
