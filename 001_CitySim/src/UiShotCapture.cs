@@ -62,7 +62,7 @@ namespace CitySim
                 // Looks for the panel every 2 s, then waits per frame while it fades in; both stop
                 // 1500 s after start.
                 while (waitSettings && settings == null && Time.realtimeSinceStartup - t0 < 1500f) { yield return new WaitForSeconds(2f); settings = FindFirstObjectByType<HudSettings>(); }
-                while (waitSettings && settings != null && settings.IsOpen && settings.Alpha < 0.99f && Time.realtimeSinceStartup - t0 < 1500f) yield return null;
+                while (waitSettings && settings != null && (!settings.IsOpen || settings.Alpha < 0.99f) && Time.realtimeSinceStartup - t0 < 1500f) yield return null;
                 yield return new WaitForSeconds(6f);
                 for (int i = 0; i < 5; i++) yield return null;
                 // Capturing at end of frame ensures the UI has rendered.
