@@ -78,7 +78,7 @@ namespace CitySim.Simulation.Region
                         sediment += take;
                     }
                     // Uphill steps can drive this below zero. Max keeps Sqrt from returning NaN.
-                    speed = Math.Sqrt(Math.Max(0, speed * speed + dh * 4));
+                    speed = Math.Sqrt(Math.Max(0, speed * speed - dh * 4));
                     // Loses 0.4% per step, about 45% left after 200 steps.
                     water *= 0.996;
                     dx = nx; dy = ny;

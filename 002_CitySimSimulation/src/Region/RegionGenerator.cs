@@ -14,7 +14,7 @@ namespace CitySim.Simulation.Region
     public static class RegionGenerator
     {
         /// <summary>Raise whenever the same seed and options would give another island.</summary>
-        public const int Version = 1;
+        public const int Version = 2;
 
         const int MaxAttempts = 8;
         const int SeaLevel = 4;

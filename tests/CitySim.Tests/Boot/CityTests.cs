@@ -141,11 +141,11 @@ namespace CitySim.Tests.Boot
                 var boot = UnityEngine.Object.FindAnyObjectByType<Bootstrap>();
                 CityMap m = Game.Sim.Map;
                 CityRenderer r = Game.GetComponent<CityRenderer>();
-                string street = boot.CityScript("streettest,85,27");
-                Assert.StartsWith("Street test laid at 60,18: " + Count(m, TileKind.Road) + " road tiles", street);
+                string street = boot.CityScript("streettest,85,28");
+                Assert.StartsWith("Street test laid at 60,19: " + Count(m, TileKind.Road) + " road tiles", street);
                 Assert.Equal(Count(m, TileKind.Road), r.Streets.Count().RoadTiles);
                 int streets = Count(m, TileKind.Road);
-                Assert.StartsWith("Main road test laid at 46,40: two blocks", boot.CityScript("maintest,83,48"));
+                Assert.StartsWith("Main road test laid at 46,42: two blocks", boot.CityScript("maintest,83,50"));
                 Assert.True(Count(m, TileKind.MainRoad) > 0 && Count(m, TileKind.Road) > streets);
                 Assert.Equal(Count(m, TileKind.Road) + Count(m, TileKind.MainRoad), r.Streets.Count().RoadTiles);
                 string mw = boot.CityScript("motorwaytest");
