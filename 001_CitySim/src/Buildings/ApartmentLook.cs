@@ -39,7 +39,7 @@ namespace CitySim.Buildings
             var r = new Raw();
             try
             {
-                var ta = Resources.Load<TextAsset>("Buildings/ResidentialR23/look.json");
+                var ta = Resources.Load<TextAsset>("Buildings/ResidentialR23/look");
                 // Overwrite replaces only the keys the file holds, so a partial file keeps Raw's
                 // other values. A missing asset gives all defaults without a warning.
                 if (ta != null) JsonUtility.FromJsonOverwrite(ta.text, r);
