@@ -1,6 +1,6 @@
 // A stand-in for the Unity engine's API: Resources reads real files under Application.dataPath/Resources (a path
-// matches a file with or without its extension; null when absent), TextAsset, and PlayerPrefs kept in a file under
-// persistentDataPath.
+// names a file without its extension, as in the engine; null when absent), TextAsset, and PlayerPrefs kept in a file
+// under persistentDataPath.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,12 +51,11 @@ namespace UnityEngine
 
         static bool IsText(string file) { return TextExtensions.Contains(Path.GetExtension(file).ToLowerInvariant()); }
 
-        /// <summary>The file a path names: itself, or the file whose name less its extension is the path's last part
+        /// <summary>The file a path names: the file whose name less its extension is the path's last part
         /// (text files for TextAsset; for other types a non-text file first).</summary>
         static string Find(string path, bool text)
         {
             string full = Path.Combine(Root, path.Replace('\\', '/'));
-            if (File.Exists(full) && (!text || IsText(full))) return full;
             string dir = Path.GetDirectoryName(full), stem = Path.GetFileName(full);
             if (!Directory.Exists(dir)) return null;
             var matches = Directory.GetFiles(dir).Where(f => Path.GetFileNameWithoutExtension(f) == stem && !f.EndsWith(".meta"))
