@@ -272,7 +272,7 @@ namespace CitySim
             // on.
             _dayNight.Enabled = !_cityPreviewOnly || _shotsDayNight;      // a preview keeps the sky off unless shots asked for it
             _panels.DayNight = _dayNight;
-            _game.TerrainChanged = () => CityTerrainSync.Sync(_game, _islandRoot, _cityRenderer);   // the bench's question-menu edits shape the ground (issue 187)
+            _game.TerrainChanged = () => CityTerrainSync.Sync(_game, _islandRoot, _cityRenderer);   // the bench's question-menu edits shape the ground
             // The callback above covers later edits only; this call syncs the ground once for the
             // city as it loads.
             CityTerrainSync.Sync(_game, _islandRoot, _cityRenderer);              // once now, so the first city stands on the cached ground
@@ -391,7 +391,7 @@ namespace CitySim
                 case "pipe": return "$" + d.Int("water.pipe.cost") + "/tile";
                 case "coal": case "hydro": case "oil": case "gas": case "nuclear":
                 case "wind": case "solar": case "microwave": case "fusion":
-                    // The city's own graded price for this plant (the real table, issue 150's 35% revision).
+                    // The city's own graded price for this plant (the real table).
                     return "$" + d.Int("power." + id + ".cost").ToString("N0");
                 case "reward-mayor": case "reward-hall": case "reward-statue": case "reward-dome":
                     return ToolLocked(id) ? "granted" : "free";
@@ -426,7 +426,7 @@ namespace CitySim
         // The underground view: bury the city's land as it was before any plot opened into a city, so a
         // plot that moves underground shows its own grounded piece (the one the city evened over) instead
         // of a granite-colour hole through the island, with the streets over it largely the pipe and
-        // subway networks (issue 166.3). The ground beside a plot that moves is left alone.
+        // subway networks. The ground beside a plot that moves is left alone.
         private bool _underActive; private float _underPrevPitch, _underPrevYaw; private float _hintNext;
 
         private void UpdateUnderground(bool want)
@@ -457,7 +457,7 @@ namespace CitySim
         }
 
         /// <summary>Whole-dollar strings for the budget panel, the simulator's own format: thousands get a
-        /// comma (issue 126 round five) and a leading minus is the words' own sign, never brackets.</summary>
+        /// comma and a leading minus is the words' own sign, never brackets.</summary>
         private static string Money(long v) => (v < 0 ? "-$" : "$") + Math.Abs(v).ToString("N0");
 
         /// <summary>City ticks the simulation must run before a demo can grow anything (board 19). The
