@@ -364,7 +364,7 @@ namespace CitySim
                 if (_field.HeightAt(HomeCoastX, z, false) > 0.3f) return z;
             return SeaGap;
         }
-        void HomeHaze_(float clock, float density0, Color color0)
+        void ThinHomeHaze(float clock, float density0, Color color0)
         {
             // The haze thins back to the captured density shortly after take-off;
             // the colour follows over the later seconds.
@@ -474,7 +474,7 @@ namespace CitySim
                 _cam.transform.position = originW + pos * unit;
                 _cam.transform.rotation = rot;
 
-                HomeHaze_(t, fogDensity0, fogColor0);
+                ThinHomeHaze(t, fogDensity0, fogColor0);
                 yield return null;
             }
 
@@ -518,7 +518,7 @@ namespace CitySim
                 Vector3 toLook = Vector3.Lerp(look0, target, s) - p;
                 _cam.transform.position = p;
                 _cam.transform.rotation = Quaternion.LookRotation(toLook.normalized, Vector3.up);
-                HomeHaze_(HomeFlyClock, fogDensity0, fogColor0);
+                ThinHomeHaze(HomeFlyClock, fogDensity0, fogColor0);
                 yield return null;
             }
 

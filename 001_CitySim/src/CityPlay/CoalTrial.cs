@@ -151,7 +151,7 @@ namespace CitySim.CityPlay
             // Stations every 0.25 m across the opening: x0=0, x1=4 gives 17 stations.
             int n = Mathf.RoundToInt((s.X1 - s.X0) / 0.25f) + 1;
             p.Xs = new float[n]; p.P0 = new float[n]; p.G = new float[n];
-            var near = new float[n]; var far_ = new float[n];
+            var near = new float[n]; var far = new float[n];
             var useN = new bool[n]; var useF = new bool[n];
             int seen = 0;
             for (int i = 0; i < n; i++)
@@ -165,7 +165,7 @@ namespace CitySim.CityPlay
                 if (st.PavementTop(q.x, q.y, out float pz))
                 { near[i] = (pz - floorY) * 16f; useN[i] = true; seen++; }
                 q = ce + f2 * (half + s.ReadFar / 16f) + l2 * along;
-                if (st.PavementTop(q.x, q.y, out pz)) { far_[i] = (pz - floorY) * 16f; useF[i] = true; }
+                if (st.PavementTop(q.x, q.y, out pz)) { far[i] = (pz - floorY) * 16f; useF[i] = true; }
             }
             // This return leaves P0 and G at zero and Sig at 0. Callers must check Why.
             if (seen == 0) { p.Why = "no street pavement across the gate opening"; return p; }
@@ -179,7 +179,7 @@ namespace CitySim.CityPlay
             {
                 // Grade is the fall from the near read to the far read. Example: near 0.30 at 1 m
                 // and far 0.20 at 3 m gives g=0.05.
-                float g = 0; if (farNeeded) { int j = useF[i] ? i : Nearest(useF, i); g = (near[j] - far_[j]) / L; }
+                float g = 0; if (farNeeded) { int j = useF[i] ? i : Nearest(useF, i); g = (near[j] - far[j]) / L; }
                 p.G[i] = g;
                 // Extrapolates back to the join. With the numbers above, P0 = 0.30 + 1*0.05 =
                 // 0.35.

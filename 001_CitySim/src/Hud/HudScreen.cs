@@ -695,11 +695,11 @@ namespace CitySim.Hud {
                 var seg = new Rect(cx - 22f + 2f, plate.y + 3f, 40f, plate.height - 6f);
                 // Live is non-null here, because DrawSpeed returns early without it.
                 bool cur = i == Live.Speed;
-                bool hov_ = seg.Contains(m) && !HudUi.Modal;
+                bool hovered = seg.Contains(m) && !HudUi.Modal;
                 if (cur) HudSkin.DrawAt(sel, new Rect(cx + sel.x, cy + sel.y, sel.w, sel.h), _a);
-                else if (hov_) HudSkin.DrawAt(hov, new Rect(cx + hov.x, cy + hov.y, hov.w, hov.h), _a);
-                HudSkin.DrawAt(g[i], new Rect(cx + g[i].x, cy + g[i].y, g[i].w, g[i].h), (cur || hov_ ? 1f : 0.8f) * _a);
-                if (Event.current.type == EventType.MouseDown && hov_) {
+                else if (hovered) HudSkin.DrawAt(hov, new Rect(cx + hov.x, cy + hov.y, hov.w, hov.h), _a);
+                HudSkin.DrawAt(g[i], new Rect(cx + g[i].x, cy + g[i].y, g[i].w, g[i].h), (cur || hovered ? 1f : 0.8f) * _a);
+                if (Event.current.type == EventType.MouseDown && hovered) {
                     OnSpeed?.Invoke(i);
                     // Consumed only on a hit, so other clicks reach the world.
                     Event.current.Use();
