@@ -36,10 +36,8 @@ namespace CitySim.Simulation.Core
         /// <summary>Build from loaded GameData, founding the calendar at the caller-provided year.</summary>
         public static GameClock FromData(GameData d, int foundingYear)
         {
-            // The tick count per day is the product of the two calendar keys; a product outside
-            // int range throws on the checked Int reads or wraps here.
             return new GameClock(foundingYear,
-                (int)(d.Int("core.calendar.days_per_month") * d.Int("core.calendar.months_per_year")),
+                d.Int("core.calendar.ticks_per_day"),
                 d.Number("pace.clock.seconds_per_tick_x1"),
                 d.IntArray("pace.clock.speeds"),
                 d.Int("pace.clock.default_speed_index"));

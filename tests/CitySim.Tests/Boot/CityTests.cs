@@ -52,6 +52,8 @@ namespace CitySim.Tests.Boot
                 Assert.True(UnityEngine.Object.FindAnyObjectByType<Bootstrap>().CityHudShown);
                 Assert.Equal("Ashgrove", UnityEngine.Object.FindAnyObjectByType<HudScreen>().CityName);
                 Assert.Equal(1, Game.SpeedIndex);
+                UnityEngine.Object.FindAnyObjectByType<Bootstrap>().ShotHour(12f);
+                Assert.StartsWith("12:0", Game.TimeText);        // the hour a shot asks for is the hour the clock shows
                 int days = Game.Sim.Days;
                 run.To(1199);
                 Assert.True(Game.Sim.Days > days);               // days pass at 1x

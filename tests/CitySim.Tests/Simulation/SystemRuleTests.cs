@@ -78,8 +78,8 @@ namespace CitySim.Tests.Simulation
         public void TheClockTurnsTicksIntoDatesAndBack()
         {
             GameClock clock = GameClock.FromData(TestData.LoadSimData(), 1950);
-            GameDateTime t = clock.At(clock.TickAt(1952, 2, 29, 14, 32));
-            Assert.Equal((1952, 2, 29, 14, 32, 60), (t.Year, t.Month, t.Day, t.Hour, t.Minute, t.DayOfYear));
+            GameDateTime t = clock.At(clock.TickAt(1952, 2, 29, 14, 24));
+            Assert.Equal((1952, 2, 29, 14, 24, 60), (t.Year, t.Month, t.Day, t.Hour, t.Minute, t.DayOfYear));
         }
 
         [Fact]
