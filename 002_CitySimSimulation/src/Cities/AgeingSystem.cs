@@ -48,7 +48,7 @@ namespace CitySim.Simulation.Cities
         public AgeingSystem(City c, GameData d)
         {
             _c = c;
-            // Built from the same calendar keys as GameClock's per-day tick count.
+            // Built from the same calendar keys as City.Year, which counts a tick as one day.
             _ticksPerYear = (int)(d.Int("core.calendar.days_per_month") * d.Int("core.calendar.months_per_year"));
             _lifeYears = d.Int("power.plant_life_years");
             _lifeTicks = _lifeYears * _ticksPerYear;
